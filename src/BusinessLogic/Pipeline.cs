@@ -13,116 +13,106 @@ using Raltevo.Utilities;
 
 namespace Raltevo.BusinessLogic
 {
-    /// <summary>Material and diameter; the label text is DN100 (steel) or De110 (PE).</summary>
-    public class PipeDiameter
-    {
-        public const string Steel = "DN", PE = "De";
-        public PipeDiameter() { }
-        public PipeDiameter(string material, double diameter) { Material = material; Diameter = diameter; }
-        public string Material { get; set; }
-        public double Diameter { get; set; }
-        public bool IsValid() => Diameter > 0;
-        public override string ToString() => IsValid() ? $"{Material}{Diameter}" : "";
-    }
+	public class PipeDiameter
+	{
+		public const string Steel = "DN", PE = "De";
+		public PipeDiameter() { }
+		public PipeDiameter(string material, double diameter) { Material = material; Diameter = diameter; }
+		public string Material { get; set; }
+		public double Diameter { get; set; }
+		public bool IsValid() => Diameter > 0;
+		public override string ToString() => IsValid() ? $"{Material}{Diameter}" : "";
+	}
 
-    public static class PipeDiameterExt
-    {
-        public static bool IsNone(this PipeDiameter dn) => dn == null || !dn.IsValid();
-    }
+	public static class PipeDiameterExt
+	{
+		public static bool IsNone(this PipeDiameter dn) => dn == null || !dn.IsValid();
+	}
 
-    /// <summary>A symbol on the pipe: a block at its anchor, along the pipe.</summary>
-    [XmlInclude(typeof(ReducerNode))]
-    public class PipelineNode : CustomTag
-    {
-        public double Scale { get; set; } = 1;
-        public bool IsReversed { get; set; }
-        [XmlIgnore] public bool IsTransit => Name == Blocks.Transition;
-        /// <summary>Nodes that change the pipe (material or diameter) bound segments.</summary>
-        [XmlIgnore] public virtual bool IsSegmentNode => IsTransit;
-        protected override IEnumerable<Entity> CreateEntities() => new[]
-        {
-            NoDraw.Insert(DrawX.GetBlockOrImportFromFile(Name), (Point3d)Anchor, RotationAngle + (IsReversed ? Math.PI : 0), Scale)
-        };
-    }
+	[XmlInclude(typeof(ReducerNode))]
+	public class PipelineNode : CustomTag
+	{
+		public double Scale { get; set; } = 1;
+		public bool IsReversed { get; set; }
+		[XmlIgnore] public bool IsTransit => Name == Blocks.Transition;
+		[XmlIgnore] public virtual bool IsSegmentNode => IsTransit;
+		protected override IEnumerable<Entity> CreateEntities() => new[]
+		{
+			NoDraw.Insert(DrawX.GetBlockOrImportFromFile(Name), (Point3d)Anchor, RotationAngle + (IsReversed ? Math.PI : 0), Scale)
+		};
+	}
 
-    public class ReducerNode : PipelineNode
-    {
-        public PipeDiameter InletDN { get; set; } = new PipeDiameter();
-        public PipeDiameter OutletDN { get; set; } = new PipeDiameter();
-        public override bool IsSegmentNode => true;
-    }
+	public class ReducerNode : PipelineNode
+	{
+		public PipeDiameter InletDN { get; set; } = new PipeDiameter();
+		public PipeDiameter OutletDN { get; set; } = new PipeDiameter();
+		public override bool IsSegmentNode => true;
+	}
 
-    /// <summary>A point where the pipe's material or diameter may change, at its distance along the pipe.</summary>
-    public class SectionNode
-    {
-        public SectionNode(double distance, PipeDiameter before, PipeDiameter after) { Distance = distance; DnBefore = before; DnAfter = after; }
-        /// <summary>A steel/PE transition: steel before it, PE after it, or the other way when reversed.</summary>
-        public SectionNode(double distance, bool reversed) : this(distance,
-            new PipeDiameter(reversed ? PipeDiameter.PE : PipeDiameter.Steel, 0), new PipeDiameter(reversed ? PipeDiameter.Steel : PipeDiameter.PE, 0))
-        { IsTransit = true; }
-        public double Distance { get; }
-        public bool IsTransit { get; }
-        public PipeDiameter DnBefore { get; }
-        public PipeDiameter DnAfter { get; }
-        public void SetMaterial(string material)
-        {
-            DnBefore.Material = material ?? DnBefore.Material;
-            DnAfter.Material = material ?? DnAfter.Material;
-        }
-        public void SetDiameter(double diameter) { DnBefore.Diameter = diameter; DnAfter.Diameter = diameter; }
-    }
+	public class SectionNode
+	{
+		public SectionNode(double distance, PipeDiameter before, PipeDiameter after) { Distance = distance; DnBefore = before; DnAfter = after; }
+		public SectionNode(double distance, bool reversed) : this(distance,
+			new PipeDiameter(reversed ? PipeDiameter.PE : PipeDiameter.Steel, 0), new PipeDiameter(reversed ? PipeDiameter.Steel : PipeDiameter.PE, 0))
+		{ IsTransit = true; }
+		public double Distance { get; }
+		public bool IsTransit { get; }
+		public PipeDiameter DnBefore { get; }
+		public PipeDiameter DnAfter { get; }
+		public void SetMaterial(string material)
+		{
+			DnBefore.Material = material ?? DnBefore.Material;
+			DnAfter.Material = material ?? DnAfter.Material;
+		}
+		public void SetDiameter(double diameter) { DnBefore.Diameter = diameter; DnAfter.Diameter = diameter; }
+	}
 
-    public class NodeInfo : NamedPoint
-    {
-        public double Meters { get; set; }
-        /// <summary>The turn at the vertex, radians (left positive).</summary>
-        public double Angle { get; set; }
-        public string AngleDmsString => Angle.RadianToDmsString();
-        public bool IsFirst { get; set; }
-        public bool IsLast { get; set; }
-        /// <summary>The vertex index; -1 for a separator at a bifurcation point.</summary>
-        public int RawIndex { get; set; }
-        public Dictionary<string, string> GetDictionary(Dictionary<string, string> extra) => new Dictionary<string, string>
-        {
-            ["序号"] = $"{RawIndex + 1}",
-            ["点名"] = Name,
-            ["转角"] = AngleDmsString,
-            ["X"] = $"{Point.X:0.000}",
-            ["Y"] = $"{Point.Y:0.000}"
-        }.Concat(extra).GroupBy(kv => kv.Key).ToDictionary(g => g.Key, g => g.Last().Value);
-    }
+	public class NodeInfo : NamedPoint
+	{
+		public double Meters { get; set; }
+		public double Angle { get; set; }
+		public string AngleDmsString => Angle.RadianToDmsString();
+		public bool IsFirst { get; set; }
+		public bool IsLast { get; set; }
+		public int RawIndex { get; set; }
+		public Dictionary<string, string> GetDictionary(Dictionary<string, string> extra) => new Dictionary<string, string>
+		{
+			["序号"] = $"{RawIndex + 1}",
+			["点名"] = Name,
+			["转角"] = AngleDmsString,
+			["X"] = $"{Point.X:0.000}",
+			["Y"] = $"{Point.Y:0.000}"
+		}.Concat(extra).GroupBy(kv => kv.Key).ToDictionary(g => g.Key, g => g.Last().Value);
+	}
 
-    public class PipelinePointInfo
-    {
-        public int Index { get; set; }
-        public string Name { get; set; }
-        public double Meters { get; set; }
-        public string PileNumber => Meters.MetersToKilometersString();
-        public string Class { get; set; } = "";
-        public bool IsSeperator { get; private set; }
-        public static PipelinePointInfo Seperator(string name) => new PipelinePointInfo { Name = name, Index = -1, IsSeperator = true };
-    }
+	public class PipelinePointInfo
+	{
+		public int Index { get; set; }
+		public string Name { get; set; }
+		public double Meters { get; set; }
+		public string PileNumber => Meters.MetersToKilometersString();
+		public string Class { get; set; } = "";
+		public bool IsSeperator { get; private set; }
+		public static PipelinePointInfo Seperator(string name) => new PipelinePointInfo { Name = name, Index = -1, IsSeperator = true };
+	}
 
-    public static class BusinessRule
-    {
-        /// <summary>"J12" is ("J", 12); a name without a number is (name, 0).</summary>
-        public static Tuple<string, int> ParsePointName(string name)
-        {
-            var m = System.Text.RegularExpressions.Regex.Match(name ?? "", @"^(.*?)(\d*)$");
-            return Tuple.Create(m.Groups[1].Value, m.Groups[2].Value.Length > 0 ? int.Parse(m.Groups[2].Value) : 0);
-        }
-    }
+	public static class BusinessRule
+	{
+		public static Tuple<string, int> ParsePointName(string name)
+		{
+			var m = System.Text.RegularExpressions.Regex.Match(name ?? "", @"^(.*?)(\d*)$");
+			return Tuple.Create(m.Groups[1].Value, m.Groups[2].Value.Length > 0 ? int.Parse(m.Groups[2].Value) : 0);
+		}
+	}
 
-    public static class PipelineAlgorithm
-    {
-        /// <summary>At each interior vertex: the two directions along its segments, ordered so that the arc from the third
-        /// to the first turns counter-clockwise inside the bend, and the vertex between them.</summary>
-        public static IEnumerable<(Vector3d, Point3d, Vector3d)> GetVertexParameters(List<Point3d> points) =>
-            Enumerable.Range(1, Math.Max(0, points.Count - 2)).Select(i =>
-            {
-                var next = points[i + 1] - points[i];
-                var previous = points[i - 1] - points[i];
-                return previous.X * next.Y - previous.Y * next.X > 0 ? (next, points[i], previous) : (previous, points[i], next);
-            });
-    }
+	public static class PipelineAlgorithm
+	{
+		public static IEnumerable<(Vector3d, Point3d, Vector3d)> GetVertexParameters(List<Point3d> points) =>
+			Enumerable.Range(1, Math.Max(0, points.Count - 2)).Select(i =>
+			{
+				var next = points[i + 1] - points[i];
+				var previous = points[i - 1] - points[i];
+				return previous.X * next.Y - previous.Y * next.X > 0 ? (next, points[i], previous) : (previous, points[i], next);
+			});
+	}
 }

@@ -11,223 +11,217 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.Runtime
 {
-    public interface IExtensionApplication { void Initialize(); void Terminate(); }
+	public interface IExtensionApplication { void Initialize(); void Terminate(); }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public class CommandClassAttribute : Attribute
-    {
-        public CommandClassAttribute(Type type) { Type = type; }
-        public Type Type { get; }
-    }
+	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+	public class CommandClassAttribute : Attribute
+	{
+		public CommandClassAttribute(Type type) { Type = type; }
+		public Type Type { get; }
+	}
 
-    [AttributeUsage(AttributeTargets.Method)]
-    public class CommandMethodAttribute : Attribute
-    {
-        public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-        public string GlobalName { get; }
-    }
+	[AttributeUsage(AttributeTargets.Method)]
+	public class CommandMethodAttribute : Attribute
+	{
+		public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
+		public string GlobalName { get; }
+	}
 }
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public class SystemVariableChangedEventArgs : EventArgs
-    {
-        public SystemVariableChangedEventArgs(string name) { Name = name; }
-        public string Name { get; }
-    }
-    public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
+	public class SystemVariableChangedEventArgs : EventArgs
+	{
+		public SystemVariableChangedEventArgs(string name) { Name = name; }
+		public string Name { get; }
+	}
+	public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
 
-    public class Document
-    {
-        public Database Database { get; } = new Database();
-        public Editor Editor { get; }
-        public string Name => Database.Filename;
-        public Document() { Editor = new Editor(this); }
-        public IDisposable LockDocument() => Database;
-    }
+	public class Document
+	{
+		public Database Database { get; } = new Database();
+		public Editor Editor { get; }
+		public string Name => Database.Filename;
+		public Document() { Editor = new Editor(this); }
+		public IDisposable LockDocument() => Database;
+	}
 
-    public class DocumentCollection
-    {
-        public Document MdiActiveDocument { get; private set; }
-        /// <summary>A new drawing becomes the current one.</summary>
-        public Document Add(string templateFileName) => MdiActiveDocument = new Document();
-    }
+	public class DocumentCollection
+	{
+		public Document MdiActiveDocument { get; private set; }
+		public Document Add(string templateFileName) => MdiActiveDocument = new Document();
+	}
 
-    public static class Application
-    {
-        static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
-        { ["OSMODE"] = 4133, ["PICKBOX"] = 5.0, ["FILEDIA"] = 0 };
-        public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
-        public static List<Windows.ContextMenuExtension> ContextMenuExtensions { get; } = new List<Windows.ContextMenuExtension>();
-        public static event SystemVariableChangedEventHandler SystemVariableChanged;
+	public static class Application
+	{
+		static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+		{ ["OSMODE"] = 4133, ["PICKBOX"] = 5.0, ["FILEDIA"] = 0 };
+		public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
+		public static List<Windows.ContextMenuExtension> ContextMenuExtensions { get; } = new List<Windows.ContextMenuExtension>();
+		public static event SystemVariableChangedEventHandler SystemVariableChanged;
 
-        internal static Document Doc => DocumentManager.MdiActiveDocument ?? DocumentManager.Add(null);
+		internal static Document Doc => DocumentManager.MdiActiveDocument ?? DocumentManager.Add(null);
 
-        public static object GetSystemVariable(string name)
-        {
-            if (!name.Equals("CTAB", StringComparison.OrdinalIgnoreCase)) return variables[name];
-            var db = Doc.Database;
-            return db.Dictionary(db.LayoutDictionaryId).First(p => ((Layout)p.Value.Obj).BlockTableRecordId == db.CurrentSpaceId).Key;
-        }
+		public static object GetSystemVariable(string name)
+		{
+			if (!name.Equals("CTAB", StringComparison.OrdinalIgnoreCase)) return variables[name];
+			var db = Doc.Database;
+			return db.Dictionary(db.LayoutDictionaryId).First(p => ((Layout)p.Value.Obj).BlockTableRecordId == db.CurrentSpaceId).Key;
+		}
 
-        public static void SetSystemVariable(string name, object value)
-        {
-            if (name.Equals("CTAB", StringComparison.OrdinalIgnoreCase))
-            {
-                var db = Doc.Database;
-                db.CurrentSpaceId = ((Layout)db.Dictionary(db.LayoutDictionaryId).GetAt((string)value).Obj).BlockTableRecordId;
-            }
-            else variables[name] = value;
-            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
-        }
+		public static void SetSystemVariable(string name, object value)
+		{
+			if (name.Equals("CTAB", StringComparison.OrdinalIgnoreCase))
+			{
+				var db = Doc.Database;
+				db.CurrentSpaceId = ((Layout)db.Dictionary(db.LayoutDictionaryId).GetAt((string)value).Obj).BlockTableRecordId;
+			}
+			else variables[name] = value;
+			SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
+		}
 
-        public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
-        public static void ShowModelessDialog(Form form) => form.ShowDialog();
-        public static void ShowAlertDialog(string message) => Console.WriteLine("** " + message);
-        public static void AddDefaultContextMenuExtension(Windows.ContextMenuExtension menu) => ContextMenuExtensions.Add(menu);
-        public static void RemoveDefaultContextMenuExtension(Windows.ContextMenuExtension menu) => ContextMenuExtensions.Remove(menu);
-    }
+		public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
+		public static void ShowModelessDialog(Form form) => form.ShowDialog();
+		public static void ShowAlertDialog(string message) => Console.WriteLine("** " + message);
+		public static void AddDefaultContextMenuExtension(Windows.ContextMenuExtension menu) => ContextMenuExtensions.Add(menu);
+		public static void RemoveDefaultContextMenuExtension(Windows.ContextMenuExtension menu) => ContextMenuExtensions.Remove(menu);
+	}
 
-    public class LayoutManager
-    {
-        public static LayoutManager Current { get; } = new LayoutManager();
-        public ObjectId CreateLayout(string name)
-        {
-            var db = Application.Doc.Database;
-            var layouts = db.Dictionary(db.LayoutDictionaryId);
-            var space = new BlockTableRecord { Name = "*Paper_Space" + layouts.Count() };
-            db.Table(db.BlockTableId).Add(space);
-            return space.LayoutId = layouts.SetAt(name, new Layout { LayoutName = name, BlockTableRecordId = space.ObjectId });
-        }
-        public ObjectId GetLayoutId(string name)
-        {
-            var layouts = Application.Doc.Database.Dictionary(Application.Doc.Database.LayoutDictionaryId);
-            return layouts.Contains(name) ? layouts.GetAt(name) : ObjectId.Null;
-        }
-        public string CurrentLayout
-        {
-            get => (string)Application.GetSystemVariable("CTAB");
-            set => Application.SetSystemVariable("CTAB", value);
-        }
-    }
+	public class LayoutManager
+	{
+		public static LayoutManager Current { get; } = new LayoutManager();
+		public ObjectId CreateLayout(string name)
+		{
+			var db = Application.Doc.Database;
+			var layouts = db.Dictionary(db.LayoutDictionaryId);
+			var space = new BlockTableRecord { Name = "*Paper_Space" + layouts.Count() };
+			db.Table(db.BlockTableId).Add(space);
+			return space.LayoutId = layouts.SetAt(name, new Layout { LayoutName = name, BlockTableRecordId = space.ObjectId });
+		}
+		public ObjectId GetLayoutId(string name)
+		{
+			var layouts = Application.Doc.Database.Dictionary(Application.Doc.Database.LayoutDictionaryId);
+			return layouts.Contains(name) ? layouts.GetAt(name) : ObjectId.Null;
+		}
+		public string CurrentLayout
+		{
+			get => (string)Application.GetSystemVariable("CTAB");
+			set => Application.SetSystemVariable("CTAB", value);
+		}
+	}
 }
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public enum PromptStatus { OK, Cancel, None }
-    public class PromptResult
-    {
-        public PromptStatus Status { get; internal set; }
-        public string StringResult { get; internal set; }
-    }
-    public class PromptPointResult : PromptResult { public Point3d Value { get; internal set; } }
-    public class PromptDoubleResult : PromptResult { public double Value { get; internal set; } }
-    public class PromptEntityResult : PromptResult
-    {
-        public ObjectId ObjectId { get; internal set; }
-        public Point3d PickedPoint { get; internal set; }
-    }
-    public class PromptSelectionResult : PromptResult { public ObjectId[] Value { get; internal set; } }
-    public class ViewTableRecord
-    {
-        public Point2d CenterPoint { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-    }
+	public enum PromptStatus { OK, Cancel, None }
+	public class PromptResult
+	{
+		public PromptStatus Status { get; internal set; }
+		public string StringResult { get; internal set; }
+	}
+	public class PromptPointResult : PromptResult { public Point3d Value { get; internal set; } }
+	public class PromptDoubleResult : PromptResult { public double Value { get; internal set; } }
+	public class PromptEntityResult : PromptResult
+	{
+		public ObjectId ObjectId { get; internal set; }
+		public Point3d PickedPoint { get; internal set; }
+	}
+	public class PromptSelectionResult : PromptResult { public ObjectId[] Value { get; internal set; } }
+	public class ViewTableRecord
+	{
+		public Point2d CenterPoint { get; set; }
+		public double Width { get; set; }
+		public double Height { get; set; }
+	}
 
-    /// <summary>The command line: each prompt reads the next line of standard input; an empty line cancels.</summary>
-    public class Editor
-    {
-        readonly ApplicationServices.Document doc;
-        ViewTableRecord view = new ViewTableRecord { Width = 400, Height = 300 };
-        internal Editor(ApplicationServices.Document doc) { this.doc = doc; }
+	public class Editor
+	{
+		readonly ApplicationServices.Document doc;
+		ViewTableRecord view = new ViewTableRecord { Width = 400, Height = 300 };
+		internal Editor(ApplicationServices.Document doc) { this.doc = doc; }
 
-        public void WriteMessage(string message, params object[] args) =>
-            Console.WriteLine(args.Length == 0 ? message : string.Format(message, args));
-        public ViewTableRecord GetCurrentView() => view;
-        public void SetCurrentView(ViewTableRecord v) { view = v; Console.WriteLine($"view: center ({v.CenterPoint.X:0.###},{v.CenterPoint.Y:0.###}) {v.Width:0.###}x{v.Height:0.###}"); }
-        public void Regen() { }
+		public void WriteMessage(string message, params object[] args) =>
+			Console.WriteLine(args.Length == 0 ? message : string.Format(message, args));
+		public ViewTableRecord GetCurrentView() => view;
+		public void SetCurrentView(ViewTableRecord v) { view = v; Console.WriteLine($"view: center ({v.CenterPoint.X:0.###},{v.CenterPoint.Y:0.###}) {v.Width:0.###}x{v.Height:0.###}"); }
+		public void Regen() { }
 
-        static string Ask(string prompt)
-        {
-            Console.Write(prompt.TrimStart('\n') + " ");
-            var line = Console.In.ReadLine()?.Trim();
-            Console.WriteLine(line);
-            return string.IsNullOrEmpty(line) ? null : line;
-        }
-        static T Answer<T>(string line, Action<T> fill) where T : PromptResult, new()
-        {
-            var r = new T { Status = line == null ? PromptStatus.Cancel : PromptStatus.OK, StringResult = line };
-            try { if (line != null) fill(r); }
-            catch (FormatException) { Console.WriteLine("无效输入"); r.Status = PromptStatus.Cancel; }
-            return r;
-        }
-        static Point3d ParsePoint(string s)
-        {
-            var n = s.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
-            return n.Length < 2 ? throw new FormatException() : new Point3d(n[0], n[1], n.Length > 2 ? n[2] : 0);
-        }
+		static string Ask(string prompt)
+		{
+			Console.Write(prompt.TrimStart('\n') + " ");
+			var line = Console.In.ReadLine()?.Trim();
+			Console.WriteLine(line);
+			return string.IsNullOrEmpty(line) ? null : line;
+		}
+		static T Answer<T>(string line, Action<T> fill) where T : PromptResult, new()
+		{
+			var r = new T { Status = line == null ? PromptStatus.Cancel : PromptStatus.OK, StringResult = line };
+			try { if (line != null) fill(r); }
+			catch (FormatException) { Console.WriteLine("无效输入"); r.Status = PromptStatus.Cancel; }
+			return r;
+		}
+		static Point3d ParsePoint(string s)
+		{
+			var n = s.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			return n.Length < 2 ? throw new FormatException() : new Point3d(n[0], n[1], n.Length > 2 ? n[2] : 0);
+		}
 
-        public PromptResult GetString(string prompt) => Answer<PromptResult>(Ask(prompt), r => { });
-        public PromptPointResult GetPoint(string prompt) => Answer<PromptPointResult>(Ask(prompt), r => r.Value = ParsePoint(r.StringResult));
-        public PromptDoubleResult GetDouble(string prompt) =>
-            Answer<PromptDoubleResult>(Ask(prompt), r => r.Value = double.Parse(r.StringResult, CultureInfo.InvariantCulture));
-        public PromptDoubleResult GetAngle(string prompt) =>
-            Answer<PromptDoubleResult>(Ask(prompt), r => r.Value = double.Parse(r.StringResult, CultureInfo.InvariantCulture) * Math.PI / 180);
+		public PromptResult GetString(string prompt) => Answer<PromptResult>(Ask(prompt), r => { });
+		public PromptPointResult GetPoint(string prompt) => Answer<PromptPointResult>(Ask(prompt), r => r.Value = ParsePoint(r.StringResult));
+		public PromptDoubleResult GetDouble(string prompt) =>
+			Answer<PromptDoubleResult>(Ask(prompt), r => r.Value = double.Parse(r.StringResult, CultureInfo.InvariantCulture));
+		public PromptDoubleResult GetAngle(string prompt) =>
+			Answer<PromptDoubleResult>(Ask(prompt), r => r.Value = double.Parse(r.StringResult, CultureInfo.InvariantCulture) * Math.PI / 180);
 
-        IEnumerable<Entity> CurrentSpace => ((BlockTableRecord)doc.Database.CurrentSpaceId.Obj).Select(id => (Entity)id.Obj);
+		IEnumerable<Entity> CurrentSpace => ((BlockTableRecord)doc.Database.CurrentSpaceId.Obj).Select(id => (Entity)id.Obj);
 
-        /// <summary>The nearest entity of the current space within PICKBOX of the typed point, of the allowed class if one is given.</summary>
-        public PromptEntityResult GetEntity(string prompt, Type allowedClass = null) => Answer<PromptEntityResult>(Ask(prompt), r =>
-        {
-            r.PickedPoint = ParsePoint(r.StringResult);
-            var hit = CurrentSpace.Where(e => allowedClass == null || allowedClass.IsInstanceOfType(e))
-                .Select(e => (e, d: e.NearestTo(r.PickedPoint).DistanceTo(r.PickedPoint)))
-                .Where(x => x.d <= Convert.ToDouble(ApplicationServices.Application.GetSystemVariable("PICKBOX"))).OrderBy(x => x.d).FirstOrDefault().e;
-            if (hit == null) { Console.WriteLine("未选中对象"); r.Status = PromptStatus.None; }
-            else r.ObjectId = hit.ObjectId;
-        });
+		public PromptEntityResult GetEntity(string prompt, Type allowedClass = null) => Answer<PromptEntityResult>(Ask(prompt), r =>
+		{
+			r.PickedPoint = ParsePoint(r.StringResult);
+			var hit = CurrentSpace.Where(e => allowedClass == null || allowedClass.IsInstanceOfType(e))
+				.Select(e => (e, d: e.NearestTo(r.PickedPoint).DistanceTo(r.PickedPoint)))
+				.Where(x => x.d <= Convert.ToDouble(ApplicationServices.Application.GetSystemVariable("PICKBOX"))).OrderBy(x => x.d).FirstOrDefault().e;
+			if (hit == null) { Console.WriteLine("未选中对象"); r.Status = PromptStatus.None; }
+			else r.ObjectId = hit.ObjectId;
+		});
 
-        /// <summary>A window "x1,y1 x2,y2": the entities of the current space lying wholly inside it.</summary>
-        public PromptSelectionResult GetSelection(string prompt) => Answer<PromptSelectionResult>(Ask(prompt), r =>
-        {
-            var c = r.StringResult.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint).ToArray();
-            if (c.Length != 2) throw new FormatException();
-            bool In(Point3d p) => p.X >= Math.Min(c[0].X, c[1].X) && p.X <= Math.Max(c[0].X, c[1].X) && p.Y >= Math.Min(c[0].Y, c[1].Y) && p.Y <= Math.Max(c[0].Y, c[1].Y);
-            r.Value = CurrentSpace.Where(e => In(e.GeometricExtents.MinPoint) && In(e.GeometricExtents.MaxPoint)).Select(e => e.ObjectId).ToArray();
-        });
-    }
+		public PromptSelectionResult GetSelection(string prompt) => Answer<PromptSelectionResult>(Ask(prompt), r =>
+		{
+			var c = r.StringResult.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint).ToArray();
+			if (c.Length != 2) throw new FormatException();
+			bool In(Point3d p) => p.X >= Math.Min(c[0].X, c[1].X) && p.X <= Math.Max(c[0].X, c[1].X) && p.Y >= Math.Min(c[0].Y, c[1].Y) && p.Y <= Math.Max(c[0].Y, c[1].Y);
+			r.Value = CurrentSpace.Where(e => In(e.GeometricExtents.MinPoint) && In(e.GeometricExtents.MaxPoint)).Select(e => e.ObjectId).ToArray();
+		});
+	}
 }
 
 namespace Autodesk.AutoCAD.Windows
 {
-    public class MenuItem
-    {
-        public MenuItem(string text) { Text = text; }
-        public string Text { get; }
-        public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
-        public event EventHandler Click;
-        /// <summary>What a user's click does.</summary>
-        public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
-    }
+	public class MenuItem
+	{
+		public MenuItem(string text) { Text = text; }
+		public string Text { get; }
+		public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
+		public event EventHandler Click;
+		public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
+	}
 
-    public class ContextMenuExtension
-    {
-        public string Title { get; set; }
-        public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
-    }
+	public class ContextMenuExtension
+	{
+		public string Title { get; set; }
+		public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
+	}
 
-    /// <summary>A palette: shown as a window when made visible; its controls keep working while it is open.</summary>
-    public class PaletteSet
-    {
-        readonly Form window = new Form { Width = 420, Height = 480 };
-        public PaletteSet(string name) { Name = window.Text = name; }
-        public string Name { get; }
-        public void Add(string name, Control control) { control.Dock = DockStyle.Fill; window.Controls.Add(control); }
-        public bool Visible
-        {
-            get => window.Visible;
-            set { if (value) window.ShowDialog(); else window.Hide(); }
-        }
-    }
+	public class PaletteSet
+	{
+		readonly Form window = new Form { Width = 420, Height = 480 };
+		public PaletteSet(string name) { Name = window.Text = name; }
+		public string Name { get; }
+		public void Add(string name, Control control) { control.Dock = DockStyle.Fill; window.Controls.Add(control); }
+		public bool Visible
+		{
+			get => window.Visible;
+			set { if (value) window.ShowDialog(); else window.Hide(); }
+		}
+	}
 }

@@ -6,25 +6,24 @@ using Autodesk.AutoCAD.Windows;
 
 namespace bravera.AutoCAD.Menu
 {
-    /// <summary>A menu entry: a command, or a submenu of entries.</summary>
-    public class Node
-    {
-        public Node(string text, Action action, List<Node> children = null) { Text = text; Action = action; Children = children ?? new List<Node>(); }
-        public string Text { get; }
-        public Action Action { get; }
-        public List<Node> Children { get; }
-        public static Node Seperator => new Node("", null);
+	public class Node
+	{
+		public Node(string text, Action action, List<Node> children = null) { Text = text; Action = action; Children = children ?? new List<Node>(); }
+		public string Text { get; }
+		public Action Action { get; }
+		public List<Node> Children { get; }
+		public static Node Seperator => new Node("", null);
 
-        MenuItem ToMenuItem() => new MenuItem(Text).With(m =>
-        {
-            if (Action != null) m.Click += (s, e) => Action();
-            m.MenuItems.AddRange(Children.Select(c => c.ToMenuItem()));
-        });
+		MenuItem ToMenuItem() => new MenuItem(Text).With(m =>
+		{
+			if (Action != null) m.Click += (s, e) => Action();
+			m.MenuItems.AddRange(Children.Select(c => c.ToMenuItem()));
+		});
 
-        public static ContextMenuExtension AddPopupMenu(string title, List<Node> nodes) => new ContextMenuExtension { Title = title }.With(menu =>
-        {
-            menu.MenuItems.AddRange(nodes.Select(n => n.ToMenuItem()));
-            Application.AddDefaultContextMenuExtension(menu);
-        });
-    }
+		public static ContextMenuExtension AddPopupMenu(string title, List<Node> nodes) => new ContextMenuExtension { Title = title }.With(menu =>
+		{
+			menu.MenuItems.AddRange(nodes.Select(n => n.ToMenuItem()));
+			Application.AddDefaultContextMenuExtension(menu);
+		});
+	}
 }

@@ -9,100 +9,95 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace bravera
 {
-    /// <summary>Messages go to the command line and, while one is open, to the log file.</summary>
-    public static class Log
-    {
-        static StreamWriter file;
-        public static void OpenFile(string path)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            file = new StreamWriter(path, true) { AutoFlush = true };
-        }
-        public static void CloseFile() { file?.Dispose(); file = null; }
-        public static void WriteLine(string message)
-        {
-            Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(message);
-            file?.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}");
-        }
-        public static void ListProperties(object o) => WriteLine(o.RefelectionInfo());
-        /// <summary>Each public property as "Name: value", one a line.</summary>
-        public static string RefelectionInfo(this object o) => string.Join(Environment.NewLine, o.GetType().GetProperties()
-            .Where(p => p.GetIndexParameters().Length == 0)
-            .Select(p => { try { return $"{p.Name}: {p.GetValue(o)}"; } catch (Exception e) { return $"{p.Name}: <{e.InnerException?.Message}>"; } }));
-    }
+	public static class Log
+	{
+		static StreamWriter file;
+		public static void OpenFile(string path)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			file = new StreamWriter(path, true) { AutoFlush = true };
+		}
+		public static void CloseFile() { file?.Dispose(); file = null; }
+		public static void WriteLine(string message)
+		{
+			Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(message);
+			file?.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {message}");
+		}
+		public static void ListProperties(object o) => WriteLine(o.RefelectionInfo());
+		public static string RefelectionInfo(this object o) => string.Join(Environment.NewLine, o.GetType().GetProperties()
+			.Where(p => p.GetIndexParameters().Length == 0)
+			.Select(p => { try { return $"{p.Name}: {p.GetValue(o)}"; } catch (Exception e) { return $"{p.Name}: <{e.InnerException?.Message}>"; } }));
+	}
 
-    public static class TimingExt
-    {
-        public static T Timing<T>(Func<T> f, string name)
-        {
-            var watch = Stopwatch.StartNew();
-            var result = f();
-            Log.WriteLine($"[{name}] {watch.Elapsed.TotalMilliseconds:0.###} ms");
-            return result;
-        }
-        public static void Timing(Action f, string name) => Timing(() => { f(); return 0; }, name);
-    }
+	public static class TimingExt
+	{
+		public static T Timing<T>(Func<T> f, string name)
+		{
+			var watch = Stopwatch.StartNew();
+			var result = f();
+			Log.WriteLine($"[{name}] {watch.Elapsed.TotalMilliseconds:0.###} ms");
+			return result;
+		}
+		public static void Timing(Action f, string name) => Timing(() => { f(); return 0; }, name);
+	}
 
-    public static class TryExt
-    {
-        /// <summary>Runs the action; an exception ends it with its message instead of a crash.</summary>
-        public static void RunInSilence(Action action)
-        {
-            try { action(); }
-            catch (Exception e) { Log.WriteLine(e.Message); }
-        }
-    }
+	public static class TryExt
+	{
+		public static void RunInSilence(Action action)
+		{
+			try { action(); }
+			catch (Exception e) { Log.WriteLine(e.Message); }
+		}
+	}
 
-    public static class ZipExt
-    {
-        public static byte[] Zip(string text)
-        {
-            using (var output = new MemoryStream())
-            {
-                using (var zip = new GZipStream(output, CompressionMode.Compress)) { var b = Encoding.UTF8.GetBytes(text); zip.Write(b, 0, b.Length); }
-                return output.ToArray();
-            }
-        }
-        public static string UnZip(byte[] data)
-        {
-            using (var zip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
-            using (var reader = new StreamReader(zip, Encoding.UTF8)) return reader.ReadToEnd();
-        }
-    }
+	public static class ZipExt
+	{
+		public static byte[] Zip(string text)
+		{
+			using (var output = new MemoryStream())
+			{
+				using (var zip = new GZipStream(output, CompressionMode.Compress)) { var b = Encoding.UTF8.GetBytes(text); zip.Write(b, 0, b.Length); }
+				return output.ToArray();
+			}
+		}
+		public static string UnZip(byte[] data)
+		{
+			using (var zip = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
+			using (var reader = new StreamReader(zip, Encoding.UTF8)) return reader.ReadToEnd();
+		}
+	}
 
-    public static class PathExt
-    {
-        public static string MyDocumentsPath(string file) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), file);
-    }
+	public static class PathExt
+	{
+		public static string MyDocumentsPath(string file) => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), file);
+	}
 
-    /// <summary>File names: with FILEDIA 0 (as the console host runs) they are typed on the command line, else a dialog asks.</summary>
-    public static class FileDialogExt
-    {
-        static string Ask(FileDialog dialog, string filter)
-        {
-            if (Convert.ToInt32(Application.GetSystemVariable("FILEDIA")) == 0)
-                return AutoCAD.Interaction.GetString($"文件名({filter.Split('|')[0]}):");
-            dialog.Filter = filter;
-            return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
-        }
-        public static string OpenFile(string filter) => Ask(new OpenFileDialog(), filter);
-        public static string SaveFile(string filter) => Ask(new SaveFileDialog(), filter);
-    }
+	public static class FileDialogExt
+	{
+		static string Ask(FileDialog dialog, string filter)
+		{
+			if (Convert.ToInt32(Application.GetSystemVariable("FILEDIA")) == 0)
+				return AutoCAD.Interaction.GetString($"文件名({filter.Split('|')[0]}):");
+			dialog.Filter = filter;
+			return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
+		}
+		public static string OpenFile(string filter) => Ask(new OpenFileDialog(), filter);
+		public static string SaveFile(string filter) => Ask(new SaveFileDialog(), filter);
+	}
 
-    public static class InteractionX
-    {
-        /// <summary>A number typed; an empty answer takes the default; anything else is NaN.</summary>
-        public static double GetValue(string prompt, double defaultValue)
-        {
-            var r = AutoCAD.App.Ed.GetDouble($"{prompt}<{defaultValue}>");
-            return r.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK ? r.Value : r.StringResult == null ? defaultValue : double.NaN;
-        }
-        public static void TurnOffSnap(Action action)
-        {
-            var osmode = Application.GetSystemVariable("OSMODE");
-            Application.SetSystemVariable("OSMODE", 0);
-            try { action(); }
-            finally { Application.SetSystemVariable("OSMODE", osmode); }
-        }
-    }
+	public static class InteractionX
+	{
+		public static double GetValue(string prompt, double defaultValue)
+		{
+			var r = AutoCAD.App.Ed.GetDouble($"{prompt}<{defaultValue}>");
+			return r.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK ? r.Value : r.StringResult == null ? defaultValue : double.NaN;
+		}
+		public static void TurnOffSnap(Action action)
+		{
+			var osmode = Application.GetSystemVariable("OSMODE");
+			Application.SetSystemVariable("OSMODE", 0);
+			try { action(); }
+			finally { Application.SetSystemVariable("OSMODE", osmode); }
+		}
+	}
 }
