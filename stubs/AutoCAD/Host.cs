@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD
 		[STAThread]
 		public static int Main(string[] args)
 		{
-			Console.OutputEncoding = System.Text.Encoding.UTF8;
 			if (args.Length != 1) { Console.WriteLine("usage: mono acad.exe Plugin.dll < commands"); return 2; }
 			var plugin = Assembly.LoadFrom(args[0]);
 			var doc = Application.DocumentManager.Add(null);

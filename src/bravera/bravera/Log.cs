@@ -89,7 +89,7 @@ namespace bravera
 	{
 		public static double GetValue(string prompt, double defaultValue)
 		{
-			var r = AutoCAD.App.Ed.GetDouble($"{prompt}<{defaultValue}>");
+			var r = AutoCAD.App.Ed.GetDouble(DoubleExt.IsNumber(defaultValue) ? $"{prompt}<{defaultValue}>" : prompt);
 			return r.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK ? r.Value : r.StringResult == null ? defaultValue : double.NaN;
 		}
 		public static void TurnOffSnap(Action action)
