@@ -13,8 +13,10 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 // Drives the plug-in as acad.exe does: a fresh drawing, the typed lines as standard input, the printout returned.
 static class Acad
 {
-	public static string Run(string input)
+	public static string Run(string input, Action setup = null)
 	{
+		AcadApp.DocumentManager.Add(null);
+		setup?.Invoke();
 		var output = new StringWriter();
 		Console.SetIn(new StringReader(input));
 		Console.SetOut(output);
@@ -38,6 +40,7 @@ static class Acad
 		timer.Start();
 	}
 
+	public static string Sample => Path.Combine(Path.GetDirectoryName(typeof(Acad).Assembly.Location), "../../../../samples/管线.xlsx");
 	public static Database Db => AcadApp.DocumentManager.MdiActiveDocument.Database;
 	public static List<T> All<T>() where T : DBObject => Db.Objects.OfType<T>().ToList();
 }

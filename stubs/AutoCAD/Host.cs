@@ -18,7 +18,7 @@ namespace Autodesk.AutoCAD
 		{
 			if (args.Length != 1) { Console.WriteLine("usage: mono acad.exe Plugin.dll < commands"); return 2; }
 			var plugin = Assembly.LoadFrom(args[0]);
-			var doc = Application.DocumentManager.Add(null);
+			if (Application.DocumentManager.MdiActiveDocument == null) Application.DocumentManager.Add(null);
 			var apps = plugin.GetTypes().Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract)
 				.Select(t => (IExtensionApplication)Activator.CreateInstance(t)).ToList();
 			apps.ForEach(a => a.Initialize());
