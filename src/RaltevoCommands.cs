@@ -2,12 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using bravera;
 using bravera.AutoCAD;
 using bravera.Geometry;
 using bravera.Structure.Element;
-using bravera.Structure.Raltevo;
 using Raltevo.BusinessLogic;
 using Raltevo.Common;
 using Raltevo.Forms.BuzForms;
@@ -39,7 +37,7 @@ namespace Raltevo
 
 		public static void gx_loadDefault()
 		{
-			var dashed = AddRecord(App.Db.LinetypeTableId, new LinetypeTableRecord { Name = "DASHED", Comments = "__ __ __", PatternLength = 9 });
+			var dashed = AddRecord(App.Db.LinetypeTableId, new LinetypeTableRecord { Name = "DASHED", Comments = "__ __ __" });
 			var continuous = AddRecord(App.Db.LinetypeTableId, new LinetypeTableRecord { Name = "Continuous" });
 			AddRecord(App.Db.LayerTableId, new LayerTableRecord { Name = Layers.DimRed, Color = 1, LinetypeObjectId = continuous });
 			AddRecord(App.Db.LayerTableId, new LayerTableRecord { Name = Layers.JiaoChaGuanXianLayer, Color = 3, LinetypeObjectId = dashed });

@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using bravera;
 using bravera.AutoCAD;
-using bravera.Geometry;
 using bravera.Structure.Raltevo;
 using MoreLinq;
 

@@ -41,9 +41,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 	{
 		public Database Database { get; } = new Database();
 		public Editor Editor { get; }
-		public string Name => Database.Filename;
 		public Document() { Editor = new Editor(this); }
-		public IDisposable LockDocument() => Database;
 	}
 
 	public class DocumentCollection
@@ -81,10 +79,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		}
 
 		public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
-		public static void ShowModelessDialog(Form form) => form.ShowDialog();
 		public static void ShowAlertDialog(string message) => Console.WriteLine("** " + message);
 		public static void AddDefaultContextMenuExtension(Windows.ContextMenuExtension menu) => ContextMenuExtensions.Add(menu);
-		public static void RemoveDefaultContextMenuExtension(Windows.ContextMenuExtension menu) => ContextMenuExtensions.Remove(menu);
 	}
 
 	public class LayoutManager
@@ -142,9 +138,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
 		public void WriteMessage(string message, params object[] args) =>
 			Console.WriteLine(args.Length == 0 ? message : string.Format(message, args));
-		public ViewTableRecord GetCurrentView() => view;
 		public void SetCurrentView(ViewTableRecord v) { view = v; Console.WriteLine($"view: center ({v.CenterPoint.X:0.###},{v.CenterPoint.Y:0.###}) {v.Width:0.###}x{v.Height:0.###}"); }
-		public void Regen() { }
 
 		static string Ask(string prompt)
 		{

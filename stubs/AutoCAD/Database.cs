@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -84,7 +83,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		readonly List<Entity> entities = new List<Entity>();
 		public ObjectId LayoutId { get; set; }
 		public bool IsLayout => !LayoutId.IsNull;
-		public Point3d Origin { get; set; }
 		public ObjectId AppendEntity(Entity e)
 		{
 			Database.Add(e);
@@ -97,7 +95,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	}
 
 	public class LayerTableRecord : SymbolTableRecord { public short Color { get; set; } = 7; public ObjectId LinetypeObjectId { get; set; } }
-	public class LinetypeTableRecord : SymbolTableRecord { public string Comments { get; set; } public double PatternLength { get; set; } }
+	public class LinetypeTableRecord : SymbolTableRecord { public string Comments { get; set; } }
 	public class TextStyleTableRecord : SymbolTableRecord
 	{
 		public string FileName { get; set; }
@@ -107,8 +105,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class DimStyleTableRecord : SymbolTableRecord
 	{
 		public double Dimscale { get; set; } = 1;
-		public double Dimtxt { get; set; } = 2.5;
-		public double Dimasz { get; set; } = 2.5;
 		public ObjectId Dimtxsty { get; set; }
 	}
 	public class Layout : DBObject
@@ -123,7 +119,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public string Name { get; set; }
 		public void Append(ObjectId id) => ids.Add(id);
 		public ObjectId[] GetAllEntityIds() => ids.Where(i => !i.IsErased).ToArray();
-		public bool Has(Entity e) => ids.Contains(e.ObjectId);
 	}
 
 	public class Database : IDisposable
@@ -221,7 +216,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class TransactionManager
 	{
 		public Transaction StartTransaction() => new Transaction();
-		public Transaction TopTransaction => new Transaction();
 	}
 
 	public class Transaction : IDisposable
@@ -229,7 +223,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public DBObject GetObject(ObjectId id, OpenMode mode) => id.Obj;
 		public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 		public void Commit() { }
-		public void Abort() { }
 		public void Dispose() { }
 	}
 }

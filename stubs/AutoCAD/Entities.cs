@@ -25,7 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	{
 		public string Layer { get; set; } = "0";
 		public int ColorIndex { get; set; } = 256;
-		public ObjectId BlockId => OwnerId;
 		internal abstract IEnumerable<Point3d> KeyPoints { get; }
 		internal virtual Point3d NearestTo(Point3d p) => KeyPoints.First();
 		public Extents3d GeometricExtents => new Extents3d(
@@ -118,7 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public double EndAngle { get; set; }
 		protected override (double, double) Span => (StartAngle, EndAngle);
 		public override void TransformBy(Matrix3d m) { base.TransformBy(m); StartAngle += m.Angle; EndAngle += m.Angle; }
-		public override string ToString() => base.ToString() + $" from {StartPoint} to {EndPoint}";
 	}
 
 	public class Polyline : Curve
@@ -159,7 +157,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class AttributeDefinition : DBText
 	{
 		public string Tag { get; set; }
-		public override string ToString() => $"{Tag} " + base.ToString();
 	}
 
 	public class AttributeReference : DBText
@@ -226,11 +223,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public ObjectId DimensionStyle { get; set; }
 		public double Dimscale { get; set; } = 1;
 		public double HorizontalRotation { get; set; }
-		public double Measurement => Math.Abs((XLine2Point - XLine1Point).DotProduct(new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0)));
 		internal override IEnumerable<Point3d> KeyPoints => new[] { DimLinePoint, XLine1Point, XLine2Point };
 		public override void TransformBy(Matrix3d m)
 		{ XLine1Point = m.Apply(XLine1Point); XLine2Point = m.Apply(XLine2Point); DimLinePoint = m.Apply(DimLinePoint); Rotation += m.Angle; }
-		public override string ToString() => $"{XLine1Point}-{XLine2Point} measure {Measurement:0.###} rot {Rotation * 180 / Math.PI:0.##}";
 	}
 
 	public class Viewport : Entity

@@ -9,7 +9,6 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using bravera;
 using bravera.AutoCAD;
-using Npoi.Mapper;
 using Raltevo.BusinessLogic;
 using Raltevo.Common;
 using Raltevo.Utilities;

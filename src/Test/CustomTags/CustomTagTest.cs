@@ -1,6 +1,5 @@
 using bravera.AutoCAD;
 using bravera.Geometry;
-using bravera.Structure.Element;
 using bravera.Structure.Raltevo;
 
 namespace Raltevo.Test.CustomTags
