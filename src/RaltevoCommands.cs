@@ -6,6 +6,7 @@ using bravera;
 using bravera.AutoCAD;
 using bravera.Geometry;
 using bravera.Structure.Element;
+using bravera.Structure.Raltevo;
 using Raltevo.BusinessLogic;
 using Raltevo.Common;
 using Raltevo.Forms.BuzForms;
@@ -84,6 +85,7 @@ namespace Raltevo
 			br.Erase();
 		}));
 
-		public static void gx_mapping_changeTk() => PipelineOperate.Operate<RanQiGuanXian>((gx, pt) => { }, "选择图框:");
+		public static void gx_mapping_changeTk() => PipelineOperate.OperateWithoutSavingToDatabase<RanQiGuanXian>((gx, id, pt) =>
+			gx.Frames.FindById<BoundingBox>(id).WithSome(box => gx.ChangeFrameLength(box, InteractionX.GetValue("图框长度", box.Width))), "选择图框:");
 	}
 }

@@ -244,8 +244,10 @@ namespace Raltevo.BusinessLogic
 		}
 		public void ChangeFrameLength(BoundingBox box, double length)
 		{
+			if (!DoubleExt.IsNumber(length)) return;
 			box.Width = length;
 			box.Draw();
+			SaveToEntity();
 		}
 		protected Dictionary<string, IdHandle> ImportIllustrationsByFile(IEnumerable<string> names) =>
 			names.Attach("图例tl").Distinct().ToDictionary(n => n, DrawX.GetBlockOrImportFromFile);

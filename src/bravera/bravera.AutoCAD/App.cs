@@ -41,7 +41,7 @@ namespace bravera.AutoCAD
 		public static TResult ShowModalDialog<TForm, TResult>(TForm form, Func<TForm, TResult> onOk) where TForm : Form
 		{
 			var result = default(TResult);
-			ShowModalDialog(form, f => result = onOk(f));
+			ShowModalDialog<TForm>(form, f => { result = onOk(f); });
 			return result;
 		}
 	}
