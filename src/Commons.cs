@@ -1,4 +1,19 @@
-using System.IO;
+global using Raltevo.Forms.BuzForms;
+global using System.Xml.Serialization;
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using Autodesk.AutoCAD.DatabaseServices;
+global using Autodesk.AutoCAD.Geometry;
+global using bravera;
+global using bravera.AutoCAD;
+global using bravera.Geometry;
+global using bravera.Structure.Element;
+global using bravera.Structure.Raltevo;
+global using Raltevo.BusinessLogic;
+global using Raltevo.Common;
+global using Raltevo.Utilities;
 using System.Reflection;
 
 namespace Raltevo

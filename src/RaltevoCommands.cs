@@ -1,16 +1,4 @@
-using System.Collections.Generic;
-using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using bravera;
-using bravera.AutoCAD;
-using bravera.Geometry;
-using bravera.Structure.Element;
-using bravera.Structure.Raltevo;
-using Raltevo.BusinessLogic;
-using Raltevo.Common;
-using Raltevo.Forms.BuzForms;
-using Raltevo.Utilities;
 using static bravera.AutoCAD.AcadFormExt;
 
 namespace Raltevo

@@ -1,20 +1,5 @@
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Xml.Serialization;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using bravera;
-using bravera.AutoCAD;
-using bravera.Geometry;
-using bravera.Structure.Element;
-using bravera.Structure.Raltevo;
 using MoreLinq;
-using Raltevo.Common;
-using Raltevo.Forms.BuzForms;
-using Raltevo.Utilities;
 using static bravera.AutoCAD.AcadFormExt;
 
 namespace Raltevo.BusinessLogic

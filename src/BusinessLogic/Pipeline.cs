@@ -1,16 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Xml.Serialization;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using bravera;
-using bravera.AutoCAD;
-using bravera.Geometry;
-using bravera.Structure.Raltevo;
-using Raltevo.Common;
-using Raltevo.Utilities;
-
 namespace Raltevo.BusinessLogic
 {
 	public class PipeDiameter

@@ -1,10 +1,3 @@
-using System;
-using System.Linq;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using bravera;
-using bravera.AutoCAD;
-using bravera.Structure.Raltevo;
 using MoreLinq;
 
 namespace Raltevo.BusinessLogic

@@ -1,17 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
-using System.Linq;
-using System.Xml.Serialization;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using bravera;
-using bravera.AutoCAD;
-using bravera.Geometry;
-using bravera.Structure.Element;
-using bravera.Structure.Raltevo;
-using Raltevo.Forms.BuzForms;
 using static bravera.AutoCAD.AcadFormExt;
 
 namespace Raltevo.BusinessLogic

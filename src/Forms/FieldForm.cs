@@ -1,8 +1,4 @@
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Forms;
-using bravera;
-using Raltevo.BusinessLogic;
 
 namespace Raltevo.Forms
 {

@@ -1,7 +1,4 @@
-using System.Collections.Generic;
 using System.ComponentModel;
-using System.Linq;
-using Raltevo.Common;
 
 namespace Raltevo.Utilities
 {

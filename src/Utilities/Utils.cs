@@ -1,15 +1,6 @@
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Autodesk.AutoCAD.DatabaseServices;
-using bravera;
-using bravera.AutoCAD;
-using bravera.Structure.Element;
-using bravera.Structure.Raltevo;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Npoi.Mapper;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Raltevo.Utilities
 {

@@ -1,13 +1,8 @@
 // Stand-in for AutoCAD (not the real product): application, document, editor (the command line read from
 // standard input), system variables, menus and palettes, as far as the plug-in calls them.
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Windows.Forms;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.Runtime
 {
@@ -46,7 +41,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 	public class DocumentCollection
 	{
-		public Document MdiActiveDocument { get; private set; }
+		public Document MdiActiveDocument;
 		public Document Add(string templateFileName) => MdiActiveDocument = new Document();
 	}
 
@@ -112,22 +107,22 @@ namespace Autodesk.AutoCAD.EditorInput
 	public enum PromptStatus { OK, Cancel, None }
 	public class PromptResult
 	{
-		public PromptStatus Status { get; internal set; }
-		public string StringResult { get; internal set; }
+		public PromptStatus Status;
+		public string StringResult;
 	}
-	public class PromptPointResult : PromptResult { public Point3d Value { get; internal set; } }
-	public class PromptDoubleResult : PromptResult { public double Value { get; internal set; } }
+	public class PromptPointResult : PromptResult { public Point3d Value; }
+	public class PromptDoubleResult : PromptResult { public double Value; }
 	public class PromptEntityResult : PromptResult
 	{
-		public ObjectId ObjectId { get; internal set; }
-		public Point3d PickedPoint { get; internal set; }
+		public ObjectId ObjectId;
+		public Point3d PickedPoint;
 	}
-	public class PromptSelectionResult : PromptResult { public ObjectId[] Value { get; internal set; } }
+	public class PromptSelectionResult : PromptResult { public ObjectId[] Value; }
 	public class ViewTableRecord
 	{
-		public Point2d CenterPoint { get; set; }
-		public double Width { get; set; }
-		public double Height { get; set; }
+		public Point2d CenterPoint;
+		public double Width;
+		public double Height;
 	}
 
 	public class Editor
@@ -202,7 +197,7 @@ namespace Autodesk.AutoCAD.Windows
 
 	public class ContextMenuExtension
 	{
-		public string Title { get; set; }
+		public string Title;
 		public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
 	}
 

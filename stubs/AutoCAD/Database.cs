@@ -1,12 +1,8 @@
 // Stand-in for AutoCAD (not the real product): the drawing database the plug-in calls. Objects are live:
 // a transaction hands them out as they are. ReadDwgFile reads the stand-in's drawing text, not real DWG.
-using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -41,10 +37,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class DBObject : IDisposable
 	{
 		public ObjectId ObjectId => new ObjectId(this);
-		public Handle Handle { get; internal set; }
-		public Database Database { get; internal set; }
-		public ObjectId OwnerId { get; internal set; }
-		public bool IsErased { get; private set; }
+		public Handle Handle;
+		public Database Database;
+		public ObjectId OwnerId;
+		public bool IsErased;
 		public virtual void Erase() => IsErased = true;
 		public virtual DBObject Clone() { var o = (DBObject)MemberwiseClone(); o.Database = null; o.IsErased = false; return o; }
 		public void Dispose() { }
@@ -68,7 +64,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
-	public class SymbolTableRecord : DBObject { public string Name { get; set; } }
+	public class SymbolTableRecord : DBObject { public string Name; }
 	public class SymbolTable : DBDictionary, IEnumerable<ObjectId>
 	{
 		public bool Has(string name) => Contains(name);
@@ -81,7 +77,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	{
 		public const string ModelSpace = "*Model_Space";
 		readonly List<Entity> entities = new List<Entity>();
-		public ObjectId LayoutId { get; set; }
+		public ObjectId LayoutId;
 		public bool IsLayout => !LayoutId.IsNull;
 		public ObjectId AppendEntity(Entity e)
 		{
@@ -94,29 +90,29 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
-	public class LayerTableRecord : SymbolTableRecord { public short Color { get; set; } = 7; public ObjectId LinetypeObjectId { get; set; } }
-	public class LinetypeTableRecord : SymbolTableRecord { public string Comments { get; set; } }
+	public class LayerTableRecord : SymbolTableRecord { public short Color = 7; public ObjectId LinetypeObjectId; }
+	public class LinetypeTableRecord : SymbolTableRecord { public string Comments; }
 	public class TextStyleTableRecord : SymbolTableRecord
 	{
-		public string FileName { get; set; }
-		public string BigFontFileName { get; set; }
-		public double XScale { get; set; } = 1;
+		public string FileName;
+		public string BigFontFileName;
+		public double XScale = 1;
 	}
 	public class DimStyleTableRecord : SymbolTableRecord
 	{
-		public double Dimscale { get; set; } = 1;
-		public ObjectId Dimtxsty { get; set; }
+		public double Dimscale = 1;
+		public ObjectId Dimtxsty;
 	}
 	public class Layout : DBObject
 	{
-		public string LayoutName { get; set; }
-		public ObjectId BlockTableRecordId { get; set; }
-		public string CanonicalMediaName { get; set; }
+		public string LayoutName;
+		public ObjectId BlockTableRecordId;
+		public string CanonicalMediaName;
 	}
 	public class Group : DBObject
 	{
 		readonly List<ObjectId> ids = new List<ObjectId>();
-		public string Name { get; set; }
+		public string Name;
 		public void Append(ObjectId id) => ids.Add(id);
 		public ObjectId[] GetAllEntityIds() => ids.Where(i => !i.IsErased).ToArray();
 	}
@@ -153,8 +149,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public ObjectId DimStyleTableId { get; }
 		public ObjectId GroupDictionaryId { get; }
 		public ObjectId LayoutDictionaryId { get; }
-		public ObjectId CurrentSpaceId { get; internal set; }
-		public string Filename { get; private set; } = "Drawing1.dwg";
+		public ObjectId CurrentSpaceId;
+		public string Filename = "Drawing1.dwg";
 		public Dictionary<string, string> NamedObjectsDictionary { get; } = new Dictionary<string, string>();
 		public TransactionManager TransactionManager => new TransactionManager();
 		public IEnumerable<DBObject> Objects => objects.Values.Where(o => !o.IsErased);

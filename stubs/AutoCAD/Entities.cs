@@ -1,10 +1,6 @@
 // Stand-in for AutoCAD (not the real product): the entities the plug-in draws. Curves keep AutoCAD's
 // curve math (parameters, distances, closest points); polylines are straight-segmented and arcs and
 // circles are measured along a fine polygon, which is all a stand-in needs.
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -23,8 +19,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public abstract class Entity : DBObject
 	{
-		public string Layer { get; set; } = "0";
-		public int ColorIndex { get; set; } = 256;
+		public string Layer = "0";
+		public int ColorIndex = 256;
 		internal abstract IEnumerable<Point3d> KeyPoints { get; }
 		internal virtual Point3d NearestTo(Point3d p) => KeyPoints.First();
 		public Extents3d GeometricExtents => new Extents3d(
@@ -79,8 +75,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	{
 		public Line() { }
 		public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
-		public new Point3d StartPoint { get; set; }
-		public new Point3d EndPoint { get; set; }
+		public new Point3d StartPoint;
+		public new Point3d EndPoint;
 		internal override List<Point3d> Vertices => new List<Point3d> { StartPoint, EndPoint };
 		public override void ReverseCurve() { var s = StartPoint; StartPoint = EndPoint; EndPoint = s; }
 		public override void TransformBy(Matrix3d m) { StartPoint = m.Apply(StartPoint); EndPoint = m.Apply(EndPoint); }
@@ -90,8 +86,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	{
 		public Circle() { }
 		public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
-		public Point3d Center { get; set; }
-		public double Radius { get; set; }
+		public Point3d Center;
+		public double Radius;
 		protected virtual (double, double) Span => (0, 2 * Math.PI);
 		internal override List<Point3d> Vertices
 		{
@@ -113,8 +109,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public Arc() { }
 		public Arc(Point3d center, double radius, double startAngle, double endAngle)
 		{ Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
-		public double StartAngle { get; set; }
-		public double EndAngle { get; set; }
+		public double StartAngle;
+		public double EndAngle;
 		protected override (double, double) Span => (StartAngle, EndAngle);
 		public override void TransformBy(Matrix3d m) { base.TransformBy(m); StartAngle += m.Angle; EndAngle += m.Angle; }
 	}
@@ -122,9 +118,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class Polyline : Curve
 	{
 		readonly List<Point2d> points = new List<Point2d>();
-		public double Elevation { get; set; }
-		public double ConstantWidth { get; set; }
-		public bool Closed { get; set; }
+		public double Elevation;
+		public double ConstantWidth;
+		public bool Closed;
 		public int NumberOfVertices => points.Count;
 		public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth) => points.Insert(index, pt);
 		public void RemoveVertexAt(int index) => points.RemoveAt(index);
@@ -142,13 +138,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public class DBText : Entity
 	{
-		public Point3d Position { get; set; }
+		public Point3d Position;
 		public Point3d AlignmentPoint => Position;
-		public double Height { get; set; } = 2.5;
-		public double Rotation { get; set; }
-		public double WidthFactor { get; set; } = 1;
-		public string TextString { get; set; } = "";
-		public ObjectId TextStyleId { get; set; }
+		public double Height = 2.5;
+		public double Rotation;
+		public double WidthFactor = 1;
+		public string TextString = "";
+		public ObjectId TextStyleId;
 		internal override IEnumerable<Point3d> KeyPoints => new[] { Position };
 		public override void TransformBy(Matrix3d m) { Position = m.Apply(Position); Height *= m.Scale; Rotation += m.Angle; }
 		public override string ToString() => $"{Position} h {Height:0.###} rot {Rotation * 180 / Math.PI:0.##} \"{TextString}\"";
@@ -156,12 +152,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public class AttributeDefinition : DBText
 	{
-		public string Tag { get; set; }
+		public string Tag;
 	}
 
 	public class AttributeReference : DBText
 	{
-		public string Tag { get; set; }
+		public string Tag;
 		public void SetAttributeFromBlock(AttributeDefinition def, Matrix3d transform)
 		{
 			Tag = def.Tag; Position = def.Position; Height = def.Height; Rotation = def.Rotation; TextString = def.TextString; Layer = def.Layer;
@@ -178,13 +174,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class BlockReference : Entity
 	{
 		public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
-		public Point3d Position { get; set; }
-		public double Rotation { get; set; }
-		public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
-		public ObjectId BlockTableRecord { get; set; }
+		public Point3d Position;
+		public double Rotation;
+		public Scale3d ScaleFactors = new Scale3d(1);
+		public ObjectId BlockTableRecord;
 		public string Name => ((BlockTableRecord)BlockTableRecord.Obj).Name;
-		public AttributeCollection AttributeCollection { get; private set; } = new AttributeCollection();
-		public Dictionary<string, object> DynamicBlockReferencePropertyCollection { get; private set; } = new Dictionary<string, object>();
+		public AttributeCollection AttributeCollection = new AttributeCollection();
+		public Dictionary<string, object> DynamicBlockReferencePropertyCollection = new Dictionary<string, object>();
 		public Matrix3d BlockTransform => Matrix3d.Displacement(Position.GetAsVector()) *
 			Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * Matrix3d.Scaling(ScaleFactors.X, Point3d.Origin);
 		internal override IEnumerable<Point3d> KeyPoints => new[] { Position };
@@ -215,14 +211,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			Rotation = rotation; XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint;
 			DimensionText = dimensionText; DimensionStyle = dimensionStyle;
 		}
-		public double Rotation { get; set; }
-		public Point3d XLine1Point { get; set; }
-		public Point3d XLine2Point { get; set; }
-		public Point3d DimLinePoint { get; set; }
-		public string DimensionText { get; set; }
-		public ObjectId DimensionStyle { get; set; }
-		public double Dimscale { get; set; } = 1;
-		public double HorizontalRotation { get; set; }
+		public double Rotation;
+		public Point3d XLine1Point;
+		public Point3d XLine2Point;
+		public Point3d DimLinePoint;
+		public string DimensionText;
+		public ObjectId DimensionStyle;
+		public double Dimscale = 1;
+		public double HorizontalRotation;
 		internal override IEnumerable<Point3d> KeyPoints => new[] { DimLinePoint, XLine1Point, XLine2Point };
 		public override void TransformBy(Matrix3d m)
 		{ XLine1Point = m.Apply(XLine1Point); XLine2Point = m.Apply(XLine2Point); DimLinePoint = m.Apply(DimLinePoint); Rotation += m.Angle; }
@@ -230,14 +226,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public class Viewport : Entity
 	{
-		public Point3d CenterPoint { get; set; }
-		public double Width { get; set; }
-		public double Height { get; set; }
-		public Point2d ViewCenter { get; set; }
-		public Point3d ViewTarget { get; set; }
-		public double TwistAngle { get; set; }
-		public double CustomScale { get; set; } = 1;
-		public bool On { get; set; }
+		public Point3d CenterPoint;
+		public double Width;
+		public double Height;
+		public Point2d ViewCenter;
+		public Point3d ViewTarget;
+		public double TwistAngle;
+		public double CustomScale = 1;
+		public bool On;
 		internal override IEnumerable<Point3d> KeyPoints => new[] { CenterPoint,
 			CenterPoint - new Vector3d(Width / 2, Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0) };
 		public override void TransformBy(Matrix3d m) => CenterPoint = m.Apply(CenterPoint);

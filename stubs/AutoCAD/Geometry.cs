@@ -1,5 +1,4 @@
 // Stand-in for AutoCAD (not the real product): the Autodesk.AutoCAD.Geometry types the plug-in calls.
-using System;
 
 namespace Autodesk.AutoCAD.Geometry
 {

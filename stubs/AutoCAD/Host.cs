@@ -1,12 +1,13 @@
 // Stand-in for AutoCAD (not the real product): the console host acad.exe. It loads a plug-in, starts its
 // IExtensionApplication classes, runs typed commands (prompts read the following lines), and at the end of
 // input terminates them. LIST prints every entity; CTAB name switches the current space.
-using System;
-using System.Collections.Generic;
-using System.Linq;
+global using System;
+global using System.Collections.Generic;
+global using System.Linq;
+global using Autodesk.AutoCAD.DatabaseServices;
+global using Autodesk.AutoCAD.Geometry;
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD

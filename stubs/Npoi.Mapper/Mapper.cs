@@ -1,10 +1,8 @@
 // Replacement for Npoi.Mapper (not served by the package registry): Mapper.Put and Mapper.Save write
 // objects as rows of an .xlsx sheet through NPOI, one column a public property, headers first.
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Reflection;
 using System.IO;
-using System.Linq;
 using NPOI.XSSF.UserModel;
 
 namespace Npoi.Mapper

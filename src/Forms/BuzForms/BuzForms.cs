@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using bravera;
-using bravera.AutoCAD;
-using Raltevo.BusinessLogic;
-using Raltevo.Common;
-using Raltevo.Utilities;
 
 namespace Raltevo.Forms.BuzForms
 {

@@ -1,7 +1,3 @@
-using bravera.AutoCAD;
-using bravera.Geometry;
-using bravera.Structure.Raltevo;
-
 namespace Raltevo.Test.CustomTags
 {
 	public static class CustomTagTest

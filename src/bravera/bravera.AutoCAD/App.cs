@@ -1,12 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace bravera.AutoCAD
@@ -21,7 +15,6 @@ namespace bravera.AutoCAD
 	public static class Info
 	{
 		public static string CurrentLayoutName => (string)Application.GetSystemVariable("CTAB");
-		public static bool IsModelSpace => CurrentLayoutName == "Model";
 	}
 
 	public static class AlertExt

@@ -1,7 +1,3 @@
-using System;
-using System.Linq;
-using Autodesk.AutoCAD.Geometry;
-
 namespace bravera.Geometry
 {
 	public struct Point3
@@ -51,7 +47,6 @@ namespace bravera.Geometry
 		public Point3 Origin { get; }
 		public double Angle { get; }
 		public double Scale { get; }
-		public Point3 ToWorld(Point3 local) => Origin + Vector3.VectorBy(Angle + Math.Atan2(local.Y, local.X), Math.Sqrt(local.X * local.X + local.Y * local.Y) * Scale);
 	}
 
 	public struct Angle

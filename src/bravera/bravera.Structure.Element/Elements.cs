@@ -1,9 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using bravera.AutoCAD;
-using bravera.Geometry;
 using MoreLinq;
 
 namespace bravera.Structure.Element

@@ -1,12 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Xml.Serialization;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
-using bravera.AutoCAD;
-using bravera.Geometry;
-using bravera.Structure.Element;
 using MoreLinq;
 
 namespace bravera.Structure.Raltevo

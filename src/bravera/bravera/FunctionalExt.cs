@@ -1,9 +1,5 @@
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
-using Autodesk.AutoCAD.DatabaseServices;
 
 namespace bravera
 {
