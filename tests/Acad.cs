@@ -1,11 +1,17 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Windows.Forms;
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using System.Windows.Forms;
+global using Autodesk.AutoCAD.DatabaseServices;
+global using bravera;
+global using Raltevo.BusinessLogic;
+global using Raltevo.Forms.BuzForms;
+global using Xunit;
+global using static Acad;
 using Autodesk.AutoCAD;
-using Autodesk.AutoCAD.DatabaseServices;
-using Xunit;
+using bravera.Geometry;
+using bravera.Structure.Raltevo;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +19,7 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 // Drives the plug-in as acad.exe does: a fresh drawing, the typed lines as standard input, the printout returned.
 static class Acad
 {
+	static readonly List<Timer> timers = new List<Timer>();
 	public static string Run(string input, Action setup = null)
 	{
 		AcadApp.DocumentManager.Add(null);
@@ -22,25 +29,33 @@ static class Acad
 		Console.SetOut(output);
 		Host.Main(new[] { typeof(Raltevo.GxCommands).Assembly.Location });
 		Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+		timers.ForEach(t => t.Dispose());
+		timers.Clear();
 		return output.ToString();
 	}
 
-	// Answers the next dialog of that type: fills it, then presses OK.
-	public static void Answer<T>(Action<T> fill) where T : Form
+	// Runs the input on a drawing holding the pipeline J1(0,0) J2(100,0) J3(100,100) J4(200,100).
+	public static string Draw(string input, Action setup = null) => Run(input, () => { Pipeline((0, 0), (100, 0), (100, 100), (200, 100)); setup?.Invoke(); });
+	public static void Pipeline(params (double X, double Y)[] points) =>
+		new RanQiGuanXian(points.Select((p, i) => new NamedPoint($"J{i + 1}", new Point3(p.X, p.Y, 0))).ToList(), "中压天然气管线", 1, 0, null);
+
+	// Answers each dialog of that type that opens during the next run: fills it, then presses OK (or the given button).
+	public static void Answer<T>(Action<T> fill, DialogResult button = DialogResult.OK) where T : Form
 	{
 		var timer = new Timer { Interval = 50 };
-		timer.Tick += (s, e) =>
-		{
-			var form = Application.OpenForms.OfType<T>().FirstOrDefault();
-			if (form == null) return;
-			timer.Stop();
-			fill(form);
-			form.DialogResult = DialogResult.OK;
-		};
+		timer.Tick += (s, e) => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.DialogResult == DialogResult.None)?.With(fill).DialogResult = button;
+		timers.Add(timer);
 		timer.Start();
 	}
+	public static DataGridView Grid(Form f) => f.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<DataGridView>()).Single();
 
 	public static string Sample => Path.Combine(Path.GetDirectoryName(typeof(Acad).Assembly.Location), "../../../../samples/管线.xlsx");
+	public static string Temp(string name) => Path.Combine(Path.GetTempPath(), name);
+	public static string Row(string xlsx, int row) => string.Join(" ", new NPOI.XSSF.UserModel.XSSFWorkbook(xlsx).GetSheetAt(0).GetRow(row).Cells);
 	public static Database Db => AcadApp.DocumentManager.MdiActiveDocument.Database;
 	public static List<T> All<T>() where T : DBObject => Db.Objects.OfType<T>().ToList();
+	public static RanQiGuanXian Gx => AbstractPipeline.Load<RanQiGuanXian>(All<Polyline>()[0].ObjectId);
+	public static string Names => string.Join(" ", Gx.NamedPoints.Select(p => p.Name));
+	public static string Texts => string.Join(" ", All<DBText>().Select(t => t.TextString));
+	public static string Blocks(bool full = false) => string.Join(" ", All<BlockReference>().Select(b => full ? b.ToString() : b.Name));
 }

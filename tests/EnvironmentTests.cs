@@ -1,13 +1,8 @@
-using System.IO;
-using System.Linq;
-using Autodesk.AutoCAD.DatabaseServices;
 using bravera.AutoCAD;
 using Raltevo;
 using Raltevo.Common;
 using Raltevo.Forms;
-using Raltevo.Forms.BuzForms;
 using Raltevo.Utilities;
-using Xunit;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 public class EnvironmentTests

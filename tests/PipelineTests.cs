@@ -1,13 +1,6 @@
-using System.IO;
-using System.Linq;
-using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using bravera;
 using bravera.AutoCAD;
 using Npoi.Mapper;
-using Raltevo.BusinessLogic;
-using Raltevo.Forms.BuzForms;
-using Xunit;
 
 public class PipelineTests
 {
