@@ -10,7 +10,7 @@ public class EnvironmentTests
 	[Fact]
 	public void LoadRefusesWithoutLicenceAndCommandsStayAvailable()
 	{
-		var output = Acad.Run("LoadDefaults\n");
+		var output = Run("LoadDefaults\n");
 		Assert.Contains("未找到许可文件", output);
 		Assert.Contains("图层与线型已载入", output);
 		Assert.Empty(AcadApp.ContextMenuExtensions);
@@ -19,39 +19,39 @@ public class EnvironmentTests
 	[Fact]
 	public void MenuRegistersAndItsItemsRunTheirCommands()
 	{
-		Acad.Run("");
+		Run("");
 		new GxCommands().AddMenuToCAD();
 		var menu = AcadApp.ContextMenuExtensions.Single(m => m.Title == "燃气管线");
 		AcadApp.ContextMenuExtensions.Clear();
 		menu.MenuItems.Single(m => m.Text == "载入图层线型").PerformClick();
-		Assert.Contains(Acad.All<LayerTableRecord>(), l => l.Name == Layers.DimRed);
+		Assert.Contains(All<LayerTableRecord>(), l => l.Name == Layers.DimRed);
 		Assert.Equal(new[] { "从Excel数据", "从图面Pline线" }, menu.MenuItems.Single(m => m.Text == "绘制管线").MenuItems.Select(m => m.Text));
 	}
 
 	[Fact]
 	public void LoadDefaultsCreatesTheLayersDrawnOn()
 	{
-		Acad.Run("LoadDefaults\n");
-		var layers = Acad.All<LayerTableRecord>().Select(l => l.Name).ToList();
+		Run("LoadDefaults\n");
+		var layers = All<LayerTableRecord>().Select(l => l.Name).ToList();
 		Assert.Contains(Layers.JiaoChaGuanXianLayer, layers);
 		Assert.Contains("中压天然气管线", layers);
-		Assert.Contains(Acad.All<LinetypeTableRecord>(), l => l.Name == "DASHED");
+		Assert.Contains(All<LinetypeTableRecord>(), l => l.Name == "DASHED");
 	}
 
 	[Fact]
 	public void InitializeEnvirenmentStoresScaleAndStyles()
 	{
-		Acad.Run("InitializeEnvirenment\n2\n0.001\n");
+		Run("InitializeEnvirenment\n2\n0.001\n");
 		Assert.Equal(2, EnvirenmentExt.GlobalScale);
 		Assert.Equal(0.001, EnvirenmentSettings.LengthUnitToMeters);
 		Assert.False("gbxwt".GetTextStyleId().IsNull);
-		Assert.Contains(Acad.All<DimStyleTableRecord>(), d => d.Name == DimStyles.JieDianDimStyle);
+		Assert.Contains(All<DimStyleTableRecord>(), d => d.Name == DimStyles.JieDianDimStyle);
 	}
 
 	[Fact]
 	public void CancelledInitializeEnvirenmentChangesNothing()
 	{
-		Acad.Run("InitializeEnvirenment\n2\n\n");
+		Run("InitializeEnvirenment\n2\n\n");
 		Assert.Equal(1, EnvirenmentSettings.GlobalScale);
 		Assert.True("gbxwt".GetTextStyleId().IsNull);
 	}
@@ -61,8 +61,8 @@ public class EnvironmentTests
 	{
 		var config = Globals.Singleton.MyConfig;
 		var old = config.Values["管段标注字高"];
-		Acad.Answer<FormTrivialSettings>(f => f.Controls.Find("管段标注字高", true)[0].Text = "4.5");
-		Acad.Run("TrivialSettings\n");
+		Answer<FormTrivialSettings>(f => f.Controls.Find("管段标注字高", true)[0].Text = "4.5");
+		Run("TrivialSettings\n");
 		Assert.Equal(4.5, Globals.Singleton.MyConfig.ReadNumber<double>("管段标注字高"));
 		File.WriteAllText(config.File, File.ReadAllText(config.File).Replace("管段标注字高=4.5", "管段标注字高=" + old));
 	}
@@ -71,8 +71,8 @@ public class EnvironmentTests
 	public void AboutShowsRoleAndVersion()
 	{
 		string shown = null;
-		Acad.Answer<FormAbout>(f => shown = string.Join(" ", f.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().Single().Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text)));
-		Acad.Run("Raltevo_RanQi_about\n");
+		Answer<FormAbout>(f => shown = string.Join(" ", f.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().Single().Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text)));
+		Run("Raltevo_RanQi_about\n");
 		Assert.Contains(Commons.Role, shown);
 		Assert.Contains(Commons.VersionNo, shown);
 	}
@@ -80,11 +80,11 @@ public class EnvironmentTests
 	[Fact]
 	public void DimStyleScaleFollowsTheCurrentSpace()
 	{
-		Acad.Run("InitializeEnvirenment\n2\n1\n");
+		Run("InitializeEnvirenment\n2\n1\n");
 		var gx = new GxCommands();
 		gx.WireEventHandlers();
 		LayoutExt.CreateLayout("布局1", "A4");
-		var style = Acad.All<DimStyleTableRecord>().Single(d => d.Name == DimStyles.JieDianDimStyle);
+		var style = All<DimStyleTableRecord>().Single(d => d.Name == DimStyles.JieDianDimStyle);
 		Assert.Equal(1, style.Dimscale);
 		AcadApp.SetSystemVariable("CTAB", "Model");
 		Assert.Equal(2, style.Dimscale);

@@ -9,9 +9,9 @@ public class PipelineTests
 	[Fact]
 	public void DrawsMainLineAndBranchFromExcel()
 	{
-		Acad.Answer<FormDrawGx>(f => { f.XlsFileName = Acad.Sample; f.GxPressure = "中压"; f.GxWidth = 0.5; f.StartMiles = 100; });
-		Acad.Run("InitializeEnvirenment\n2\n1\ngx_hzGx\n");
-		var lines = Acad.All<Polyline>();
+		Answer<FormDrawGx>(f => { f.XlsFileName = Sample; f.GxPressure = "中压"; f.GxWidth = 0.5; f.StartMiles = 100; });
+		Run("InitializeEnvirenment\n2\n1\ngx_hzGx\n");
+		var lines = All<Polyline>();
 		Assert.Equal(2, lines.Count);
 		Assert.All(lines, p => { Assert.Equal("中压天然气管线", p.Layer); Assert.Equal(1, p.ConstantWidth); });
 		var main = Stored(lines[0]);
@@ -25,40 +25,37 @@ public class PipelineTests
 	{
 		var empty = Path.GetTempFileName() + ".xlsx";
 		new Mapper().With(m => m.Put(new object[0], "主线")).Save(empty);
-		Acad.Answer<FormDrawGx>(f => f.XlsFileName = empty);
-		Assert.Contains("没有管线点", Acad.Run("gx_hzGx\n"));
-		Assert.Empty(Acad.All<Polyline>());
+		Answer<FormDrawGx>(f => f.XlsFileName = empty);
+		Assert.Contains("没有管线点", Run("gx_hzGx\n"));
+		Assert.Empty(All<Polyline>());
 	}
 
 	[Fact]
 	public void DrawsFromAPolylineNamingItsVertices()
 	{
 		ObjectId pl = ObjectId.Null;
-		Acad.Answer<FormDrawGxFromPline>(f => { f.InputPolyline = pl; f.PtNamePrefix = "P"; });
-		Acad.Run("gx_hzGx_fromPLine\n", () => pl = NoDraw.Pline(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0) }).AddToCurrentSpace());
-		var gx = Stored(Acad.All<Polyline>().Single(p => p.Layer == "中压天然气管线"));
+		Answer<FormDrawGxFromPline>(f => { f.InputPolyline = pl; f.PtNamePrefix = "P"; });
+		Run("gx_hzGx_fromPLine\n", () => pl = NoDraw.Pline(new[] { new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 0) }).AddToCurrentSpace());
+		var gx = Stored(All<Polyline>().Single(p => p.Layer == "中压天然气管线"));
 		Assert.Equal(new[] { "P1", "P2", "P3" }, gx.NamedPoints.Select(p => p.Name));
 		Assert.Equal("P", gx.PointNamePrefix);
 	}
 
-	static void Pipeline() => new RanQiGuanXian(new[] { (0, 0), (100, 0), (100, 100), (200, 100) }
-		.Select((p, i) => new bravera.Structure.Raltevo.NamedPoint($"J{i + 1}", new bravera.Geometry.Point3(p.Item1, p.Item2, 0))).ToList(), "中压天然气管线", 1, 0, null);
-
 	[Fact]
 	public void PickThatIsNoPipelineChangesNothing()
 	{
-		var output = Acad.Run("gx_edit_getGxPl\n500,500\ngx_edit_getGxPl\n1000,1\n", () => { Pipeline(); new Line(new Point3d(1000, 0, 0), new Point3d(1100, 0, 0)).AddToCurrentSpace(); });
+		var output = Draw("gx_edit_getGxPl\n500,500\ngx_edit_getGxPl\n1000,1\n", () => new Line(new Point3d(1000, 0, 0), new Point3d(1100, 0, 0)).AddToCurrentSpace());
 		Assert.Contains("未选中对象", output);
 		Assert.Contains("所选对象不是管线", output);
-		Assert.Single(Acad.All<Line>());
+		Assert.Single(All<Line>());
 	}
 
 	[Fact]
 	public void PlineHasABendArcAtEachInteriorVertex()
 	{
-		Acad.Run("gx_edit_getGxPl\n50,1\n", Pipeline);
-		Assert.Equal(3, Acad.All<Line>().Count);
-		var arcs = Acad.All<Arc>();
+		Draw("gx_edit_getGxPl\n50,1\n");
+		Assert.Equal(3, All<Line>().Count);
+		var arcs = All<Arc>();
 		Assert.Equal(new[] { 100.0, 100.0 }, arcs.Select(a => a.Center.X));
 		Assert.All(arcs, a => Assert.Equal(5, a.Radius));
 		Assert.Equal("(100,5,0) (95,0,0)", $"{arcs[0].StartPoint} {arcs[0].EndPoint}");

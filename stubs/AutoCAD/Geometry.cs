@@ -56,4 +56,9 @@ namespace Autodesk.AutoCAD.Geometry
 		internal double Scale => Math.Sqrt(a * a + c * c);
 		internal double Angle => Math.Atan2(c, a);
 	}
+
+	static class StubExt
+	{
+		internal static T With<T>(this T x, Action<T> action) { action(x); return x; }
+	}
 }
