@@ -1,5 +1,5 @@
-// Stand-in for AutoCAD (not the real product): the drawing database the plug-in calls. Objects are live:
-// a transaction hands them out as they are. ReadDwgFile reads the stand-in's drawing text, not real DWG.
+// Stand-in for AutoCAD (not the real product): the drawing database. Objects are live: a transaction hands
+// them out as they are. ReadDwgFile reads the stand-in's drawing text, not real DWG.
 using System.Collections;
 using System.Globalization;
 using System.IO;
@@ -10,12 +10,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public struct Handle
 	{
+		public long Value;
 		public Handle(long value) { Value = value; }
-		public long Value { get; }
 		public override string ToString() => Value.ToString("X");
 	}
 
-	public struct ObjectId : IEquatable<ObjectId>
+	public struct ObjectId
 	{
 		internal DBObject Obj;
 		internal ObjectId(DBObject o) { Obj = o; }
@@ -26,11 +26,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public Handle Handle => Obj?.Handle ?? new Handle();
 		public Database Database => Obj?.Database;
 		public DBObject GetObject(OpenMode mode) => Obj;
-		public bool Equals(ObjectId other) => Obj == other.Obj;
-		public override bool Equals(object o) => o is ObjectId id && Equals(id);
+		public override bool Equals(object o) => o is ObjectId id && id.Obj == Obj;
 		public override int GetHashCode() => Obj?.GetHashCode() ?? 0;
-		public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
-		public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
+		public static bool operator ==(ObjectId a, ObjectId b) => a.Obj == b.Obj;
+		public static bool operator !=(ObjectId a, ObjectId b) => a.Obj != b.Obj;
 		public override string ToString() => $"({Handle})";
 	}
 
@@ -41,8 +40,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public Database Database;
 		public ObjectId OwnerId;
 		public bool IsErased;
-		public virtual void Erase() => IsErased = true;
-		public virtual DBObject Clone() { var o = (DBObject)MemberwiseClone(); o.Database = null; o.IsErased = false; return o; }
+		public void Erase() => IsErased = true;
+		public virtual DBObject Clone() => ((DBObject)MemberwiseClone()).With(o => (o.Database, o.IsErased) = (null, false));
 		public void Dispose() { }
 	}
 
@@ -65,12 +64,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	}
 
 	public class SymbolTableRecord : DBObject { public string Name; }
-	public class SymbolTable : DBDictionary, IEnumerable<ObjectId>
+	public class SymbolTable : DBDictionary
 	{
 		public bool Has(string name) => Contains(name);
 		public ObjectId this[string name] => GetAt(name);
 		public ObjectId Add(SymbolTableRecord r) => SetAt(r.Name, r);
-		public new IEnumerator<ObjectId> GetEnumerator() => ((IEnumerable<KeyValuePair<string, ObjectId>>)this).Select(p => p.Value).GetEnumerator();
 	}
 
 	public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -78,7 +76,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public const string ModelSpace = "*Model_Space";
 		readonly List<Entity> entities = new List<Entity>();
 		public ObjectId LayoutId;
-		public bool IsLayout => !LayoutId.IsNull;
 		public ObjectId AppendEntity(Entity e)
 		{
 			Database.Add(e);
@@ -92,27 +89,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 	public class LayerTableRecord : SymbolTableRecord { public short Color = 7; public ObjectId LinetypeObjectId; }
 	public class LinetypeTableRecord : SymbolTableRecord { public string Comments; }
-	public class TextStyleTableRecord : SymbolTableRecord
-	{
-		public string FileName;
-		public string BigFontFileName;
-		public double XScale = 1;
-	}
-	public class DimStyleTableRecord : SymbolTableRecord
-	{
-		public double Dimscale = 1;
-		public ObjectId Dimtxsty;
-	}
-	public class Layout : DBObject
-	{
-		public string LayoutName;
-		public ObjectId BlockTableRecordId;
-		public string CanonicalMediaName;
-	}
+	public class TextStyleTableRecord : SymbolTableRecord { public string FileName, BigFontFileName; public double XScale = 1; }
+	public class DimStyleTableRecord : SymbolTableRecord { public double Dimscale = 1; public ObjectId Dimtxsty; }
+	public class Layout : DBObject { public string LayoutName, CanonicalMediaName; public ObjectId BlockTableRecordId; }
 	public class Group : DBObject
 	{
 		readonly List<ObjectId> ids = new List<ObjectId>();
-		public string Name;
 		public void Append(ObjectId id) => ids.Add(id);
 		public ObjectId[] GetAllEntityIds() => ids.Where(i => !i.IsErased).ToArray();
 	}
@@ -120,17 +102,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 	public class Database : IDisposable
 	{
 		readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
-		long next = 1;
 
 		public Database(bool buildDefaultDrawing = true, bool noDocument = false)
 		{
-			BlockTableId = Add(new SymbolTable());
-			LayerTableId = Add(new SymbolTable());
-			LinetypeTableId = Add(new SymbolTable());
-			TextStyleTableId = Add(new SymbolTable());
-			DimStyleTableId = Add(new SymbolTable());
-			GroupDictionaryId = Add(new DBDictionary());
-			LayoutDictionaryId = Add(new DBDictionary());
+			(BlockTableId, LayerTableId, LinetypeTableId, TextStyleTableId, DimStyleTableId) =
+				(Add(new SymbolTable()), Add(new SymbolTable()), Add(new SymbolTable()), Add(new SymbolTable()), Add(new SymbolTable()));
+			(GroupDictionaryId, LayoutDictionaryId) = (Add(new DBDictionary()), Add(new DBDictionary()));
 			var model = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
 			Table(BlockTableId).Add(model);
 			model.LayoutId = Dictionary(LayoutDictionaryId).SetAt("Model", new Layout { LayoutName = "Model", BlockTableRecordId = model.ObjectId });
@@ -149,8 +126,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public ObjectId DimStyleTableId { get; }
 		public ObjectId GroupDictionaryId { get; }
 		public ObjectId LayoutDictionaryId { get; }
-		public ObjectId CurrentSpaceId;
-		public string Filename = "Drawing1.dwg";
+		public ObjectId CurrentSpaceId { get; internal set; }
 		public Dictionary<string, string> NamedObjectsDictionary { get; } = new Dictionary<string, string>();
 		public TransactionManager TransactionManager => new TransactionManager();
 		public IEnumerable<DBObject> Objects => objects.Values.Where(o => !o.IsErased);
@@ -158,7 +134,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		internal ObjectId Add(DBObject o)
 		{
 			o.Database = this;
-			o.Handle = new Handle(next++);
+			o.Handle = new Handle(objects.Count + 1);
 			objects[o.Handle.Value] = o;
 			return o.ObjectId;
 		}
@@ -171,23 +147,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 		public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password)
 		{
-			Filename = fileName;
 			var space = Block(BlockTableRecord.ModelSpace);
 			foreach (var line in File.ReadAllLines(fileName).Select(l => l.Trim()).Where(l => l.Length > 0))
 			{
 				var w = line.Split(new[] { ' ' }, 5);
-				double N(int i) => double.Parse(w[i], CultureInfo.InvariantCulture);
-				switch (w[0].ToUpperInvariant())
+				Point3d P(int i) => new Point3d(double.Parse(w[i], CultureInfo.InvariantCulture), double.Parse(w[i + 1], CultureInfo.InvariantCulture), 0);
+				var n3 = w.Length > 3 && double.TryParse(w[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
+				switch (w[0])
 				{
-					case "BLOCK":
-						space = new BlockTableRecord { Name = line.Substring(6).Trim() };
-						Table(BlockTableId).Add(space);
-						break;
+					case "BLOCK": Table(BlockTableId).Add(space = new BlockTableRecord { Name = w[1] }); break;
 					case "END": space = Block(BlockTableRecord.ModelSpace); break;
-					case "LINE": space.AppendEntity(new Line(new Point3d(N(1), N(2), 0), new Point3d(N(3), N(4), 0))); break;
-					case "CIRCLE": space.AppendEntity(new Circle(new Point3d(N(1), N(2), 0), Vector3d.ZAxis, N(3))); break;
-					case "TEXT": space.AppendEntity(new DBText { Position = new Point3d(N(1), N(2), 0), Height = N(3), TextString = w.Length > 4 ? w[4] : "" }); break;
-					case "ATTDEF": space.AppendEntity(new AttributeDefinition { Position = new Point3d(N(1), N(2), 0), Height = N(3), Tag = w[4] }); break;
+					case "LINE": space.AppendEntity(new Line(P(1), P(3))); break;
+					case "CIRCLE": space.AppendEntity(new Circle(P(1), Vector3d.ZAxis, n3)); break;
+					case "TEXT": space.AppendEntity(new DBText { Position = P(1), Height = n3, TextString = w.Length > 4 ? w[4] : "" }); break;
+					case "ATTDEF": space.AppendEntity(new AttributeDefinition { Position = P(1), Height = n3, Tag = w[4] }); break;
 					default: throw new InvalidDataException($"{fileName}: {line}");
 				}
 			}
@@ -195,16 +168,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 		public ObjectId Insert(string sourceBlockName, string destinationBlockName, Database dataBase, bool preserveSourceDatabase)
 		{
-			var source = dataBase.Block(sourceBlockName ?? BlockTableRecord.ModelSpace);
-			var table = Table(BlockTableId);
-			if (table.Has(destinationBlockName)) table.Remove(destinationBlockName);
 			var block = new BlockTableRecord { Name = destinationBlockName };
-			table.Add(block);
-			foreach (var id in source) block.AppendEntity((Entity)id.Obj.Clone());
+			Table(BlockTableId).SetAt(destinationBlockName, block);
+			foreach (var id in dataBase.Block(sourceBlockName ?? BlockTableRecord.ModelSpace)) block.AppendEntity((Entity)id.Obj.Clone());
 			return block.ObjectId;
 		}
-		public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase) =>
-			Insert(null, blockName, dataBase, preserveSourceDatabase);
 
 		public void Dispose() { }
 	}

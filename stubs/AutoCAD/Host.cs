@@ -56,7 +56,7 @@ namespace Autodesk.AutoCAD
 			foreach (var e in db.Objects.OfType<Entity>().Where(e => db.GetObjectId(false, e.OwnerId.Handle, 0) == e.OwnerId))
 			{
 				var space = (BlockTableRecord)e.OwnerId.GetObject(OpenMode.ForRead);
-				if (!space.IsLayout) continue;
+				if (space.LayoutId.IsNull) continue;
 				Console.WriteLine($"{e.Handle} {e.GetType().Name} layer={e.Layer} space={((Layout)space.LayoutId.GetObject(OpenMode.ForRead)).LayoutName} {e}");
 			}
 		}
