@@ -11,31 +11,25 @@ namespace Autodesk.AutoCAD.Runtime
 	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
 	public class CommandClassAttribute : Attribute
 	{
+		public readonly Type Type;
 		public CommandClassAttribute(Type type) { Type = type; }
-		public Type Type { get; }
 	}
 
-	[AttributeUsage(AttributeTargets.Method)]
 	public class CommandMethodAttribute : Attribute
 	{
+		public readonly string GlobalName;
 		public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-		public string GlobalName { get; }
 	}
 }
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-	public class SystemVariableChangedEventArgs : EventArgs
-	{
-		public SystemVariableChangedEventArgs(string name) { Name = name; }
-		public string Name { get; }
-	}
-	public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
+	public class SystemVariableChangedEventArgs : EventArgs { public string Name; }
 
 	public class Document
 	{
-		public Database Database { get; } = new Database();
-		public Editor Editor { get; }
+		public readonly Database Database = new Database();
+		public readonly Editor Editor;
 		public Document() { Editor = new Editor(this); }
 	}
 
@@ -49,28 +43,20 @@ namespace Autodesk.AutoCAD.ApplicationServices
 	{
 		static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
 		{ ["OSMODE"] = 4133, ["PICKBOX"] = 5.0, ["FILEDIA"] = 0 };
-		public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
-		public static List<Windows.ContextMenuExtension> ContextMenuExtensions { get; } = new List<Windows.ContextMenuExtension>();
-		public static event SystemVariableChangedEventHandler SystemVariableChanged;
+		public static readonly DocumentCollection DocumentManager = new DocumentCollection();
+		public static readonly List<Windows.ContextMenuExtension> ContextMenuExtensions = new List<Windows.ContextMenuExtension>();
+		public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;
+		static Database Db => DocumentManager.MdiActiveDocument.Database;
+		static DBDictionary Layouts => Db.Dictionary(Db.LayoutDictionaryId);
 
-		internal static Document Doc => DocumentManager.MdiActiveDocument ?? DocumentManager.Add(null);
-
-		public static object GetSystemVariable(string name)
-		{
-			if (!name.Equals("CTAB", StringComparison.OrdinalIgnoreCase)) return variables[name];
-			var db = Doc.Database;
-			return db.Dictionary(db.LayoutDictionaryId).First(p => ((Layout)p.Value.Obj).BlockTableRecordId == db.CurrentSpaceId).Key;
-		}
+		public static object GetSystemVariable(string name) => name != "CTAB" ? variables[name]
+			: Layouts.First(p => ((Layout)p.Value.Obj).BlockTableRecordId == Db.CurrentSpaceId).Key;
 
 		public static void SetSystemVariable(string name, object value)
 		{
-			if (name.Equals("CTAB", StringComparison.OrdinalIgnoreCase))
-			{
-				var db = Doc.Database;
-				db.CurrentSpaceId = ((Layout)db.Dictionary(db.LayoutDictionaryId).GetAt((string)value).Obj).BlockTableRecordId;
-			}
+			if (name == "CTAB") Db.CurrentSpaceId = ((Layout)Layouts.GetAt((string)value).Obj).BlockTableRecordId;
 			else variables[name] = value;
-			SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name));
+			SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs { Name = name });
 		}
 
 		public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
@@ -80,25 +66,16 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 	public class LayoutManager
 	{
-		public static LayoutManager Current { get; } = new LayoutManager();
+		public static readonly LayoutManager Current = new LayoutManager();
+		static Database Db => Application.DocumentManager.MdiActiveDocument.Database;
 		public ObjectId CreateLayout(string name)
 		{
-			var db = Application.Doc.Database;
-			var layouts = db.Dictionary(db.LayoutDictionaryId);
-			var space = new BlockTableRecord { Name = "*Paper_Space" + layouts.Count() };
-			db.Table(db.BlockTableId).Add(space);
-			return space.LayoutId = layouts.SetAt(name, new Layout { LayoutName = name, BlockTableRecordId = space.ObjectId });
+			var space = new BlockTableRecord { Name = "*Paper_Space" + Db.Dictionary(Db.LayoutDictionaryId).Count() };
+			Db.Table(Db.BlockTableId).Add(space);
+			return space.LayoutId = Db.Dictionary(Db.LayoutDictionaryId).SetAt(name, new Layout { LayoutName = name, BlockTableRecordId = space.ObjectId });
 		}
-		public ObjectId GetLayoutId(string name)
-		{
-			var layouts = Application.Doc.Database.Dictionary(Application.Doc.Database.LayoutDictionaryId);
-			return layouts.Contains(name) ? layouts.GetAt(name) : ObjectId.Null;
-		}
-		public string CurrentLayout
-		{
-			get => (string)Application.GetSystemVariable("CTAB");
-			set => Application.SetSystemVariable("CTAB", value);
-		}
+		public ObjectId GetLayoutId(string name) => Db.Dictionary(Db.LayoutDictionaryId).Contains(name) ? Db.Dictionary(Db.LayoutDictionaryId).GetAt(name) : ObjectId.Null;
+		public string CurrentLayout { set => Application.SetSystemVariable("CTAB", value); }
 	}
 }
 
@@ -110,75 +87,66 @@ namespace Autodesk.AutoCAD.EditorInput
 		public PromptStatus Status;
 		public string StringResult;
 	}
-	public class PromptPointResult : PromptResult { public Point3d Value; }
-	public class PromptDoubleResult : PromptResult { public double Value; }
+	public class PromptResult<T> : PromptResult { public T Value; }
 	public class PromptEntityResult : PromptResult
 	{
 		public ObjectId ObjectId;
 		public Point3d PickedPoint;
 	}
-	public class PromptSelectionResult : PromptResult { public ObjectId[] Value; }
 	public class ViewTableRecord
 	{
 		public Point2d CenterPoint;
-		public double Width;
-		public double Height;
+		public double Width, Height;
 	}
 
 	public class Editor
 	{
 		readonly ApplicationServices.Document doc;
-		ViewTableRecord view = new ViewTableRecord { Width = 400, Height = 300 };
 		internal Editor(ApplicationServices.Document doc) { this.doc = doc; }
 
-		public void WriteMessage(string message, params object[] args) =>
-			Console.WriteLine(args.Length == 0 ? message : string.Format(message, args));
-		public void SetCurrentView(ViewTableRecord v) { view = v; Console.WriteLine($"view: center ({v.CenterPoint.X:0.###},{v.CenterPoint.Y:0.###}) {v.Width:0.###}x{v.Height:0.###}"); }
+		public void WriteMessage(string message) => Console.WriteLine(message);
+		public void SetCurrentView(ViewTableRecord v) => Console.WriteLine($"view: center ({v.CenterPoint.X:0.###},{v.CenterPoint.Y:0.###}) {v.Width:0.###}x{v.Height:0.###}");
 
-		static string Ask(string prompt)
+		// Prints the prompt and reads the answer; an empty line cancels, text that doesn't parse is refused.
+		static T Ask<T>(string prompt, Action<T> parse) where T : PromptResult, new()
 		{
 			Console.Write(prompt.TrimStart('\n') + " ");
 			var line = Console.In.ReadLine()?.Trim();
 			Console.WriteLine(line);
-			return string.IsNullOrEmpty(line) ? null : line;
-		}
-		static T Answer<T>(string line, Action<T> fill) where T : PromptResult, new()
-		{
-			var r = new T { Status = line == null ? PromptStatus.Cancel : PromptStatus.OK, StringResult = line };
-			try { if (line != null) fill(r); }
+			var r = new T { Status = string.IsNullOrEmpty(line) ? PromptStatus.Cancel : PromptStatus.OK, StringResult = string.IsNullOrEmpty(line) ? null : line };
+			try { if (r.Status == PromptStatus.OK) parse(r); }
 			catch (FormatException) { Console.WriteLine("无效输入"); r.Status = PromptStatus.Cancel; }
 			return r;
 		}
+		static double Number(string s) => double.Parse(s, CultureInfo.InvariantCulture);
 		static Point3d ParsePoint(string s)
 		{
-			var n = s.Split(',').Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+			var n = s.Split(',').Select(Number).ToArray();
 			return n.Length < 2 ? throw new FormatException() : new Point3d(n[0], n[1], n.Length > 2 ? n[2] : 0);
 		}
 
-		public PromptResult GetString(string prompt) => Answer<PromptResult>(Ask(prompt), r => { });
-		public PromptPointResult GetPoint(string prompt) => Answer<PromptPointResult>(Ask(prompt), r => r.Value = ParsePoint(r.StringResult));
-		public PromptDoubleResult GetDouble(string prompt) =>
-			Answer<PromptDoubleResult>(Ask(prompt), r => r.Value = double.Parse(r.StringResult, CultureInfo.InvariantCulture));
-		public PromptDoubleResult GetAngle(string prompt) =>
-			Answer<PromptDoubleResult>(Ask(prompt), r => r.Value = double.Parse(r.StringResult, CultureInfo.InvariantCulture) * Math.PI / 180);
+		public PromptResult GetString(string prompt) => Ask<PromptResult>(prompt, r => { });
+		public PromptResult<Point3d> GetPoint(string prompt) => Ask<PromptResult<Point3d>>(prompt, r => r.Value = ParsePoint(r.StringResult));
+		public PromptResult<double> GetDouble(string prompt) => Ask<PromptResult<double>>(prompt, r => r.Value = Number(r.StringResult));
+		public PromptResult<double> GetAngle(string prompt) => Ask<PromptResult<double>>(prompt, r => r.Value = Number(r.StringResult) * Math.PI / 180);
 
 		IEnumerable<Entity> CurrentSpace => ((BlockTableRecord)doc.Database.CurrentSpaceId.Obj).Select(id => (Entity)id.Obj);
 
-		public PromptEntityResult GetEntity(string prompt, Type allowedClass = null) => Answer<PromptEntityResult>(Ask(prompt), r =>
+		public PromptEntityResult GetEntity(string prompt, Type allowedClass = null) => Ask<PromptEntityResult>(prompt, r =>
 		{
 			r.PickedPoint = ParsePoint(r.StringResult);
-			var hit = CurrentSpace.Where(e => allowedClass == null || allowedClass.IsInstanceOfType(e))
+			var hit = CurrentSpace.Where(e => allowedClass?.IsInstanceOfType(e) ?? true)
 				.Select(e => (e, d: e.NearestTo(r.PickedPoint).DistanceTo(r.PickedPoint)))
-				.Where(x => x.d <= Convert.ToDouble(ApplicationServices.Application.GetSystemVariable("PICKBOX"))).OrderBy(x => x.d).FirstOrDefault().e;
+				.Where(x => x.d <= (double)ApplicationServices.Application.GetSystemVariable("PICKBOX")).OrderBy(x => x.d).FirstOrDefault().e;
 			if (hit == null) { Console.WriteLine("未选中对象"); r.Status = PromptStatus.None; }
 			else r.ObjectId = hit.ObjectId;
 		});
 
-		public PromptSelectionResult GetSelection(string prompt) => Answer<PromptSelectionResult>(Ask(prompt), r =>
+		public PromptResult<ObjectId[]> GetSelection(string prompt) => Ask<PromptResult<ObjectId[]>>(prompt, r =>
 		{
-			var c = r.StringResult.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParsePoint).ToArray();
+			var c = r.StringResult.Split(' ').Select(ParsePoint).ToArray();
 			if (c.Length != 2) throw new FormatException();
-			bool In(Point3d p) => p.X >= Math.Min(c[0].X, c[1].X) && p.X <= Math.Max(c[0].X, c[1].X) && p.Y >= Math.Min(c[0].Y, c[1].Y) && p.Y <= Math.Max(c[0].Y, c[1].Y);
+			bool In(Point3d p) => (p.X - c[0].X) * (p.X - c[1].X) <= 0 && (p.Y - c[0].Y) * (p.Y - c[1].Y) <= 0;
 			r.Value = CurrentSpace.Where(e => In(e.GeometricExtents.MinPoint) && In(e.GeometricExtents.MaxPoint)).Select(e => e.ObjectId).ToArray();
 		});
 	}
@@ -188,9 +156,9 @@ namespace Autodesk.AutoCAD.Windows
 {
 	public class MenuItem
 	{
+		public readonly string Text;
+		public readonly List<MenuItem> MenuItems = new List<MenuItem>();
 		public MenuItem(string text) { Text = text; }
-		public string Text { get; }
-		public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
 		public event EventHandler Click;
 		public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
 	}
@@ -198,19 +166,14 @@ namespace Autodesk.AutoCAD.Windows
 	public class ContextMenuExtension
 	{
 		public string Title;
-		public List<MenuItem> MenuItems { get; } = new List<MenuItem>();
+		public readonly List<MenuItem> MenuItems = new List<MenuItem>();
 	}
 
 	public class PaletteSet
 	{
 		readonly Form window = new Form { Width = 420, Height = 480 };
-		public PaletteSet(string name) { Name = window.Text = name; }
-		public string Name { get; }
+		public PaletteSet(string name) { window.Text = name; }
 		public void Add(string name, Control control) { control.Dock = DockStyle.Fill; window.Controls.Add(control); }
-		public bool Visible
-		{
-			get => window.Visible;
-			set { if (value) window.ShowDialog(); else window.Hide(); }
-		}
+		public bool Visible { set { if (value) window.ShowDialog(); } }
 	}
 }
