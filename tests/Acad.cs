@@ -36,6 +36,12 @@ static class Acad
 
 	// Runs the input on a drawing holding the pipeline J1(0,0) J2(100,0) J3(100,100) J4(200,100).
 	public static string Draw(string input, Action setup = null) => Run(input, () => { Pipeline((0, 0), (100, 0), (100, 100), (200, 100)); setup?.Invoke(); });
+	// The same after labeling its segments DN100 with leaders of 8.
+	public static string Labeled(string input, double dn = 100, Action setup = null)
+	{
+		Answer<FormGxGuanJing>(f => f.GuanJing = new PipeDiameter("DN", dn));
+		return Draw("gx_section_labeling\n50,0\n8\n" + input, setup);
+	}
 	public static void Pipeline(params (double X, double Y)[] points) =>
 		new RanQiGuanXian(points.Select((p, i) => new NamedPoint($"J{i + 1}", new Point3(p.X, p.Y, 0))).ToList(), "中压天然气管线", 1, 0, null);
 

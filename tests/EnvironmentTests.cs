@@ -71,7 +71,7 @@ public class EnvironmentTests
 	public void AboutShowsRoleAndVersion()
 	{
 		string shown = null;
-		Answer<FormAbout>(f => shown = string.Join(" ", f.Controls.OfType<System.Windows.Forms.TableLayoutPanel>().Single().Controls.Cast<System.Windows.Forms.Control>().Select(c => c.Text)));
+		Answer<FormAbout>(f => shown = string.Join(" ", f.Controls.OfType<TableLayoutPanel>().Single().Controls.Cast<Control>().Select(c => c.Text)));
 		Run("Raltevo_RanQi_about\n");
 		Assert.Contains(Commons.Role, shown);
 		Assert.Contains(Commons.VersionNo, shown);

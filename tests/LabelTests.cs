@@ -1,11 +1,5 @@
 public class LabelTests
 {
-	static string Labeled(string input, double dn = 100)
-	{
-		Answer<FormGxGuanJing>(f => f.GuanJing = new PipeDiameter("DN", dn));
-		return Draw("gx_section_labeling\n50,0\n8\n" + input);
-	}
-
 	[Fact]
 	public void VertexLabelsAreCircledNamesMergedAndDeleted()
 	{
@@ -78,6 +72,6 @@ public class LabelTests
 	public void AdjustLabelDirectionByAngleTurnsTheSelectedLabels()
 	{
 		Draw("gx_vertex_labeling\n50,0\n5\nAdjustLabelDirectionByAngle\n50,0\n45\n-10,-10 10,10\n");
-		Assert.Equal(new[] { 45.0, 0, 0, 0 }, Gx.VertexTags.Select(t => System.Math.Round(t.RotationAngle * 180 / System.Math.PI)));
+		Assert.Equal(new[] { 45.0, 0, 0, 0 }, Gx.VertexTags.Select(t => Math.Round(t.RotationAngle * 180 / Math.PI)));
 	}
 }

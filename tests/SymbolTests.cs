@@ -1,11 +1,6 @@
 public class SymbolTests
 {
 	static void Reducer(double outlet) => Answer<FormDxtGuanJing>(f => { f.InletDN = new PipeDiameter("DN", 100); f.OutletDN = new PipeDiameter("DN", outlet); });
-	static string Labeled(string input)
-	{
-		Answer<FormGxGuanJing>(f => f.GuanJing = new PipeDiameter("DN", 100));
-		return Draw("gx_section_labeling\n50,0\n8\n" + input);
-	}
 
 	[Fact]
 	public void PlainSymbolsGoAtThePickedPointAndSegmentNodesRelabel()
@@ -52,7 +47,7 @@ public class SymbolTests
 	{
 		Labeled("gx_symbols_gszh\n40,0\ngx_symbols_inverse\n40,0\n");
 		Assert.True(Gx.Components.Single().IsReversed);
-		Assert.Equal(System.Math.PI, All<BlockReference>().Single().Rotation);
+		Assert.Equal(Math.PI, All<BlockReference>().Single().Rotation);
 		Assert.StartsWith("De100 L=40.000 DN100", Texts);
 	}
 

@@ -33,14 +33,14 @@ namespace Autodesk.AutoCAD
 				Console.WriteLine("Command: " + line.Trim());
 				try
 				{
-					if (words[0].Equals("LIST", StringComparison.OrdinalIgnoreCase)) List(Application.DocumentManager.MdiActiveDocument.Database);
-					else if (words[0].Equals("CTAB", StringComparison.OrdinalIgnoreCase)) Application.SetSystemVariable("CTAB", words[1]);
+					if (words[0].ToUpper() == "LIST") List(Application.DocumentManager.MdiActiveDocument.Database);
+					else if (words[0].ToUpper() == "CTAB") Application.SetSystemVariable("CTAB", words[1]);
 					else if (commands.TryGetValue(words[0], out var m))
 						m.Invoke(m.IsStatic ? null : instances.TryGetValue(m.DeclaringType, out var o) ? o
 							: instances[m.DeclaringType] = Activator.CreateInstance(m.DeclaringType), null);
 					else Console.WriteLine($"未知命令\"{words[0]}\"。");
 				}
-				catch (System.Exception e) { Console.WriteLine("; error: " + (e is TargetInvocationException t ? t.InnerException : e)); }
+				catch (System.Exception e) { Console.WriteLine($"; error: {(e.InnerException ?? e).Message}"); }
 			}
 			apps.ForEach(a => a.Terminate());
 			return 0;
