@@ -42,7 +42,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 	public static class Application
 	{
 		static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
-		{ ["OSMODE"] = 4133, ["PICKBOX"] = 5.0, ["FILEDIA"] = 0 };
+		{ ["OSMODE"] = 4133, ["PICKBOX"] = 5.0 };
 		public static readonly DocumentCollection DocumentManager = new DocumentCollection();
 		public static readonly List<Windows.ContextMenuExtension> ContextMenuExtensions = new List<Windows.ContextMenuExtension>();
 		public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;

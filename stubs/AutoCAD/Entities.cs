@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 			MinPoint = new Point3d(KeyPoints.Min(p => p.X), KeyPoints.Min(p => p.Y), 0),
 			MaxPoint = new Point3d(KeyPoints.Max(p => p.X), KeyPoints.Max(p => p.Y), 0)
 		};
-		public abstract void TransformBy(Matrix3d m);
+		public virtual void TransformBy(Matrix3d m) { }
 		public override string ToString() => string.Join(" ", KeyPoints);
 	}
 
@@ -99,7 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		internal override List<Point3d> Vertices =>
 			Enumerable.Range(0, points.Count + (Closed ? 1 : 0)).Select(i => GetPoint3dAt(i % points.Count)).ToList();
 		public override void ReverseCurve() => points.Reverse();
-		public override void TransformBy(Matrix3d m) => points = Vertices.Take(points.Count).Select(m.Apply).Select(p => new Point2d(p.X, p.Y)).ToList();
 		public override DBObject Clone() => ((Polyline)base.Clone()).With(c => c.points = points.ToList());
 		public override string ToString() => $"width {ConstantWidth:0.###} " + base.ToString();
 	}
@@ -146,11 +145,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public Matrix3d BlockTransform => Matrix3d.Displacement(Position.GetAsVector()) *
 			Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * Matrix3d.Scaling(ScaleFactors.X, Point3d.Origin);
 		internal override IEnumerable<Point3d> KeyPoints => new[] { Position };
-		public override void TransformBy(Matrix3d m)
-		{
-			Position = m.Apply(Position); Rotation += m.Angle; ScaleFactors = new Scale3d(ScaleFactors.X * m.Scale);
-			AttributeCollection.ForEach(a => a.TransformBy(m));
-		}
 		public void Explode(DBObjectCollection entitySet) => entitySet.AddRange(((BlockTableRecord)BlockTableRecord.Obj)
 			.Select(id => ((Entity)id.Obj.Clone()).With(e => e.TransformBy(BlockTransform))));
 		public override DBObject Clone() => ((BlockReference)base.Clone()).With(c =>
@@ -171,8 +165,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public RotatedDimension(double rotation, Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimensionText, ObjectId dimensionStyle) =>
 			(Rotation, XLine1Point, XLine2Point, DimLinePoint) = (rotation, xLine1Point, xLine2Point, dimLinePoint);
 		internal override IEnumerable<Point3d> KeyPoints => new[] { DimLinePoint, XLine1Point, XLine2Point };
-		public override void TransformBy(Matrix3d m) =>
-			(XLine1Point, XLine2Point, DimLinePoint, Rotation) = (m.Apply(XLine1Point), m.Apply(XLine2Point), m.Apply(DimLinePoint), Rotation + m.Angle);
 	}
 
 	public class Viewport : Entity
@@ -181,7 +173,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 		public double Width, Height, TwistAngle, CustomScale = 1;
 		public bool On;
 		internal override IEnumerable<Point3d> KeyPoints => new[] { -1, 0, 1 }.Select(k => CenterPoint + new Vector3d(Width / 2, Height / 2, 0) * k);
-		public override void TransformBy(Matrix3d m) => CenterPoint = m.Apply(CenterPoint);
 		public override string ToString() => $"center {CenterPoint} {Width:0.###}x{Height:0.###} view {ViewTarget} scale {CustomScale:0.####} twist {TwistAngle * 180 / Math.PI:0.##}";
 	}
 }

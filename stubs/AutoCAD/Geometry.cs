@@ -18,7 +18,6 @@ namespace Autodesk.AutoCAD.Geometry
 		public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
 		public double DistanceTo(Point3d p) => (this - p).Length;
 		public Vector3d GetAsVector() => new Vector3d(X, Y, Z);
-		public Point3d TransformBy(Matrix3d m) => m.Apply(this);
 		public override string ToString() => $"({X:0.###},{Y:0.###},{Z:0.###})";
 	}
 
@@ -26,7 +25,6 @@ namespace Autodesk.AutoCAD.Geometry
 	{
 		public double X, Y, Z;
 		public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-		public static Vector3d XAxis => new Vector3d(1, 0, 0);
 		public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 		public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 		public Vector3d GetNormal() => this * (1 / Length);
@@ -41,7 +39,6 @@ namespace Autodesk.AutoCAD.Geometry
 	public struct Matrix3d
 	{
 		double a, b, c, d, tx, ty;
-		public static Matrix3d Identity => new Matrix3d { a = 1, d = 1 };
 		public static Matrix3d Displacement(Vector3d v) => new Matrix3d { a = 1, d = 1, tx = v.X, ty = v.Y };
 		public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center) =>
 			Displacement(center.GetAsVector()) * new Matrix3d { a = Math.Cos(angle), b = -Math.Sin(angle), c = Math.Sin(angle), d = Math.Cos(angle) } * Displacement(-center.GetAsVector());

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
-using System.Windows.Forms;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace bravera
@@ -71,15 +70,9 @@ namespace bravera
 
 	public static class FileDialogExt
 	{
-		static string Ask(FileDialog dialog, string filter)
-		{
-			if (Convert.ToInt32(Application.GetSystemVariable("FILEDIA")) == 0)
-				return AutoCAD.Interaction.GetString($"文件名({filter.Split('|')[0]}):");
-			dialog.Filter = filter;
-			return dialog.ShowDialog() == DialogResult.OK ? dialog.FileName : null;
-		}
-		public static string OpenFile(string filter) => Ask(new OpenFileDialog(), filter);
-		public static string SaveFile(string filter) => Ask(new SaveFileDialog(), filter);
+		static string Ask(string filter) => AutoCAD.Interaction.GetString($"文件名({filter.Split('|')[0]}):");
+		public static string OpenFile(string filter) => Ask(filter);
+		public static string SaveFile(string filter) => Ask(filter);
 	}
 
 	public static class InteractionX
