@@ -3,9 +3,9 @@ namespace bravera.Geometry
 	public struct Point3
 	{
 		public Point3(double x, double y, double z) { X = x; Y = y; Z = z; }
-		public double X { get; set; }
-		public double Y { get; set; }
-		public double Z { get; set; }
+		public double X;
+		public double Y;
+		public double Z;
 		public static implicit operator Point3(Point3d p) => new Point3(p.X, p.Y, p.Z);
 		public static explicit operator Point3d(Point3 p) => new Point3d(p.X, p.Y, p.Z);
 		public static Point3 operator +(Point3 p, Vector3 v) => new Point3(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
@@ -19,9 +19,9 @@ namespace bravera.Geometry
 	public struct Vector3
 	{
 		public Vector3(double x, double y, double z) { X = x; Y = y; Z = z; }
-		public double X { get; set; }
-		public double Y { get; set; }
-		public double Z { get; set; }
+		public double X;
+		public double Y;
+		public double Z;
 		public static Vector3 ZAxis => new Vector3(0, 0, 1);
 		public static Vector3 VectorBy(double angle, double length) => new Vector3(Math.Cos(angle) * length, Math.Sin(angle) * length, 0);
 		public static explicit operator Vector3(Vector3d v) => new Vector3(v.X, v.Y, v.Z);
@@ -35,7 +35,7 @@ namespace bravera.Geometry
 
 	public struct Matrix3
 	{
-		public double Angle { get; private set; }
+		public double Angle;
 		public static Matrix3 Rotation(double angle, Vector3 axis) => new Matrix3 { Angle = axis.Z < 0 ? -angle : angle };
 	}
 

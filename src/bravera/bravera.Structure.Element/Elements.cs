@@ -4,8 +4,8 @@ namespace bravera.Structure.Element
 {
 	public class TextStyle
 	{
-		public double Height { get; set; } = 2.5;
-		public double WidthFactor { get; set; } = 0.8;
+		public double Height = 2.5;
+		public double WidthFactor = 0.8;
 	}
 
 	public enum NoteAlignment { TopLeft, MiddleLeft, BottomLeft, TopCenter, MiddleCenter, BottomCenter, TopRight, MiddleRight, BottomRight }
@@ -32,7 +32,7 @@ namespace bravera.Structure.Element
 		public NoteAlignment Alignment { get; }
 		public double Height { get; }
 		public double Rotation { get; }
-		public double WidthFactor { get; set; } = 0.8;
+		public double WidthFactor = 0.8;
 		public Point3 TextLocation => Location + Vector3.VectorBy(Rotation, -Text.Length * Height * WidthFactor * ((int)Alignment / 3) / 2)
 			+ Vector3.VectorBy(Rotation + System.Math.PI / 2, -Height * (2 - (int)Alignment % 3) / 2);
 		public override Entity GetEntity() => new DBText { Position = (Point3d)TextLocation, Height = Height, Rotation = Rotation, WidthFactor = WidthFactor, TextString = Text };

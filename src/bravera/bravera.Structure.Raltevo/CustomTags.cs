@@ -6,20 +6,20 @@ namespace bravera.Structure.Raltevo
 	{
 		public NamedPoint() { }
 		public NamedPoint(string name, Point3 point) { Name = name; Point = point; }
-		public string Name { get; set; }
-		public Point3 Point { get; set; }
+		public string Name;
+		public Point3 Point;
 		public override string ToString() => $"{Name}{Point}";
 	}
 
 	public abstract class CustomTag
 	{
-		public string Name { get; set; } = "";
-		public Guid Guid { get; set; } = Guid.NewGuid();
-		public Point3 Anchor { get; set; }
-		public double RotationAngle { get; set; }
-		public string Layer { get; set; } = "0";
-		public string SubType { get; set; }
-		public List<IdHandle> Ids { get; set; } = new List<IdHandle>();
+		public string Name = "";
+		public Guid Guid = Guid.NewGuid();
+		public Point3 Anchor;
+		public double RotationAngle;
+		public string Layer = "0";
+		public string SubType;
+		public List<IdHandle> Ids = new List<IdHandle>();
 		[XmlIgnore] public bool IsAlive => Ids.Any(i => !i.ObjectId.IsNull);
 		[XmlIgnore] public bool IsValid => Ids.Count > 0 && Ids.All(i => !i.ObjectId.IsNull);
 		protected abstract IEnumerable<Entity> CreateEntities();
@@ -42,14 +42,14 @@ namespace bravera.Structure.Raltevo
 
 	public abstract class LeaderTag : CustomTag
 	{
-		public string TextAbove { get; set; }
-		public string TextBelow { get; set; }
-		public Point3 Position { get; set; }
-		public TextStyle Style { get; set; } = new TextStyle();
-		public double Scale { get; set; } = 1;
-		public bool NoLeader { get; set; }
-		public bool AlignTextAwayFromHorizontalCenter { get; set; }
-		public bool TreatTextAboveAsBlock { get; set; }
+		public string TextAbove;
+		public string TextBelow;
+		public Point3 Position;
+		public TextStyle Style = new TextStyle();
+		public double Scale = 1;
+		public bool NoLeader;
+		public bool AlignTextAwayFromHorizontalCenter;
+		public bool TreatTextAboveAsBlock;
 		protected double TextHeight => Style.Height * Scale;
 		string Above => TextAbove.IsNotEmpty() ? TextAbove : Name;
 
@@ -82,7 +82,7 @@ namespace bravera.Structure.Raltevo
 
 	public class SpotTag : LeaderTag
 	{
-		public double Diameter { get; set; }
+		public double Diameter;
 		protected override IEnumerable<Entity> CreateEntities()
 		{
 			var r = Diameter / 2 * Scale;
@@ -95,10 +95,10 @@ namespace bravera.Structure.Raltevo
 
 	public class BoundingBox : CustomTag
 	{
-		public double Width { get; set; }
-		public double Height { get; set; }
-		public int BoxIndex { get; set; }
-		public string DrawingNumber { get; set; }
+		public double Width;
+		public double Height;
+		public int BoxIndex;
+		public string DrawingNumber;
 		public Point3[] GetBorder() => new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) }
 			.Select(c => Anchor + Vector3.VectorBy(RotationAngle, c.Item1 * Width / 2) + Vector3.VectorBy(RotationAngle + Math.PI / 2, c.Item2 * Height / 2)).ToArray();
 		protected override IEnumerable<Entity> CreateEntities() =>
