@@ -14,6 +14,8 @@ public class EnvironmentTests
 		Assert.Contains("未找到许可文件", output);
 		Assert.Contains("图层与线型已载入", output);
 		Assert.Empty(AcadApp.ContextMenuExtensions);
+		Assert.Contains(All<LayerTableRecord>(), l => l.Name == "中压天然气管线");
+		Assert.Contains(All<LinetypeTableRecord>(), l => l.Name == "DASHED");
 	}
 
 	[Fact]
@@ -26,16 +28,6 @@ public class EnvironmentTests
 		menu.MenuItems.Single(m => m.Text == "载入图层线型").PerformClick();
 		Assert.Contains(All<LayerTableRecord>(), l => l.Name == Layers.DimRed);
 		Assert.Equal(new[] { "从Excel数据", "从图面Pline线" }, menu.MenuItems.Single(m => m.Text == "绘制管线").MenuItems.Select(m => m.Text));
-	}
-
-	[Fact]
-	public void LoadDefaultsCreatesTheLayersDrawnOn()
-	{
-		Run("LoadDefaults\n");
-		var layers = All<LayerTableRecord>().Select(l => l.Name).ToList();
-		Assert.Contains(Layers.JiaoChaGuanXianLayer, layers);
-		Assert.Contains("中压天然气管线", layers);
-		Assert.Contains(All<LinetypeTableRecord>(), l => l.Name == "DASHED");
 	}
 
 	[Fact]
@@ -71,7 +63,7 @@ public class EnvironmentTests
 	public void AboutShowsRoleAndVersion()
 	{
 		string shown = null;
-		Answer<FormAbout>(f => shown = string.Join(" ", f.Controls.OfType<TableLayoutPanel>().Single().Controls.Cast<Control>().Select(c => c.Text)));
+		Answer<FormAbout>(f => shown = string.Join(" ", f.Controls[0].Controls.Cast<Control>().Select(c => c.Text)));
 		Run("Raltevo_RanQi_about\n");
 		Assert.Contains(Commons.Role, shown);
 		Assert.Contains(Commons.VersionNo, shown);

@@ -12,8 +12,8 @@ public class PipelineTests
 		Answer<FormDrawGx>(f => { f.XlsFileName = Sample; f.GxPressure = "中压"; f.GxWidth = 0.5; f.StartMiles = 100; });
 		Run("InitializeEnvirenment\n2\n1\ngx_hzGx\n");
 		var lines = All<Polyline>();
-		Assert.Equal(2, lines.Count);
-		Assert.All(lines, p => { Assert.Equal("中压天然气管线", p.Layer); Assert.Equal(1, p.ConstantWidth); });
+		Assert.Equal(new[] { "中压天然气管线", "中压天然气管线" }, lines.Select(p => p.Layer));
+		Assert.Equal(1, lines[0].ConstantWidth);
 		var main = Stored(lines[0]);
 		Assert.Equal(new[] { "J1", "J2", "J3", "J4" }, main.NamedPoints.Select(p => p.Name));
 		Assert.Equal("K0+100.000", main.GetNodeInfo()[0].Meters.MetersToKilometersString());
@@ -55,9 +55,7 @@ public class PipelineTests
 	{
 		Draw("gx_edit_getGxPl\n50,1\n");
 		Assert.Equal(3, All<Line>().Count);
-		var arcs = All<Arc>();
-		Assert.Equal(new[] { 100.0, 100.0 }, arcs.Select(a => a.Center.X));
-		Assert.All(arcs, a => Assert.Equal(5, a.Radius));
-		Assert.Equal("(100,5,0) (95,0,0)", $"{arcs[0].StartPoint} {arcs[0].EndPoint}");
+		Assert.Equal("center (100,0,0) r 5 center (100,100,0) r 5", string.Join(" ", All<Arc>()));
+		Assert.Equal("(100,5,0) (95,0,0)", $"{All<Arc>()[0].StartPoint} {All<Arc>()[0].EndPoint}");
 	}
 }

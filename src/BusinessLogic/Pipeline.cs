@@ -5,8 +5,8 @@ namespace Raltevo.BusinessLogic
 		public const string Steel = "DN", PE = "De";
 		public PipeDiameter() { }
 		public PipeDiameter(string material, double diameter) { Material = material; Diameter = diameter; }
-		public string Material { get; set; }
-		public double Diameter { get; set; }
+		public string Material;
+		public double Diameter;
 		public bool IsValid() => Diameter > 0;
 		public override string ToString() => IsValid() ? $"{Material}{Diameter}" : "";
 	}
@@ -19,8 +19,8 @@ namespace Raltevo.BusinessLogic
 	[XmlInclude(typeof(ReducerNode))]
 	public class PipelineNode : CustomTag
 	{
-		public double Scale { get; set; } = 1;
-		public bool IsReversed { get; set; }
+		public double Scale = 1;
+		public bool IsReversed;
 		[XmlIgnore] public bool IsTransit => Name == Blocks.Transition;
 		[XmlIgnore] public virtual bool IsSegmentNode => IsTransit;
 		protected override IEnumerable<Entity> CreateEntities() => new[]
@@ -31,8 +31,8 @@ namespace Raltevo.BusinessLogic
 
 	public class ReducerNode : PipelineNode
 	{
-		public PipeDiameter InletDN { get; set; } = new PipeDiameter();
-		public PipeDiameter OutletDN { get; set; } = new PipeDiameter();
+		public PipeDiameter InletDN = new PipeDiameter();
+		public PipeDiameter OutletDN = new PipeDiameter();
 		public override bool IsSegmentNode => true;
 	}
 
@@ -56,12 +56,12 @@ namespace Raltevo.BusinessLogic
 
 	public class NodeInfo : NamedPoint
 	{
-		public double Meters { get; set; }
-		public double Angle { get; set; }
+		public double Meters;
+		public double Angle;
 		public string AngleDmsString => Angle.RadianToDmsString();
-		public bool IsFirst { get; set; }
-		public bool IsLast { get; set; }
-		public int RawIndex { get; set; }
+		public bool IsFirst;
+		public bool IsLast;
+		public int RawIndex;
 		public Dictionary<string, string> GetDictionary(Dictionary<string, string> extra) => new Dictionary<string, string>
 		{
 			["序号"] = $"{RawIndex + 1}",

@@ -1,5 +1,4 @@
-// Stand-in for AutoCAD (not the real product): application, document, editor (the command line read from
-// standard input), system variables, menus and palettes, as far as the plug-in calls them.
+// Stand-in for AutoCAD (not the real product): application, document, editor reading standard input, menus, palettes.
 using System.Globalization;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.EditorInput;

@@ -1,5 +1,4 @@
-// Stand-in for AutoCAD (not the real product): the drawing database. Objects are live: a transaction hands
-// them out as they are. ReadDwgFile reads the stand-in's drawing text, not real DWG.
+// Stand-in for AutoCAD (not the real product): the drawing database; ReadDwgFile reads the stand-in's drawing text.
 using System.Collections;
 using System.Globalization;
 using System.IO;

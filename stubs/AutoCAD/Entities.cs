@@ -1,5 +1,4 @@
-// Stand-in for AutoCAD (not the real product): the entities the plug-in draws, with AutoCAD's curve math
-// (parameters, distances, closest points) over straight segments; arcs and circles as fine polygons.
+// Stand-in for AutoCAD (not the real product): the entities the plug-in draws, with curve math over polygons.
 namespace Autodesk.AutoCAD.DatabaseServices
 {
 	public struct Extents3d { public Point3d MinPoint, MaxPoint; }

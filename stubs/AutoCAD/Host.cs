@@ -1,6 +1,4 @@
-// Stand-in for AutoCAD (not the real product): the console host acad.exe. It loads a plug-in, starts its
-// IExtensionApplication classes, runs typed commands (prompts read the following lines), and at the end of
-// input terminates them. LIST prints every entity; CTAB name switches the current space.
+// Stand-in for AutoCAD (not the real product): the console host acad.exe, running typed commands on one drawing.
 global using System;
 global using System.Collections.Generic;
 global using System.Linq;

@@ -1,5 +1,4 @@
-// Replacement for Npoi.Mapper (not served by the package registry): Mapper.Put and Mapper.Save write
-// objects as rows of an .xlsx sheet through NPOI, one column a public property, headers first.
+// Replacement for Npoi.Mapper (not served by the package registry): writes objects as .xlsx rows through NPOI.
 using System.ComponentModel;
 using System.Reflection;
 using System.IO;
@@ -13,8 +12,6 @@ namespace Npoi.Mapper
 
 		public void Put<T>(IEnumerable<T> objects, string sheetName, bool overwrite = true)
 		{
-			var index = workbook.GetSheetIndex(sheetName);
-			if (index >= 0 && overwrite) workbook.RemoveSheetAt(index);
 			var sheet = workbook.CreateSheet(sheetName);
 			var properties = typeof(T).GetProperties().Where(p => p.GetCustomAttribute<BrowsableAttribute>()?.Browsable != false).ToArray();
 			var header = sheet.CreateRow(0);

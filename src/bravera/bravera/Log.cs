@@ -10,7 +10,6 @@ namespace bravera
 		static StreamWriter file;
 		public static void OpenFile(string path)
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(path));
 			file = new StreamWriter(path, true) { AutoFlush = true };
 		}
 		public static void CloseFile() { file?.Dispose(); file = null; }
@@ -22,7 +21,7 @@ namespace bravera
 		public static void ListProperties(object o) => WriteLine(o.RefelectionInfo());
 		public static string RefelectionInfo(this object o) => string.Join(Environment.NewLine, o.GetType().GetProperties()
 			.Where(p => p.GetIndexParameters().Length == 0)
-			.Select(p => { try { return $"{p.Name}: {p.GetValue(o)}"; } catch (Exception e) { return $"{p.Name}: <{e.InnerException?.Message}>"; } }));
+			.Select(p => $"{p.Name}: {p.GetValue(o)}"));
 	}
 
 	public static class TimingExt
