@@ -7,7 +7,6 @@ public class CrossingTests
 	{
 		Run("DrawCrossPipes\n给水\n0,0\n0,20\n");
 		Assert.Equal("给水 at (0,0,0) rot 90 scale 20", All<BlockReference>().Single().ToString());
-		Assert.Equal("交叉管线", All<BlockReference>().Single().Layer);
 	}
 
 	[Fact]

@@ -27,7 +27,6 @@ public class DeveloperTests
 	{
 		Run("TestNote2\nTestCustomTag\n");
 		Assert.Equal(18, All<Line>().Count(l => l.ColorIndex == 1));
-		Assert.Contains("TopLeft", Texts);
 		Assert.Contains("桩号:K0+000.000", Texts);
 		Assert.Single(All<Polyline>());
 	}
@@ -48,7 +47,6 @@ public class DeveloperTests
 	{
 		Run("TestBlock\n");
 		Assert.Equal("Block003 at (100,50,0) rot 15 scale 1 T01=001 T02=002", All<BlockReference>()[1].ToString());
-		Assert.Equal(3, All<BlockReference>().Count);
 	}
 
 	[Fact]

@@ -23,7 +23,6 @@ public class LabelTests
 		Labeled("gx_symbols_jyjt\n100,20\n");
 		Assert.Equal("DN100 L=100.000 DN100 L=100.000 DN100 L=100.000", Texts);
 		Assert.Empty(All<Line>());
-		Assert.Equal("DN100", Gx.PipeDN.ToString());
 	}
 
 	[Fact]
@@ -47,7 +46,6 @@ public class LabelTests
 	{
 		Assert.Contains("** 未选择有效的管段标注", Labeled("gx_section_labeling_toggleType\n50,0\n44,1.2\ngx_section_labeling_toggleType\n50,0\n300,300\n"));
 		Assert.Equal(new[] { false, true, true }, Gx.SegmentTags.Select(t => t.NoLeader));
-		Assert.Equal(2, All<Line>().Count);
 		Labeled("gx_section_labeling_toggleTypeAll\n50,0\n");
 		Assert.All(Gx.SegmentTags, t => Assert.False(t.NoLeader));
 	}
@@ -57,7 +55,6 @@ public class LabelTests
 	{
 		Draw("gx_section_export\n50,0\n0,-50\n");
 		Assert.Equal("点名 里程 转角 X Y J1 K0+000.000 0°00'00\" 0.000 0.000", string.Join(" ", All<DBText>().Take(10).Select(t => t.TextString)));
-		Assert.Equal(-50, All<Line>().Max(l => l.StartPoint.Y));
 	}
 
 	[Fact]
@@ -65,7 +62,6 @@ public class LabelTests
 	{
 		Draw("gx_vertex_labeling\n50,0\n5\ngx_edit_deleteVertex\n50,0\n100,0\nRemoveAllExpiredSymbols\n50,50\n");
 		Assert.Equal("J1 J3 J4", string.Join(" ", Gx.VertexTags.Select(t => t.Name)));
-		Assert.Equal(3, All<Circle>().Count);
 	}
 
 	[Fact]

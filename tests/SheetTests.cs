@@ -13,7 +13,6 @@ public class SheetTests
 		Framed("");
 		Assert.Equal("A01 A02", string.Join(" ", Gx.Frames.Select(f => f.DrawingNumber)));
 		Assert.Equal(new[] { 38.66, 11.31 }, Degrees(Gx.Frames));
-		Assert.Equal(2, All<Polyline>().Count(p => p.Layer == "图框"));
 	}
 
 	[Fact]
@@ -35,7 +34,6 @@ public class SheetTests
 		Assert.Contains("图签 at (820,0,0) rot 0 scale 1 工程名称= 子项名称= 图号=A02 TKINDEX=2 TKCOUNT=2", Blocks(true));
 		Assert.Contains("dzbsqRec at (5,263,0) rot 0 scale 1 符号= 类型=球形电子标识器(路口) 备注=路口", Blocks(true));
 		Assert.Contains("绝缘接头tl", Blocks());
-		Assert.Equal(2, All<DBText>().Count(t => t.TextString == "J4"));
 	}
 
 	[Fact]

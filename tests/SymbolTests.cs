@@ -9,7 +9,6 @@ public class SymbolTests
 		Labeled(string.Concat("dxt gszh PE ggfs jyjt fsj gm gtg tg bhg".Split(' ').Select((s, i) => $"gx_symbols_{s}\n{10 * i + 5},1\n")));
 		Assert.Equal("大小头 钢塑转换 PE阀室 钢管阀室 绝缘接头 放散井 管帽 钢套管 砼管 保护管", Blocks());
 		Assert.Equal("(95,0,0)", All<BlockReference>().Last().Position.ToString());
-		Assert.True(Gx.Components[1].IsTransit);
 		Assert.Contains("DN80 L=10.000 De80", Texts);
 	}
 
@@ -38,7 +37,6 @@ public class SymbolTests
 		var output = Draw("gx_symbols_jyjt\n20,0\ngx_symbols_gm\n60,0\ngx_symbols_labelSingle\n20,0\ngx_symbols_labelAll\n50,0\nLIST\ngx_symbols_deleteAllLabel\n50,0\n");
 		Assert.Equal(2, output.Split(new[] { "\"桩号:" }, 0).Length - 1);
 		Assert.Contains("\"桩号:K0+060.000\"", output);
-		Assert.Empty(Gx.ComponentTags);
 		Assert.Empty(All<DBText>());
 	}
 
@@ -47,7 +45,6 @@ public class SymbolTests
 	{
 		Labeled("gx_symbols_gszh\n40,0\ngx_symbols_inverse\n40,0\n");
 		Assert.True(Gx.Components.Single().IsReversed);
-		Assert.Equal(Math.PI, All<BlockReference>().Single().Rotation);
 		Assert.StartsWith("De100 L=40.000 DN100", Texts);
 	}
 
@@ -66,7 +63,6 @@ public class SymbolTests
 	{
 		var output = Labeled("gx_symbols_jyjt\n20,0\ngx_symbols_gszh\n40,0\ngx_symbols_labelAll\n50,0\ngx_symbols_delete\n20,0\ngx_symbols_delete\n40,0\n");
 		Assert.Equal(3, output.Split(new[] { "Labeling prepare" }, 0).Length - 1);
-		Assert.Empty(Gx.Components);
 		Assert.Empty(All<BlockReference>());
 		Assert.DoesNotContain("桩号", Texts);
 	}

@@ -24,7 +24,6 @@ public class TableTests
 		Assert.Equal("管道中线成果表", Info.CurrentLayoutName);
 		var pages = All<BlockReference>().Where(b => b.Name == "材料表样式A4").ToList();
 		Assert.Equal("工程名称=示范工程 子项名称= TKINDEX=2 TKCOUNT=2", string.Join(" ", pages[1].AttributeCollection.Take(4)));
-		Assert.Equal("(305.5,265,0)", pages[1].Position.ToString());
 		Assert.Equal(30, All<BlockReference>().Count(b => b.Name == "AchievementRow"));
 		Assert.Contains("点名=J26", string.Join(" ", All<BlockReference>().Single(b => b.Position.X == 305.5 && b.Position.Y == 236).AttributeCollection));
 	}

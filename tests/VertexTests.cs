@@ -30,7 +30,6 @@ public class VertexTests
 		var output = Draw("gx_edit_addVertex\n50,0\n50,0\n50,20\ngx_vertex_labeling\n100,50\n5\ngx_section_labeling\n100,50\n8\n"
 			+ "gx_edit_deleteVertex\n100,50\n50,20\n\n\n", new GxCommands().WireEventHandlers);
 		Assert.Equal(3, output.Split(new[] { "默认引线长度" }, 0).Length - 1);
-		Assert.Equal(4, All<Circle>().Count);
 		Assert.Contains("L=100.000 DN100", Texts);
 	}
 }

@@ -8,55 +8,54 @@ using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 
-namespace Autodesk.AutoCAD
+namespace Autodesk.AutoCAD;
+
+public static class Host
 {
-	public static class Host
+	[STAThread]
+	public static int Main(string[] args)
 	{
-		[STAThread]
-		public static int Main(string[] args)
+		if (args.Length != 1) { Console.WriteLine("usage: mono acad.exe Plugin.dll < commands"); return 2; }
+		var plugin = Assembly.LoadFrom(args[0]);
+		if (Application.DocumentManager.MdiActiveDocument == null) Application.DocumentManager.Add(null);
+		var apps = plugin.GetTypes().Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract)
+			.Select(t => (IExtensionApplication)Activator.CreateInstance(t)).ToList();
+		apps.ForEach(a => a.Initialize());
+		var commands = Commands(plugin);
+		var instances = new Dictionary<Type, object>();
+		string line;
+		while ((line = Console.In.ReadLine()) != null)
 		{
-			if (args.Length != 1) { Console.WriteLine("usage: mono acad.exe Plugin.dll < commands"); return 2; }
-			var plugin = Assembly.LoadFrom(args[0]);
-			if (Application.DocumentManager.MdiActiveDocument == null) Application.DocumentManager.Add(null);
-			var apps = plugin.GetTypes().Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract)
-				.Select(t => (IExtensionApplication)Activator.CreateInstance(t)).ToList();
-			apps.ForEach(a => a.Initialize());
-			var commands = Commands(plugin);
-			var instances = new Dictionary<Type, object>();
-			string line;
-			while ((line = Console.In.ReadLine()) != null)
+			var words = line.Trim().Split(new[] { ' ' }, 2);
+			if (words[0].Length == 0) continue;
+			Console.WriteLine("Command: " + line.Trim());
+			try
 			{
-				var words = line.Trim().Split(new[] { ' ' }, 2);
-				if (words[0].Length == 0) continue;
-				Console.WriteLine("Command: " + line.Trim());
-				try
-				{
-					if (words[0].ToUpper() == "LIST") List(Application.DocumentManager.MdiActiveDocument.Database);
-					else if (words[0].ToUpper() == "CTAB") Application.SetSystemVariable("CTAB", words[1]);
-					else if (commands.TryGetValue(words[0], out var m))
-						m.Invoke(m.IsStatic ? null : instances.TryGetValue(m.DeclaringType, out var o) ? o
-							: instances[m.DeclaringType] = Activator.CreateInstance(m.DeclaringType), null);
-					else Console.WriteLine($"未知命令\"{words[0]}\"。");
-				}
-				catch (System.Exception e) { Console.WriteLine($"; error: {(e.InnerException ?? e).Message}"); }
+				if (words[0].ToUpper() == "LIST") List(Application.DocumentManager.MdiActiveDocument.Database);
+				else if (words[0].ToUpper() == "CTAB") Application.SetSystemVariable("CTAB", words[1]);
+				else if (commands.TryGetValue(words[0], out var m))
+					m.Invoke(m.IsStatic ? null : instances.TryGetValue(m.DeclaringType, out var o) ? o
+						: instances[m.DeclaringType] = Activator.CreateInstance(m.DeclaringType), null);
+				else Console.WriteLine($"未知命令\"{words[0]}\"。");
 			}
-			apps.ForEach(a => a.Terminate());
-			return 0;
+			catch (System.Exception e) { Console.WriteLine($"; error: {(e.InnerException ?? e).Message}"); }
 		}
+		apps.ForEach(a => a.Terminate());
+		return 0;
+	}
 
-		public static Dictionary<string, MethodInfo> Commands(Assembly plugin) => plugin.GetCustomAttributes<CommandClassAttribute>()
-			.SelectMany(c => c.Type.GetMethods())
-			.SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>().Select(a => (a.GlobalName, m)))
-			.ToDictionary(x => x.GlobalName, x => x.m, StringComparer.OrdinalIgnoreCase);
+	public static Dictionary<string, MethodInfo> Commands(Assembly plugin) => plugin.GetCustomAttributes<CommandClassAttribute>()
+		.SelectMany(c => c.Type.GetMethods())
+		.SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>().Select(a => (a.GlobalName, m)))
+		.ToDictionary(x => x.GlobalName, x => x.m, StringComparer.OrdinalIgnoreCase);
 
-		public static void List(Database db)
+	public static void List(Database db)
+	{
+		foreach (var e in db.Objects.OfType<Entity>().Where(e => db.GetObjectId(false, e.OwnerId.Handle, 0) == e.OwnerId))
 		{
-			foreach (var e in db.Objects.OfType<Entity>().Where(e => db.GetObjectId(false, e.OwnerId.Handle, 0) == e.OwnerId))
-			{
-				var space = (BlockTableRecord)e.OwnerId.GetObject(OpenMode.ForRead);
-				if (space.LayoutId.IsNull) continue;
-				Console.WriteLine($"{e.Handle} {e.GetType().Name} layer={e.Layer} space={((Layout)space.LayoutId.GetObject(OpenMode.ForRead)).LayoutName} {e}");
-			}
+			var space = (BlockTableRecord)e.OwnerId.GetObject(OpenMode.ForRead);
+			if (space.LayoutId.IsNull) continue;
+			Console.WriteLine($"{e.Handle} {e.GetType().Name} layer={e.Layer} space={((Layout)space.LayoutId.GetObject(OpenMode.ForRead)).LayoutName} {e}");
 		}
 	}
 }
