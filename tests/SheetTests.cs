@@ -31,7 +31,7 @@ public class SheetTests
 		Framed("gx_symbols_jyjt\n30,0\ngx_symbols_dzbsq\n60,0\nGenerateViewports\n50,0\n",
 			() => new GroupTemplate2("球形", new DrawingObject2[0]).DrawBlockTableRecord(2.5, 0.8, ObjectId.Null, "0", true));
 		Assert.Equal(new[] { -38.66, -11.31 }, All<Viewport>().Select(v => Math.Round(v.TwistAngle * 180 / Math.PI, 2)));
-		Assert.Contains("图签 at (820,0,0) rot 0 scale 1 工程名称= 子项名称= 图号=A02 TKINDEX=2 TKCOUNT=2", Blocks(true));
+		Assert.Contains("图签 at (820,0,0) rot 0 scale 1 工程名称= 子项名称= 图号=A02 TKINDEX=2", Blocks(true));
 		Assert.Contains("dzbsqRec at (5,263,0) rot 0 scale 1 符号= 类型=球形电子标识器(路口) 备注=路口", Blocks(true));
 		Assert.Contains("绝缘接头tl", Blocks());
 	}

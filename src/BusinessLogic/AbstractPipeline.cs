@@ -162,8 +162,8 @@ public abstract class AbstractPipeline
 	{
 		var pl = Pline;
 		var last = NamedPoints.Count - 1;
-		double Turn(int i) => Math.IEEERemainder((Points[i + 1] - Points[i]).GetNormal().Map(v => Math.Atan2(v.Y, v.X))
-			- (Points[i] - Points[i - 1]).GetNormal().Map(v => Math.Atan2(v.Y, v.X)), 2 * Math.PI);
+		double Dir(int i) => Math.Atan2(Points[i + 1].Y - Points[i].Y, Points[i + 1].X - Points[i].X);
+		double Turn(int i) => Math.IEEERemainder(Dir(i) - Dir(i - 1), 2 * Math.PI);
 		return NamedPoints.Select((p, i) => new NodeInfo
 		{
 			Name = p.Name, Point = p.Point, Meters = Meters(pl.GetDistanceAtParameter(i)),

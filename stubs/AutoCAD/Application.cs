@@ -144,8 +144,7 @@ namespace Autodesk.AutoCAD.EditorInput
 		public PromptResult<ObjectId[]> GetSelection(string prompt) => Ask<PromptResult<ObjectId[]>>(prompt, r =>
 		{
 			var c = r.StringResult.Split(' ').Select(ParsePoint).ToArray();
-			if (c.Length != 2) throw new FormatException();
-			bool In(Point3d p) => (p.X - c[0].X) * (p.X - c[1].X) <= 0 && (p.Y - c[0].Y) * (p.Y - c[1].Y) <= 0;
+				bool In(Point3d p) => (p.X - c[0].X) * (p.X - c[1].X) <= 0 && (p.Y - c[0].Y) * (p.Y - c[1].Y) <= 0;
 			r.Value = CurrentSpace.Where(e => In(e.GeometricExtents.MinPoint) && In(e.GeometricExtents.MaxPoint)).Select(e => e.ObjectId).ToArray();
 		});
 	}

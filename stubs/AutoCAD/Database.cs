@@ -5,7 +5,7 @@ using System.IO;
 
 namespace Autodesk.AutoCAD.DatabaseServices;
 
-public enum OpenMode { ForRead, ForWrite, ForNotify }
+public enum OpenMode { ForRead, ForWrite }
 
 public struct Handle
 {
@@ -21,9 +21,7 @@ public struct ObjectId
 	public static ObjectId Null => new ObjectId();
 	public bool IsNull => Obj == null;
 	public bool IsErased => Obj?.IsErased ?? true;
-	public bool IsValid => Obj != null;
 	public Handle Handle => Obj?.Handle ?? new Handle();
-	public Database Database => Obj?.Database;
 	public DBObject GetObject(OpenMode mode) => Obj;
 	public override bool Equals(object o) => o is ObjectId id && id.Obj == Obj;
 	public override int GetHashCode() => Obj?.GetHashCode() ?? 0;
@@ -32,7 +30,7 @@ public struct ObjectId
 	public override string ToString() => $"({Handle})";
 }
 
-public class DBObject : IDisposable
+public class DBObject
 {
 	public ObjectId ObjectId => new ObjectId(this);
 	public Handle Handle;
@@ -41,7 +39,6 @@ public class DBObject : IDisposable
 	public bool IsErased;
 	public void Erase() => IsErased = true;
 	public virtual DBObject Clone() => ((DBObject)MemberwiseClone()).With(o => (o.Database, o.IsErased) = (null, false));
-	public void Dispose() { }
 }
 
 public class DBObjectCollection : List<DBObject> { }

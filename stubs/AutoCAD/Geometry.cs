@@ -27,7 +27,6 @@ public struct Vector3d
 	public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 	public static Vector3d ZAxis => new Vector3d(0, 0, 1);
 	public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-	public Vector3d GetNormal() => this * (1 / Length);
 	public double DotProduct(Vector3d v) => X * v.X + Y * v.Y + Z * v.Z;
 	public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
 	public static Vector3d operator -(Vector3d a, Vector3d b) => a + -b;

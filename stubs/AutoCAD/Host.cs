@@ -15,7 +15,6 @@ public static class Host
 	[STAThread]
 	public static int Main(string[] args)
 	{
-		if (args.Length != 1) { Console.WriteLine("usage: mono acad.exe Plugin.dll < commands"); return 2; }
 		var plugin = Assembly.LoadFrom(args[0]);
 		if (Application.DocumentManager.MdiActiveDocument == null) Application.DocumentManager.Add(null);
 		var apps = plugin.GetTypes().Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract)
@@ -51,11 +50,7 @@ public static class Host
 
 	public static void List(Database db)
 	{
-		foreach (var e in db.Objects.OfType<Entity>().Where(e => db.GetObjectId(false, e.OwnerId.Handle, 0) == e.OwnerId))
-		{
-			var space = (BlockTableRecord)e.OwnerId.GetObject(OpenMode.ForRead);
-			if (space.LayoutId.IsNull) continue;
-			Console.WriteLine($"{e.Handle} {e.GetType().Name} layer={e.Layer} space={((Layout)space.LayoutId.GetObject(OpenMode.ForRead)).LayoutName} {e}");
-		}
+		foreach (var e in db.Objects.OfType<Entity>().Where(e => e.OwnerId.Obj is BlockTableRecord b && !b.IsErased && !b.LayoutId.IsNull))
+			Console.WriteLine($"{e.Handle} {e.GetType().Name} layer={e.Layer} space={((Layout)((BlockTableRecord)e.OwnerId.Obj).LayoutId.Obj).LayoutName} {e}");
 	}
 }

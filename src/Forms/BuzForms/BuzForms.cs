@@ -101,12 +101,10 @@ public class FormSetCrossPipeProps : FieldForm
 {
 	public FormSetCrossPipeProps(List<JcgxCountData> data, RanQiGuanXian gx, Document doc) : base("交叉管线属性")
 	{
-		Width = 720;
 		Grid(data, "管径", "埋深", "权属单位", "备注");
-		var export = new Button { Text = "导出Excel" };
+		var export = new Button { Text = "导出Excel", Dock = DockStyle.Top };
 		export.Click += (s, e) => data.ExportDataToExcel("交叉管线");
 		Controls.Add(export);
-		export.Dock = DockStyle.Top;
 		FormClosed += (s, e) => { if (DialogResult == DialogResult.OK) gx.CrossPipes = data; };
 	}
 }
