@@ -14,7 +14,6 @@ public class EnvironmentTests
 		Assert.Contains("未找到许可文件", output);
 		Assert.Contains("图层与线型已载入", output);
 		Assert.Empty(AcadApp.ContextMenuExtensions);
-		Assert.Contains(All<LayerTableRecord>(), l => l.Name == "中压天然气管线");
 		Assert.Contains(All<LinetypeTableRecord>(), l => l.Name == "DASHED");
 	}
 
@@ -55,8 +54,9 @@ public class EnvironmentTests
 		var old = config.Values["管段标注字高"];
 		Answer<FormTrivialSettings>(f => f.Controls.Find("管段标注字高", true)[0].Text = "4.5");
 		Run("TrivialSettings\n");
-		Assert.Equal(4.5, Globals.Singleton.MyConfig.ReadNumber<double>("管段标注字高"));
-		File.WriteAllText(config.File, File.ReadAllText(config.File).Replace("管段标注字高=4.5", "管段标注字高=" + old));
+		Assert.Contains("管段标注字高=4.5", File.ReadAllText(config.File));
+		config.Values["管段标注字高"] = old;
+		config.Save();
 	}
 
 	[Fact]

@@ -11,7 +11,6 @@ public class FieldForm : Form
 		Text = title;
 		Width = 460;
 		Height = 360;
-		StartPosition = FormStartPosition.CenterScreen;
 		var ok = new Button { Text = "确定", DialogResult = DialogResult.OK };
 		var cancel = new Button { Text = "取消", DialogResult = DialogResult.Cancel };
 		var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 36, FlowDirection = FlowDirection.RightToLeft };

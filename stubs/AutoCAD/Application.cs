@@ -7,7 +7,6 @@ namespace Autodesk.AutoCAD.Runtime
 {
 	public interface IExtensionApplication { void Initialize(); void Terminate(); }
 
-	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
 	public class CommandClassAttribute : Attribute
 	{
 		public readonly Type Type;
@@ -169,7 +168,7 @@ namespace Autodesk.AutoCAD.Windows
 
 	public class PaletteSet
 	{
-		readonly Form window = new Form { Width = 420, Height = 480 };
+		readonly Form window = new Form();
 		public PaletteSet(string name) { window.Text = name; }
 		public void Add(string name, Control control) { control.Dock = DockStyle.Fill; window.Controls.Add(control); }
 		public bool Visible { set { if (value) window.ShowDialog(); } }

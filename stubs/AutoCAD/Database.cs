@@ -124,7 +124,8 @@ public class Database : IDisposable
 	public ObjectId LayoutDictionaryId { get; }
 	public ObjectId CurrentSpaceId { get; internal set; }
 	public Dictionary<string, string> NamedObjectsDictionary { get; } = new Dictionary<string, string>();
-	public TransactionManager TransactionManager => new TransactionManager();
+	public Database TransactionManager => this;
+	public Transaction StartTransaction() => new Transaction();
 	public IEnumerable<DBObject> Objects => objects.Values.Where(o => !o.IsErased);
 
 	internal ObjectId Add(DBObject o)
@@ -171,11 +172,6 @@ public class Database : IDisposable
 	}
 
 	public void Dispose() { }
-}
-
-public class TransactionManager
-{
-	public Transaction StartTransaction() => new Transaction();
 }
 
 public class Transaction : IDisposable
