@@ -16,10 +16,10 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Application;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Drives the plug-in as acad.exe does: a fresh drawing, the typed lines as standard input, the printout returned.
+// Runs acad.exe's Main on a fresh drawing with the typed lines as standard input; returns the printout.
 static class Acad
 {
-	static readonly List<Timer> timers = new List<Timer>();
+	static readonly List<Timer> timers = new();
 	public static string Run(string input, Action setup = null)
 	{
 		AcadApp.DocumentManager.Add(null);
@@ -45,7 +45,7 @@ static class Acad
 	public static void Pipeline(params (double X, double Y)[] points) =>
 		new RanQiGuanXian(points.Select((p, i) => new NamedPoint($"J{i + 1}", new Point3(p.X, p.Y, 0))).ToList(), "中压天然气管线", 1, 0, null);
 
-	// Answers each dialog of that type that opens during the next run: fills it, then presses OK (or the given button).
+	// Fills each dialog of that type opening in the next run and presses OK (or the given button).
 	public static void Answer<T>(Action<T> fill, DialogResult button = DialogResult.OK) where T : Form
 	{
 		var timer = new Timer { Interval = 50 };

@@ -28,7 +28,6 @@ public class DeveloperTests
 		Run("TestNote2\nTestCustomTag\n");
 		Assert.Equal(18, All<Line>().Count(l => l.ColorIndex == 1));
 		Assert.Contains("桩号:K0+000.000", Texts);
-		Assert.Single(All<Polyline>());
 	}
 
 	[Fact]

@@ -2,7 +2,7 @@ using bravera.Structure.Element;
 
 public class SheetTests
 {
-	// Frames of 200 x 125 (scale 0.5) along the 300 long pipeline: A01 turned to (0,0)-(100,80), A02 to (100,80)-(200,100).
+	// Scale 0.5: frames A01 and A02 of 200 x 125.
 	static string Framed(string input, Action setup = null) => Labeled("InitializeEnvirenment\n0.5\n1\nGenerateFrames\n50,0\nA01\n" + input, setup: setup);
 	static double[] Degrees<T>(System.Collections.Generic.IEnumerable<T> tags) where T : bravera.Structure.Raltevo.CustomTag =>
 		tags.Select(t => Math.Round(t.RotationAngle * 180 / Math.PI, 2)).ToArray();

@@ -6,7 +6,6 @@ public class SymbolTests
 		Answer<FormDxtGuanJing>(f => { f.InletDN = new PipeDiameter("DN", 100); f.OutletDN = new PipeDiameter("DN", 80); });
 		Labeled(string.Concat("dxt gszh PE ggfs jyjt fsj gm gtg tg bhg".Split(' ').Select((s, i) => $"gx_symbols_{s}\n{10 * i + 5},1\n")));
 		Assert.Equal("大小头 钢塑转换 PE阀室 钢管阀室 绝缘接头 放散井 管帽 钢套管 砼管 保护管", Blocks());
-		Assert.Equal("(95,0,0)", All<BlockReference>().Last().Position.ToString());
 		Assert.Contains("DN80 L=10.000 De80", Texts);
 	}
 

@@ -25,7 +25,7 @@ public class TableTests
 		var pages = All<BlockReference>().Where(b => b.Name == "材料表样式A4").ToList();
 		Assert.Equal("工程名称=示范工程 子项名称= TKINDEX=2 TKCOUNT=2", string.Join(" ", pages[1].AttributeCollection.Take(4)));
 		Assert.Equal(30, All<BlockReference>().Count(b => b.Name == "AchievementRow"));
-		Assert.Contains("点名=J26", string.Join(" ", All<BlockReference>().Single(b => b.Position.X == 305.5 && b.Position.Y == 236).AttributeCollection));
+		Assert.Contains("(305.5,236,0) rot 0 scale 1 序号=26", Blocks(true));
 	}
 
 	[Fact]

@@ -7,17 +7,17 @@ namespace Raltevo.BusinessLogic;
 public abstract class AbstractPipeline
 {
 	public string Handle { get; set; }
-	public List<NamedPoint> NamedPoints { get; set; } = new List<NamedPoint>();
-	public List<NamedPoint> BifurcationPoints { get; set; } = new List<NamedPoint>();
+	public List<NamedPoint> NamedPoints { get; set; } = new();
+	public List<NamedPoint> BifurcationPoints { get; set; } = new();
 	public string Layer { get; set; }
 	public double LineWeight { get; set; }
 	public double StartMeters { get; set; }
 	public string PointNamePrefix { get; set; }
-	public PipeDiameter PipeDN { get; set; } = new PipeDiameter();
-	public List<PipelineNode> Components { get; set; } = new List<PipelineNode>();
-	public List<BoundingBox> Frames { get; set; } = new List<BoundingBox>();
-	public List<JcgxCountData> CrossPipes { get; set; } = new List<JcgxCountData>();
-	public List<SimpleLeaderTag> CrossPipeTags { get; set; } = new List<SimpleLeaderTag>();
+	public PipeDiameter PipeDN { get; set; } = new();
+	public List<PipelineNode> Components { get; set; } = new();
+	public List<BoundingBox> Frames { get; set; } = new();
+	public List<JcgxCountData> CrossPipes { get; set; } = new();
+	public List<SimpleLeaderTag> CrossPipeTags { get; set; } = new();
 
 	[XmlIgnore] public List<Point3d> Points => NamedPoints.Select(p => (Point3d)p.Point).ToList();
 	[XmlIgnore] public Config Config => Globals.Singleton.MyConfig;

@@ -31,8 +31,8 @@ public class PipelineNode : CustomTag
 
 public class ReducerNode : PipelineNode
 {
-	public PipeDiameter InletDN = new PipeDiameter();
-	public PipeDiameter OutletDN = new PipeDiameter();
+	public PipeDiameter InletDN = new();
+	public PipeDiameter OutletDN = new();
 	public override bool IsSegmentNode => true;
 }
 

@@ -26,7 +26,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 	public class Document
 	{
-		public readonly Database Database = new Database();
+		public readonly Database Database = new();
 		public readonly Editor Editor;
 		public Document() { Editor = new Editor(this); }
 	}
@@ -41,8 +41,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
 	{
 		static readonly Dictionary<string, object> variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
 		{ ["OSMODE"] = 4133, ["PICKBOX"] = 5.0 };
-		public static readonly DocumentCollection DocumentManager = new DocumentCollection();
-		public static readonly List<Windows.ContextMenuExtension> ContextMenuExtensions = new List<Windows.ContextMenuExtension>();
+		public static readonly DocumentCollection DocumentManager = new();
+		public static readonly List<Windows.ContextMenuExtension> ContextMenuExtensions = new();
 		public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;
 		static Database Db => DocumentManager.MdiActiveDocument.Database;
 		static DBDictionary Layouts => Db.Dictionary(Db.LayoutDictionaryId);
@@ -64,7 +64,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 	public class LayoutManager
 	{
-		public static readonly LayoutManager Current = new LayoutManager();
+		public static readonly LayoutManager Current = new();
 		static Database Db => Application.DocumentManager.MdiActiveDocument.Database;
 		public ObjectId CreateLayout(string name)
 		{
@@ -79,7 +79,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-	public enum PromptStatus { OK, Cancel, None }
+	public enum PromptStatus { OK, Cancel }
 	public class PromptResult
 	{
 		public PromptStatus Status;
@@ -105,7 +105,6 @@ namespace Autodesk.AutoCAD.EditorInput
 		public void WriteMessage(string message) => Console.WriteLine(message);
 		public void SetCurrentView(ViewTableRecord v) => Console.WriteLine($"view: center ({v.CenterPoint.X:0.###},{v.CenterPoint.Y:0.###}) {v.Width:0.###}x{v.Height:0.###}");
 
-		// Prints the prompt and reads the answer; an empty line cancels, text that doesn't parse is refused.
 		static T Ask<T>(string prompt, Action<T> parse) where T : PromptResult, new()
 		{
 			Console.Write(prompt.TrimStart('\n') + " ");
@@ -136,7 +135,7 @@ namespace Autodesk.AutoCAD.EditorInput
 			var hit = CurrentSpace.Where(e => allowedClass?.IsInstanceOfType(e) ?? true)
 				.Select(e => (e, d: e.NearestTo(r.PickedPoint).DistanceTo(r.PickedPoint)))
 				.Where(x => x.d <= (double)ApplicationServices.Application.GetSystemVariable("PICKBOX")).OrderBy(x => x.d).FirstOrDefault().e;
-			if (hit == null) { Console.WriteLine("未选中对象"); r.Status = PromptStatus.None; }
+			if (hit == null) { Console.WriteLine("未选中对象"); r.Status = PromptStatus.Cancel; }
 			else r.ObjectId = hit.ObjectId;
 		});
 
@@ -154,7 +153,7 @@ namespace Autodesk.AutoCAD.Windows
 	public class MenuItem
 	{
 		public readonly string Text;
-		public readonly List<MenuItem> MenuItems = new List<MenuItem>();
+		public readonly List<MenuItem> MenuItems = new();
 		public MenuItem(string text) { Text = text; }
 		public event EventHandler Click;
 		public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
@@ -163,12 +162,12 @@ namespace Autodesk.AutoCAD.Windows
 	public class ContextMenuExtension
 	{
 		public string Title;
-		public readonly List<MenuItem> MenuItems = new List<MenuItem>();
+		public readonly List<MenuItem> MenuItems = new();
 	}
 
 	public class PaletteSet
 	{
-		readonly Form window = new Form();
+		readonly Form window = new();
 		public PaletteSet(string name) { window.Text = name; }
 		public void Add(string name, Control control) { control.Dock = DockStyle.Fill; window.Controls.Add(control); }
 		public bool Visible { set { if (value) window.ShowDialog(); } }

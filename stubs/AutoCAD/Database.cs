@@ -70,7 +70,7 @@ public class SymbolTable : DBDictionary
 public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
 {
 	public const string ModelSpace = "*Model_Space";
-	readonly List<Entity> entities = new List<Entity>();
+	readonly List<Entity> entities = new();
 	public ObjectId LayoutId;
 	public ObjectId AppendEntity(Entity e)
 	{
@@ -90,14 +90,14 @@ public class DimStyleTableRecord : SymbolTableRecord { public double Dimscale = 
 public class Layout : DBObject { public string LayoutName, CanonicalMediaName; public ObjectId BlockTableRecordId; }
 public class Group : DBObject
 {
-	readonly List<ObjectId> ids = new List<ObjectId>();
+	readonly List<ObjectId> ids = new();
 	public void Append(ObjectId id) => ids.Add(id);
 	public ObjectId[] GetAllEntityIds() => ids.Where(i => !i.IsErased).ToArray();
 }
 
 public class Database : IDisposable
 {
-	readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
+	readonly Dictionary<long, DBObject> objects = new();
 
 	public Database(bool buildDefaultDrawing = true, bool noDocument = false)
 	{
@@ -123,7 +123,7 @@ public class Database : IDisposable
 	public ObjectId GroupDictionaryId { get; }
 	public ObjectId LayoutDictionaryId { get; }
 	public ObjectId CurrentSpaceId { get; internal set; }
-	public Dictionary<string, string> NamedObjectsDictionary { get; } = new Dictionary<string, string>();
+	public Dictionary<string, string> NamedObjectsDictionary { get; } = new();
 	public Database TransactionManager => this;
 	public Transaction StartTransaction() => new Transaction();
 	public IEnumerable<DBObject> Objects => objects.Values.Where(o => !o.IsErased);

@@ -88,7 +88,7 @@ public class Arc : Circle
 
 public class Polyline : Curve
 {
-	List<Point2d> points = new List<Point2d>();
+	List<Point2d> points = new();
 	public double ConstantWidth;
 	public bool Closed;
 	public int NumberOfVertices => points.Count;
@@ -139,8 +139,8 @@ public class BlockReference : Entity
 	public Scale3d ScaleFactors = new Scale3d(1);
 	public ObjectId BlockTableRecord;
 	public string Name => ((BlockTableRecord)BlockTableRecord.Obj).Name;
-	public AttributeCollection AttributeCollection = new AttributeCollection();
-	public Dictionary<string, object> DynamicBlockReferencePropertyCollection = new Dictionary<string, object>();
+	public AttributeCollection AttributeCollection = new();
+	public Dictionary<string, object> DynamicBlockReferencePropertyCollection = new();
 	public Matrix3d BlockTransform => Matrix3d.Displacement(Position.GetAsVector()) *
 		Matrix3d.Rotation(Rotation, Vector3d.ZAxis, Point3d.Origin) * Matrix3d.Scaling(ScaleFactors.X, Point3d.Origin);
 	internal override IEnumerable<Point3d> KeyPoints => new[] { Position };

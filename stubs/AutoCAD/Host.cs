@@ -13,14 +13,16 @@ namespace Autodesk.AutoCAD;
 public static class Host
 {
 	[STAThread]
-	public static int Main(string[] args)
+	public static void Main(string[] args)
 	{
 		var plugin = Assembly.LoadFrom(args[0]);
 		if (Application.DocumentManager.MdiActiveDocument == null) Application.DocumentManager.Add(null);
 		var apps = plugin.GetTypes().Where(t => typeof(IExtensionApplication).IsAssignableFrom(t) && !t.IsAbstract)
 			.Select(t => (IExtensionApplication)Activator.CreateInstance(t)).ToList();
 		apps.ForEach(a => a.Initialize());
-		var commands = Commands(plugin);
+		var commands = plugin.GetCustomAttributes<CommandClassAttribute>().SelectMany(c => c.Type.GetMethods())
+			.SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>().Select(a => (a.GlobalName, m)))
+			.ToDictionary(x => x.GlobalName, x => x.m, StringComparer.OrdinalIgnoreCase);
 		var instances = new Dictionary<Type, object>();
 		string line;
 		while ((line = Console.In.ReadLine()) != null)
@@ -40,13 +42,7 @@ public static class Host
 			catch (System.Exception e) { Console.WriteLine($"; error: {(e.InnerException ?? e).Message}"); }
 		}
 		apps.ForEach(a => a.Terminate());
-		return 0;
 	}
-
-	public static Dictionary<string, MethodInfo> Commands(Assembly plugin) => plugin.GetCustomAttributes<CommandClassAttribute>()
-		.SelectMany(c => c.Type.GetMethods())
-		.SelectMany(m => m.GetCustomAttributes<CommandMethodAttribute>().Select(a => (a.GlobalName, m)))
-		.ToDictionary(x => x.GlobalName, x => x.m, StringComparer.OrdinalIgnoreCase);
 
 	public static void List(Database db)
 	{

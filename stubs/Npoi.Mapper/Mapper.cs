@@ -8,7 +8,7 @@ namespace Npoi.Mapper;
 
 public class Mapper
 {
-	readonly XSSFWorkbook workbook = new XSSFWorkbook();
+	readonly XSSFWorkbook workbook = new();
 
 	public void Put<T>(IEnumerable<T> objects, string sheetName, bool overwrite = true)
 	{

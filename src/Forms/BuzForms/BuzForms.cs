@@ -67,7 +67,7 @@ public class FormGxGuanJing : FieldForm
 
 public class FormBiaoShiQiSelect : FieldForm
 {
-	readonly ListBox list = new ListBox();
+	readonly ListBox list = new();
 	public FormBiaoShiQiSelect(string folder) : base("选择电子标识器")
 	{
 		var preview = new PictureBox { Height = 120, SizeMode = PictureBoxSizeMode.Zoom };
@@ -82,7 +82,7 @@ public class FormBiaoShiQiSelect : FieldForm
 
 public class FormSymbolPanel : FieldForm
 {
-	readonly ListBox list = new ListBox();
+	readonly ListBox list = new();
 	public FormSymbolPanel() : base("电保护符号")
 	{
 		list.Items.AddRange(Blocks.ElectricProtections);

@@ -96,7 +96,7 @@ public class FlexDataStore
 
 public class FilterList
 {
-	public List<Type> Types { get; } = new List<Type>();
+	public List<Type> Types { get; } = new();
 	public string LayerName { get; private set; }
 	public static FilterList Create() => new FilterList();
 	public FilterList AddType(Type type) { Types.Add(type); return this; }

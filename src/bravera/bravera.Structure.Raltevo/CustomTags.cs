@@ -19,7 +19,7 @@ public abstract class CustomTag
 	public double RotationAngle;
 	public string Layer = "0";
 	public string SubType;
-	public List<IdHandle> Ids = new List<IdHandle>();
+	public List<IdHandle> Ids = new();
 	[XmlIgnore] public bool IsAlive => Ids.Any(i => !i.ObjectId.IsNull);
 	[XmlIgnore] public bool IsValid => Ids.Count > 0 && Ids.All(i => !i.ObjectId.IsNull);
 	protected abstract IEnumerable<Entity> CreateEntities();
@@ -45,7 +45,7 @@ public abstract class LeaderTag : CustomTag
 	public string TextAbove;
 	public string TextBelow;
 	public Point3 Position;
-	public TextStyle Style = new TextStyle();
+	public TextStyle Style = new();
 	public double Scale = 1;
 	public bool NoLeader;
 	public bool AlignTextAwayFromHorizontalCenter;
