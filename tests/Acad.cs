@@ -9,6 +9,8 @@ global using Raltevo.BusinessLogic;
 global using Raltevo.Forms.BuzForms;
 global using Xunit;
 global using static Acad;
+global using Raltevo;
+using System.Reflection;
 using Autodesk.AutoCAD;
 using bravera.Geometry;
 using bravera.Structure.Raltevo;
@@ -27,7 +29,7 @@ static class Acad
 		var output = new StringWriter();
 		Console.SetIn(new StringReader(input));
 		Console.SetOut(output);
-		Host.Main(new[] { typeof(Raltevo.GxCommands).Assembly.Location });
+		Host.Main(new[] { typeof(GxCommands).Assembly.Location });
 		Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
 		timers.ForEach(t => t.Dispose());
 		timers.Clear();
@@ -52,6 +54,13 @@ static class Acad
 		timer.Tick += (s, e) => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.DialogResult == DialogResult.None)?.With(fill).DialogResult = button;
 		timers.Add(timer);
 		timer.Start();
+	}
+	// Wires the handlers as the plug-in's start does; its Terminate removes them.
+	public static void Wire()
+	{
+		RaltevoCommands._CtblChanged_handlerList = null;
+		typeof(GxCommands).GetField("_vertexChanged_handlerList", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+		new GxCommands().WireEventHandlers();
 	}
 	public static DataGridView Grid(Form f) => f.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<DataGridView>()).Single();
 

@@ -1,5 +1,4 @@
 using bravera.AutoCAD;
-using Raltevo;
 using Raltevo.Common;
 using Raltevo.Forms;
 using Raltevo.Utilities;
@@ -73,13 +72,12 @@ public class EnvironmentTests
 	public void DimStyleScaleFollowsTheCurrentSpace()
 	{
 		Run("InitializeEnvirenment\n2\n1\n");
-		var gx = new GxCommands();
-		gx.WireEventHandlers();
+		Wire();
 		LayoutExt.CreateLayout("布局1", "A4");
 		var style = All<DimStyleTableRecord>().Single(d => d.Name == DimStyles.JieDianDimStyle);
 		Assert.Equal(1, style.Dimscale);
 		AcadApp.SetSystemVariable("CTAB", "Model");
 		Assert.Equal(2, style.Dimscale);
-		gx.CleanEventHandlers();
+		new GxCommands().CleanEventHandlers();
 	}
 }

@@ -1,5 +1,3 @@
-using Raltevo;
-
 public class VertexTests
 {
 	[Fact]
@@ -28,8 +26,8 @@ public class VertexTests
 	{
 		Answer<FormGxGuanJing>(f => f.GuanJing = new PipeDiameter("DN", 100));
 		var output = Draw("gx_edit_addVertex\n50,0\n50,0\n50,20\ngx_vertex_labeling\n100,50\n5\ngx_section_labeling\n100,50\n8\n"
-			+ "gx_edit_deleteVertex\n100,50\n50,20\n\n\n", new GxCommands().WireEventHandlers);
+			+ "gx_edit_deleteVertex\n100,50\n50,20\n\n\n", Wire);
 		Assert.Equal(3, output.Split(new[] { "默认引线长度" }, 0).Length - 1);
-		Assert.Contains("L=100.000 DN100", Texts);
+		Assert.Equal(new[] { 50.0, 100, 150 }, Gx.SegmentTags.Select(t => t.Anchor.X));
 	}
 }

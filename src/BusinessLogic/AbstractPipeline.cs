@@ -208,7 +208,7 @@ public abstract class AbstractPipeline
 			new Viewport
 			{
 				CenterPoint = (Point3d)(rect.Min + (rect.Max - rect.Min) * 0.5), Width = FrameWidth, Height = FrameHeight,
-				ViewTarget = (Point3d)box.Anchor, TwistAngle = -box.RotationAngle, CustomScale = 1 / Scale, On = true
+				ViewTarget = (Point3d)box.Anchor, TwistAngle = -box.RotationAngle, CustomScale = 1 / Scale
 			}.AddToCurrentSpace();
 			new[] { new GroupInstance2(titleBlock, new Csys3(rect.CornerPoint(true, false)), new Dictionary<string, string>(tuqian)
 			{

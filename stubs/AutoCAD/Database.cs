@@ -87,7 +87,7 @@ public class LayerTableRecord : SymbolTableRecord { public short Color = 7; publ
 public class LinetypeTableRecord : SymbolTableRecord { public string Comments; }
 public class TextStyleTableRecord : SymbolTableRecord { public string FileName, BigFontFileName; public double XScale = 1; }
 public class DimStyleTableRecord : SymbolTableRecord { public double Dimscale = 1; public ObjectId Dimtxsty; }
-public class Layout : DBObject { public string LayoutName, CanonicalMediaName; public ObjectId BlockTableRecordId; }
+public class Layout : DBObject { public string LayoutName; public ObjectId BlockTableRecordId; }
 public class Group : DBObject
 {
 	readonly List<ObjectId> ids = new();

@@ -170,7 +170,6 @@ public class Viewport : Entity
 {
 	public Point3d CenterPoint, ViewTarget;
 	public double Width, Height, TwistAngle, CustomScale = 1;
-	public bool On;
 	internal override IEnumerable<Point3d> KeyPoints => new[] { -1, 0, 1 }.Select(k => CenterPoint + new Vector3d(Width / 2, Height / 2, 0) * k);
 	public override string ToString() => $"center {CenterPoint} {Width:0.###}x{Height:0.###} view {ViewTarget} scale {CustomScale:0.####} twist {TwistAngle * 180 / Math.PI:0.##}";
 }

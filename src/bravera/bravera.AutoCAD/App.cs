@@ -114,7 +114,7 @@ public static class LayoutExt
 	public static ObjectId CreateLayout(string name, string paper)
 	{
 		var id = LayoutManager.Current.GetLayoutId(name);
-		if (id.IsNull) id = LayoutManager.Current.CreateLayout(name).With(l => l.AWith((Layout x) => x.CanonicalMediaName = paper));
+		if (id.IsNull) id = LayoutManager.Current.CreateLayout(name);
 		LayoutManager.Current.CurrentLayout = name;
 		return id;
 	}

@@ -130,7 +130,7 @@ public static class CustomTagExt
 		var pool = existing.Where(t => t.IsAlive).ToList();
 		var result = newTags.Select(n =>
 		{
-			var old = pool.FirstOrDefault(o => match(o, n));
+			var old = pool.FirstOrDefault(o => o.Anchor.AlmostEqual(n.Anchor, 0.001) && match(o, n));
 			if (old == null) return n;
 			pool.Remove(old);
 			return update(old, n);
