@@ -65,7 +65,7 @@ public abstract class LeaderTag : CustomTag
 		if (NoLeader) return Texts(new Note2(Above, Anchor + up, NoteAlignment.BottomCenter, TextHeight, RotationAngle),
 			new Note2(TextBelow ?? "", Anchor - up, NoteAlignment.TopCenter, TextHeight, RotationAngle));
 		var along = Vector3.VectorBy(RotationAngle, 1);
-		var side = AlignTextAwayFromHorizontalCenter && (Position - Anchor).X * along.X + (Position - Anchor).Y * along.Y < 0 ? -1 : 1;
+		var side = AlignTextAwayFromHorizontalCenter && (Position - Anchor).X * along.X + (Position - Anchor).Y * along.Y < -1e-9 ? -1 : 1;
 		var width = Math.Max(Math.Max(Above.Length, (TextBelow ?? "").Length) * TextHeight * Style.WidthFactor, TextHeight * 2);
 		var middle = Position + along * (side * width / 2);
 		var block = TreatTextAboveAsBlock ? Above.GetBlockId() : ObjectId.Null;
