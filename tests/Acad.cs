@@ -55,7 +55,6 @@ static class Acad
 		timers.Add(timer);
 		timer.Start();
 	}
-	// Wires the handlers as the plug-in's start does; its Terminate removes them.
 	public static void Wire()
 	{
 		RaltevoCommands._CtblChanged_handlerList = null;

@@ -44,15 +44,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
 		public static readonly DocumentCollection DocumentManager = new();
 		public static readonly List<Windows.ContextMenuExtension> ContextMenuExtensions = new();
 		public static event EventHandler<SystemVariableChangedEventArgs> SystemVariableChanged;
-		static Database Db => DocumentManager.MdiActiveDocument.Database;
-		static DBDictionary Layouts => Db.Dictionary(Db.LayoutDictionaryId);
+		internal static Database Db => DocumentManager.MdiActiveDocument.Database;
 
 		public static object GetSystemVariable(string name) => name != "CTAB" ? variables[name]
-			: Layouts.First(p => ((Layout)p.Value.Obj).BlockTableRecordId == Db.CurrentSpaceId).Key;
+			: Db.Layouts.First(p => ((Layout)p.Value.Obj).BlockTableRecordId == Db.CurrentSpaceId).Key;
 
 		public static void SetSystemVariable(string name, object value)
 		{
-			if (name == "CTAB") Db.CurrentSpaceId = ((Layout)Layouts.GetAt((string)value).Obj).BlockTableRecordId;
+			if (name == "CTAB") Db.CurrentSpaceId = ((Layout)Db.Layouts.GetAt((string)value).Obj).BlockTableRecordId;
 			else variables[name] = value;
 			SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs { Name = name });
 		}
@@ -65,14 +64,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
 	public class LayoutManager
 	{
 		public static readonly LayoutManager Current = new();
-		static Database Db => Application.DocumentManager.MdiActiveDocument.Database;
+		static DBDictionary Layouts => Application.Db.Layouts;
 		public ObjectId CreateLayout(string name)
 		{
-			var space = new BlockTableRecord { Name = "*Paper_Space" + Db.Dictionary(Db.LayoutDictionaryId).Count() };
-			Db.Table(Db.BlockTableId).Add(space);
-			return space.LayoutId = Db.Dictionary(Db.LayoutDictionaryId).SetAt(name, new Layout { LayoutName = name, BlockTableRecordId = space.ObjectId });
+			var space = new BlockTableRecord { Name = "*Paper_Space" + Layouts.Count() };
+			Application.Db.Table(Application.Db.BlockTableId).Add(space);
+			return space.LayoutId = Layouts.SetAt(name, new Layout { LayoutName = name, BlockTableRecordId = space.ObjectId });
 		}
-		public ObjectId GetLayoutId(string name) => Db.Dictionary(Db.LayoutDictionaryId).Contains(name) ? Db.Dictionary(Db.LayoutDictionaryId).GetAt(name) : ObjectId.Null;
+		public ObjectId GetLayoutId(string name) => Layouts.Contains(name) ? Layouts.GetAt(name) : ObjectId.Null;
 		public string CurrentLayout { set => Application.SetSystemVariable("CTAB", value); }
 	}
 }

@@ -106,7 +106,7 @@ public class Database : IDisposable
 		(GroupDictionaryId, LayoutDictionaryId) = (Add(new DBDictionary()), Add(new DBDictionary()));
 		var model = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
 		Table(BlockTableId).Add(model);
-		model.LayoutId = Dictionary(LayoutDictionaryId).SetAt("Model", new Layout { LayoutName = "Model", BlockTableRecordId = model.ObjectId });
+		model.LayoutId = Layouts.SetAt("Model", new Layout { LayoutName = "Model", BlockTableRecordId = model.ObjectId });
 		CurrentSpaceId = model.ObjectId;
 		if (!buildDefaultDrawing) return;
 		Table(LayerTableId).Add(new LayerTableRecord { Name = "0" });
@@ -136,7 +136,7 @@ public class Database : IDisposable
 		return o.ObjectId;
 	}
 	internal SymbolTable Table(ObjectId id) => (SymbolTable)id.Obj;
-	internal DBDictionary Dictionary(ObjectId id) => (DBDictionary)id.Obj;
+	internal DBDictionary Layouts => (DBDictionary)LayoutDictionaryId.Obj;
 	internal BlockTableRecord Block(string name) => (BlockTableRecord)Table(BlockTableId)[name].Obj;
 
 	public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int reserved) =>

@@ -20,7 +20,11 @@ public abstract class Entity : DBObject
 		MinPoint = new Point3d(KeyPoints.Min(p => p.X), KeyPoints.Min(p => p.Y), 0),
 		MaxPoint = new Point3d(KeyPoints.Max(p => p.X), KeyPoints.Max(p => p.Y), 0)
 	};
-	public virtual void TransformBy(Matrix3d m) { }
+	public virtual void TransformBy(Matrix3d m)
+	{
+		foreach (var f in GetType().GetFields())
+			f.SetValue(this, f.GetValue(this) is Point3d p ? m.Apply(p) : f.Name == "Rotation" ? (double)f.GetValue(this) + m.Angle : f.GetValue(this));
+	}
 	public override string ToString() => string.Join(" ", KeyPoints);
 }
 
@@ -54,7 +58,7 @@ public abstract class Curve : Entity
 	public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
 	public Point3d GetClosestPointTo(Point3d p, bool extend) => GetPointAtParameter(GetParameterAtPoint(p));
 	internal override Point3d NearestTo(Point3d p) => GetClosestPointTo(p, false);
-	public virtual void ReverseCurve() { }
+	public abstract void ReverseCurve();
 }
 
 public class Line : Curve
@@ -63,7 +67,6 @@ public class Line : Curve
 	public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
 	internal override List<Point3d> Vertices => new List<Point3d> { StartPoint, EndPoint };
 	public override void ReverseCurve() => (StartPoint, EndPoint) = (EndPoint, StartPoint);
-	public override void TransformBy(Matrix3d m) => (StartPoint, EndPoint) = (m.Apply(StartPoint), m.Apply(EndPoint));
 }
 
 public class Circle : Curve
@@ -73,10 +76,12 @@ public class Circle : Curve
 	public Circle() { }
 	public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Radius = radius; }
 	double Span => (EndAngle - StartAngle) - 2 * Math.PI * Math.Floor((EndAngle - StartAngle) / (2 * Math.PI)) is var s && s > 0 ? s : 2 * Math.PI;
-	internal override List<Point3d> Vertices => Enumerable.Range(0, 65).Select(i => StartAngle + Span * i / 64)
+	bool reversed;
+	public override void ReverseCurve() => reversed = !reversed;
+	internal override List<Point3d> Vertices => Enumerable.Range(0, 65).Select(i => StartAngle + Span * (reversed ? 64 - i : i) / 64)
 		.Select(t => Center + new Vector3d(Math.Cos(t), Math.Sin(t), 0) * Radius).ToList();
 	internal override IEnumerable<Point3d> KeyPoints => Vertices.Prepend(Center);
-	public override void TransformBy(Matrix3d m) { Center = m.Apply(Center); Radius *= m.Scale; StartAngle += m.Angle; EndAngle += m.Angle; }
+	public override void TransformBy(Matrix3d m) { base.TransformBy(m); Radius *= m.Scale; StartAngle += m.Angle; EndAngle += m.Angle; }
 	public override string ToString() => $"center {Center} r {Radius:0.###}";
 }
 
@@ -98,6 +103,7 @@ public class Polyline : Curve
 	internal override List<Point3d> Vertices =>
 		Enumerable.Range(0, points.Count + (Closed ? 1 : 0)).Select(i => GetPoint3dAt(i % points.Count)).ToList();
 	public override void ReverseCurve() => points.Reverse();
+	public override void TransformBy(Matrix3d m) => points = Vertices.Take(points.Count).Select(m.Apply).Select(p => new Point2d(p.X, p.Y)).ToList();
 	public override DBObject Clone() => ((Polyline)base.Clone()).With(c => c.points = points.ToList());
 	public override string ToString() => $"width {ConstantWidth:0.###} " + base.ToString();
 }
@@ -110,7 +116,7 @@ public class DBText : Entity
 	public string TextString = "";
 	public ObjectId TextStyleId;
 	internal override IEnumerable<Point3d> KeyPoints => new[] { Position };
-	public override void TransformBy(Matrix3d m) { Position = m.Apply(Position); Height *= m.Scale; Rotation += m.Angle; }
+	public override void TransformBy(Matrix3d m) { base.TransformBy(m); Height *= m.Scale; }
 	public override string ToString() => $"{Position} h {Height:0.###} rot {Rotation * 180 / Math.PI:0.##} \"{TextString}\"";
 }
 

@@ -149,7 +149,7 @@ public static class BlockExt
 	public static ObjectId BlockInDwg(string blockName, string dwg) =>
 		blockName.GetBlockId().IsNull ? Import(blockName, dwg, blockName) : blockName.GetBlockId();
 	public static ObjectId GetBlockId(this string name) =>
-		App.Db.BlockTableId.GetSymbolTableRecordDictionary().TryGetValue(name, out var id) ? id : ObjectId.Null;
+		App.Db.BlockTableId.FindRecord(name);
 	public static List<AttributeDefinition> GetBlockAttributeDefinitions(this ObjectId block) =>
 		block.AMap((BlockTableRecord b) => b.Cast<ObjectId>().Select(id => id.GetObject(OpenMode.ForRead)).OfType<AttributeDefinition>().ToList());
 	public static void SetDynamicBlockReferenceAttributes(this Dictionary<string, object> values, ObjectId blockReference) =>
@@ -163,7 +163,9 @@ public static class DbExt
 	public static Dictionary<string, ObjectId> GetSymbolTableRecordDictionary(this ObjectId table) =>
 		table.AMap((DBDictionary t) => t.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase));
 	public static ObjectId GetTextStyleId(this string name) =>
-		App.Db.TextStyleTableId.GetSymbolTableRecordDictionary().TryGetValue(name, out var id) ? id : ObjectId.Null;
+		App.Db.TextStyleTableId.FindRecord(name);
+	public static ObjectId FindRecord(this ObjectId table, string name) =>
+		table.GetSymbolTableRecordDictionary().TryGetValue(name, out var id) ? id : ObjectId.Null;
 	public static ObjectId AddTo(this Entity e, ObjectId space)
 	{
 		using (var tr = App.Db.TransactionManager.StartTransaction())
