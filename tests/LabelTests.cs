@@ -5,6 +5,7 @@ public class LabelTests
 	{
 		var output = Draw("gx_vertex_labeling\n50,0\n-5\ngx_vertex_labeling\n50,0\n\nLIST\ngx_vertex_labeling_delete\n50,0\n");
 		Assert.Contains("Circle layer=标注 space=Model center (0,-5,0) r 3", output);
+		Assert.Contains("h 3 rot", output);
 		Assert.Equal(4, output.Split(new[] { "Circle layer=标注" }, 0).Length - 1);
 		Assert.Empty(All<Circle>());
 	}

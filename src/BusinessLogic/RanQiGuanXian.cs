@@ -353,7 +353,7 @@ namespace Raltevo.BusinessLogic
 					{
 						// Point names longer than three characters are drawn narrower (0.65
 						// instead of 0.8) so they fit the circle.
-						t.Style = new TextStyle { Height = 3.5, WidthFactor = pt.Name.Length > 3 ? 0.65 : 0.8 };
+						t.Style = new TextStyle { Height = fontHeightForPoints, WidthFactor = pt.Name.Length > 3 ? 0.65 : 0.8 };
 						t.Diameter = circleRadius * 2;
 						t.RotationAngle = 0;
 						t.Layer = DimRed;
