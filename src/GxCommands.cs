@@ -291,8 +291,8 @@ namespace Raltevo
                     {
                         // Lines are compared by position. Zip stops at the shorter list, so extra
                         // trailing lines are never reported.
-                        var a = Last.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
-                        var b = j.Split(new[] { '\r', '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
+                        var a = Last.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                        var b = j.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                         a.Zip(b, (ll, rr) => ll == rr ? "" : $"\"{ll}\" -> \"{rr}\"")
                                 .Where(x => x.IsNotEmpty())
                         .Print();
@@ -432,7 +432,7 @@ namespace Raltevo
         {
             Operate((gx, pt) =>
                 Interaction.GetEntity("选择管段标注:")
-                    .MapSome(id => gx.SegmentTags.FindById<SimpleLeaderTag>((IdHandle)id))
+                    .MapSome(id => gx.SegmentTags.FindById<SimpleLeaderTag>(id))
                     .Match(AlertExt.AlertAction("未选择有效的管段标注"),
                         simpleLeaderTag =>
                         {
@@ -499,7 +499,7 @@ namespace Raltevo
             // Point names are the prefix plus a 1-based index, e.g. prefix "J" gives J1, J2, J3 in
             // polyline order.
             new RanQiGuanXian(
-                    pts.Select((pt, i) => new NamedPoint($"{frm.PtNamePrefix}{i + 1}", (Point3)pt)).ToList(),
+                    pts.Select((pt, i) => new NamedPoint($"{frm.PtNamePrefix}{i + 1}", pt)).ToList(),
                     layer, lineWidth, frm.StartMiles, new List<NamedPoint>())
                 .Zoom();
         });
@@ -563,7 +563,7 @@ namespace Raltevo
 
         [CommandMethod("gx_symbols_move")] 
         public void gx_symbols_move() =>
-            gx_symbols_operate((gx, pt, ids) => gx.MoveGuanXianSymbol((Point3)pt, ids));
+            gx_symbols_operate((gx, pt, ids) => gx.MoveGuanXianSymbol(pt, ids));
 
         public void gx_symbols_operate(Action<RanQiGuanXian,Point3d,List<CustomTag>> action)
         {
@@ -575,7 +575,7 @@ namespace Raltevo
                 // tags.
                 gx.Components.OfType<CustomTag>().Concat(gx.ComponentTags)
                     .Concat(gx.LeaderComponents)
-                    .Where(t => t.Anchor.AlmostEqual((Point3)pt, pickPointTolerance))
+                    .Where(t => t.Anchor.AlmostEqual(pt, pickPointTolerance))
                     .ToList()
                     .WithSome(tags => action.Invoke(gx, pt, tags));
             }, "选择符号与管线的交点");
@@ -665,7 +665,7 @@ namespace Raltevo
                 var tuqian = TuQianExt.ToStringDictionary(dictTuQianInfo);
                 nodes.Paging(M,(node, transform, index) =>
                     {
-                        var component = ((NamedPoint)node).Name;
+                        var component = node.Name;
                         var classInfo = pointsInfo[component];
                         // Separator nodes give no row. Returning here leaves their slot empty on
                         // the page.
@@ -705,7 +705,7 @@ namespace Raltevo
                     {
                         // Separator nodes are kept for numbering but left out of the exported
                         // rows.
-                        var achievementNodes = nodes.Select(node => new {node,classInfo = pointsInfo[((NamedPoint)node).Name]})
+                        var achievementNodes = nodes.Select(node => new {node,classInfo = pointsInfo[node.Name]})
                             .Where(x => !x.classInfo.IsSeperator)
                             .Select(x => x.node.GetDictionary(new Dictionary<string, string>
                             {
@@ -741,12 +741,12 @@ namespace Raltevo
             var displayContents = nameAndMeters
                 .Select((x, i) => new
                 {
-                    点名 = ((NamedPoint)x).Name,
+                    点名 = x.Name,
                     里程 = $"{x.Meters:0.000}",
                     间距 = x.IsLast ? "" : $"{nameAndMeters[i + 1].Meters - x.Meters:0.000}",
                     转角 = x.AngleDmsString,
-                    X = $"{((NamedPoint)x).Point.X:0.000}",
-                    Y = $"{((NamedPoint)x).Point.Y:0.000}"
+                    X = $"{x.Point.X:0.000}",
+                    Y = $"{x.Point.Y:0.000}"
                 })
                 .ToList();
             displayContents.ExportDataToExcel("节点信息表");
@@ -843,10 +843,10 @@ namespace Raltevo
                         ? new PipelinePointInfo
                         {
                             Index = nd.RawIndex,
-                            Name = ((NamedPoint)nd).Name,
+                            Name = nd.Name,
                             Meters = nd.Meters
                         }
-                        : PipelinePointInfo.Seperator(((NamedPoint)nd).Name))
+                        : PipelinePointInfo.Seperator(nd.Name))
                 .DistinctBy(keySelector)
                 .ToDictionary(keySelector, pi => pi);
         }

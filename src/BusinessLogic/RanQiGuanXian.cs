@@ -88,11 +88,11 @@ namespace Raltevo.BusinessLogic
 			var symbols = QuickSelection.SelectAll(FilterList.Create().AddType(typeof(BlockReference)).Layer(JiaoChaGuanXianLayer))
 				.ASelect((BlockReference blr) => ((Point3)blr.Position, blr.BlockTableRecord.AMap((BlockTableRecord btr) => btr.Name)), OpenMode.ForRead)
 				.Concat(Components.Select(t => (t.Anchor, t.Name)))
-				.Concat(LeaderComponents.Where(t => t.SubType == Raltevo.Common.SymbolSubType.碳钢三通.ToString()).Select(t => (t.Anchor, t.TextAbove)))
+				.Concat(LeaderComponents.Where(t => t.SubType == SymbolSubType.碳钢三通.ToString()).Select(t => (t.Anchor, t.TextAbove)))
 				.Select(s => (s.Item1, s.Item2 + "tl"))
 				.ToList()
 			;
-			var electronic = LeaderComponents.Where(t => t.SubType == Raltevo.Common.SymbolSubType.电子标识器.ToString()).Select(t => (t.Anchor, t.TextAbove)).ToList();
+			var electronic = LeaderComponents.Where(t => t.SubType == SymbolSubType.电子标识器.ToString()).Select(t => (t.Anchor, t.TextAbove)).ToList();
 
 			var illustrations = rects.Select(r => (r.Rect.CornerPoint(false, true),
 												   r.Rect.CornerPoint(false, false),
@@ -115,10 +115,10 @@ namespace Raltevo.BusinessLogic
 					{
 						var blocks = App.Db.BlockTableId.GetSymbolTableRecordDictionary();
 						const string titleBlockName = "dzbsqTitle";
-						var titleBlock = bravera.AutoCAD.BlockExt.BlockInDwg(titleBlockName
+						var titleBlock = BlockExt.BlockInDwg(titleBlockName
 																		, dzbsqTemplateFile);
 						const string contentBlockName = "dzbsqRec";
-						var contentBlock = bravera.AutoCAD.BlockExt.BlockInDwg(contentBlockName
+						var contentBlock = BlockExt.BlockInDwg(contentBlockName
 																		, dzbsqTemplateFile);
 						var symbolDisplacement = (Vector3)contentBlock.GetBlockAttributeDefinitions()
 							.FirstOrDefault(ad => ad.Tag == "符号")
@@ -143,14 +143,14 @@ namespace Raltevo.BusinessLogic
 								.Select((s, i) => (Symbol: s.Symbol, BlockId: blocks[s.BlockName], Note: s.Note, Position: lineOrigin + lineOffset * i))
 								.SelectMany(s => new GroupInstance2[]
 								{
-									new GroupInstance2((IdHandle)s.BlockId, new Csys3(s.Position + symbolDisplacement, 0, 1), null, null),
-									new GroupInstance2((IdHandle)contentBlock, new Csys3(s.Position, 0, 1), new Dictionary<string, string>()
+									new GroupInstance2(s.BlockId, new Csys3(s.Position + symbolDisplacement, 0, 1), null, null),
+									new GroupInstance2(contentBlock, new Csys3(s.Position, 0, 1), new Dictionary<string, string>()
 									{
 										["类型"] = s.Symbol,
 										["备注"] = s.Note
 									}, null)
 								})
-								.Attach(new GroupInstance2((IdHandle)titleBlock, new Csys3(titleOrigin, 0, 1), null, null))
+								.Attach(new GroupInstance2(titleBlock, new Csys3(titleOrigin, 0, 1), null, null))
 								.WhereNotNull()
 								.ToList();
 						}).DrawBlockReferences("0");
@@ -249,7 +249,7 @@ namespace Raltevo.BusinessLogic
 		}
 		SimpleLeaderTag
 			  SegmentLabel(double start, double end, PipeDiameter dn, TextStyle style, double globalScale) =>
-			GetLeaderCore<SimpleLeaderTag>(dn.ToString(), (Point3d)PointAtDistance((start + end) / 2), SegmentLeaderLength, globalScale)
+			GetLeaderCore<SimpleLeaderTag>(dn.ToString(), PointAtDistance((start + end) / 2), SegmentLeaderLength, globalScale)
 				.With(t =>
 				{
 					var distance = Abs(start - end);
