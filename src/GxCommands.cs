@@ -468,11 +468,9 @@ namespace Raltevo
         [CommandMethod("gx_hzGx")] 
         public void gx_hzGx() => ShowModalDialog<FormDrawGx>(new FormDrawGx(), frm =>
         {
-            var XlsFileName = frm.XlsFileName;
             var layer = frm.GxPressure + "天然气管线";
-            var gs = EnvirenmentExt.GlobalScale;
             // Width is scaled by the global drawing scale. Width 0.5 at scale 2 draws 1.0.
-            var lineWidth = frm.GxWidth * gs;
+            var lineWidth = frm.GxWidth * EnvirenmentExt.GlobalScale;
             TryExt.RunInSilence(() =>
             {
                 // The main line is built first. Each branch's bifurcation points are computed
@@ -492,10 +490,9 @@ namespace Raltevo
         [CommandMethod("gx_hzGx_fromPLine")] 
         public void gx_hzGx_fromPLine() => ShowModalDialog<FormDrawGxFromPline>(new FormDrawGxFromPline(), frm =>
         {
-            var gs = EnvirenmentExt.GlobalScale;
             var pts = frm.InputPolyline.GetPolyPoints().ToList();
             var layer = frm.GxPressure + "天然气管线";
-            var lineWidth = frm.GxWidth * gs;
+            var lineWidth = frm.GxWidth * EnvirenmentExt.GlobalScale;
             // Point names are the prefix plus a 1-based index, e.g. prefix "J" gives J1, J2, J3 in
             // polyline order.
             new RanQiGuanXian(

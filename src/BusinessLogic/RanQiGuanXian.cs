@@ -76,7 +76,6 @@ namespace Raltevo.BusinessLogic
 				.Map(ids => { curves.AddRange(ids); return curves; });
 		protected override Func<int, string> GetDrawingNumberMethod(string sampleDrawingNumber)
 		{
-			_ = int.TryParse(sampleDrawingNumber.Substring(1), out var num) ? num : 0;
 			var prefix = sampleDrawingNumber.Substring(0, 1);
 			// The drawing number is the first character plus a two-digit box index: prefix "A"
 			// with index 7 gives "A07".
@@ -282,10 +281,7 @@ namespace Raltevo.BusinessLogic
 								   var transits = Components.Where(x => x.IsTransit).ToList();
 								   // Transitions must alternate direction in component order; two
 								   // neighbours facing the same way abort the whole labeling.
-								   if (transits.Count > 1 && transits.Select(t => t.IsReversed).Pairwise((l, r) => l == r).Any(_ =>
-								   {
-									   return _;
-								   })) throw new ArgumentException("输入有误！存在两个相邻且同向的钢塑转换！");
+								   if (transits.Count > 1 && transits.Select(t => t.IsReversed).Pairwise((l, r) => l == r).Any(same => same)) throw new ArgumentException("输入有误！存在两个相邻且同向的钢塑转换！");
 								   var transitions = transits
 									   .Select(r => new SectionNode(Distance(r.Anchor), r.IsReversed)).ToList();
 								   var nodes = NamedPoints
@@ -385,7 +381,6 @@ namespace Raltevo.BusinessLogic
 		public void LabelComponents(List<PipelineNode> nodes)
 		{
 			var globalScale = EnvirenmentSettings.GlobalScale;
-			var lengthUnit = EnvirenmentSettings.LengthUnitToMeters;
 			var height = Config.ReadNumber<double>("符号标注字高");
 			var newTags = nodes
 				.Select(node => GetLeaderCore<SimpleLeaderTag>(node.Name, node.Anchor, SegmentLeaderLength, globalScale)
