@@ -248,7 +248,7 @@ namespace Raltevo
                 (new Point3(i * length * 2.5, 0, 0), (2 * Math.PI) / m * i)).ToArray();
             // n = 24 dimensions at 15° steps around each point, with 12 points at 30° steps of
             // base rotation.
-            RotatedDimension[] kk(Point3 line1Point) => Enumerable.Range(0, n).Select(i => i * 1.0 / n)
+            RotatedDimension[] dimensionsAround(Point3 line1Point) => Enumerable.Range(0, n).Select(i => i * 1.0 / n)
                 .Select(a =>
                 {
                     var dim1 = new RotatedDimension(a * Math.PI * 2, (Point3d)line1Point,
@@ -259,7 +259,7 @@ namespace Raltevo
                     return dim1;
                 }).ToArray();
             ps.SelectMany(x =>
-                kk(x.Item1).Pipe(d => d.HorizontalRotation = -x.Item2)).ToArray().AddToCurrentSpace();
+                dimensionsAround(x.Item1).Pipe(d => d.HorizontalRotation = -x.Item2)).ToArray().AddToCurrentSpace();
             ps.Select(x =>
             {
                 var a = new BoundingBox();
@@ -452,8 +452,8 @@ namespace Raltevo
                     // The target state is the opposite of the first tag's state. Every tag still
                     // in the first tag's state is switched, so afterwards all segment labels share
                     // one leader type.
-                    var LeaderType = !segments[0].NoLeader;
-                    gx.SegmentTags.Where(t => t.NoLeader != LeaderType)
+                    var noLeader = !segments[0].NoLeader;
+                    gx.SegmentTags.Where(t => t.NoLeader != noLeader)
                         .Pipe(t => t.SwitchLeaderType(a => gx.GetPerpendicularDirection(a) * gx.SegmentLeaderLength)).Draw();
                 });
             });
@@ -536,8 +536,8 @@ namespace Raltevo
         [CommandMethod("gx_symbols_dzbsq")]
         public void gx_symbols_dzbsq()
         {
-            var bsqPath_bsq = Commons.AppPath(@"images\电子标识器");
-            ShowModalDialog<FormBiaoShiQiSelect, string>(new FormBiaoShiQiSelect(bsqPath_bsq), frm => frm.SelectedBsq)
+            var bsqPath = Commons.AppPath(@"images\电子标识器");
+            ShowModalDialog<FormBiaoShiQiSelect, string>(new FormBiaoShiQiSelect(bsqPath), frm => frm.SelectedBsq)
                 .MapSome(bsqName => GetPointOnGx<RanQiGuanXian>((gx, ptOnCurve) =>
             {
                 gx.InsertTailedSymbol(bsqName, ptOnCurve, Common.SymbolSubType.电子标识器.ToString());
@@ -588,8 +588,8 @@ namespace Raltevo
                 // This must be worked out before Erase, while the tags can still be read.
                 var needUpdateSegmentLabel = tags.Any(t =>
                 {
-                    var ss = t as PipelineNode;
-                    return ss != null && ss.IsSegmentNode;
+                    var node = t as PipelineNode;
+                    return node != null && node.IsSegmentNode;
                 });
                 // 删除对应对象
                 tags.Erase();
@@ -650,9 +650,9 @@ namespace Raltevo
                 var row = DrawX.GetBlockOrImportFromFile("AchievementRow");
                 LayoutExt.CreateLayout("管道中线成果表", "A4");
                 var insertPoint = A4TableOrigin;
-                var M = 25;
+                var rowsPerPage = 25;
                 // 25 rows per A4 page. The page count fills the TKCOUNT attribute on every header.
-                var totalPages = LayoutIndex.PagingCount(nodes.Count, M).ToString();
+                var totalPages = LayoutIndex.PagingCount(nodes.Count, rowsPerPage).ToString();
                 // Rows step down 8 units. Each new page is placed 280 units to the right, so the
                 // pages sit side by side in one layout.
                 var offsetVector = new Vector3d(0, -8, 0);
@@ -660,7 +660,7 @@ namespace Raltevo
                 var a4PageOffsetVector = new Vector3d(280, 0, 0);
                 var brs = new List<GroupInstance2>();
                 var tuqian = TuQianExt.ToStringDictionary(dictTuQianInfo);
-                nodes.Paging(M,(node, transform, index) =>
+                nodes.Paging(rowsPerPage,(node, transform, index) =>
                     {
                         var component = node.Name;
                         var classInfo = pointsInfo[component];
@@ -783,13 +783,13 @@ namespace Raltevo
                 LayoutExt.CreateLayout("热煨弯管明细表", "A4");
                 // 26 rows per A4 page here, against 25 in the coordinate table, because the row
                 // and header blocks differ.
-                var m = 26;
+                var rowsPerPage = 26;
                 // Only real bends get a table row. Near-straight nodes are dropped before paging,
                 // so the page count below reflects rows actually drawn.
                 var nodes = nodeInfos
                     .Where(n => !IsAngleIn3Degrees(n.Angle))
                     .ToList();
-                var totalPages = LayoutIndex.PagingCount(nodes.Count, m).ToString();
+                var totalPages = LayoutIndex.PagingCount(nodes.Count, rowsPerPage).ToString();
                 var offsetVector = new Vector3d(0, -8, 0);
                 // Offset from the page origin to the first row. It differs from the coordinate
                 // table (-21 vs -29) because the header block differs.
@@ -797,7 +797,7 @@ namespace Raltevo
                 var a4PageOffsetVector = new Vector3d(280, 0, 0);
                 var brs = new List<GroupInstance2>();
                 var tq = TuQianExt.ToStringDictionary(tuqian);
-                nodes.Paging(m,
+                nodes.Paging(rowsPerPage,
                     (node, transform, index) =>
                     {
                         var meterInfo = node.Meters.MetersToKilometersString();

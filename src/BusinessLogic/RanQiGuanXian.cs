@@ -128,8 +128,8 @@ namespace Raltevo.BusinessLogic
 							.SelectMany(x =>
 						{
 							// The title sits above the sheet corner by 22 plus 8 per marker, so
-							// three markers put it 46 units up. Line 154 reuses the same height so
-							// the symbol legend stacks above this table.
+							// three markers put it 46 units up. CreateBlockReferences reuses the same
+							// height so the symbol legend stacks above this table.
 							var titleOrigin = x.Item1 + new Vector3(5, 22 + x.Item5.Count * 8, 0);
 							var lineOrigin = titleOrigin + new Vector3(0, -17, 0);
 							var lineOffset = new Vector3(0, -8, 0);
@@ -242,9 +242,9 @@ namespace Raltevo.BusinessLogic
 			RunInSilence(() => Labeling());
 		}
 		void GetSegmentLeaderLength()
-		{ // yjd = yin xian chang du = guan duan bian hao yin xian chang du
-			var yjd = GetValue("\n默认引线长度?(负值表示向右侧生成):", SegmentLeaderLength);
-			if (IsNumber(yjd)) SegmentLeaderLength = yjd;
+		{
+			var leaderLength = GetValue("\n默认引线长度?(负值表示向右侧生成):", SegmentLeaderLength);
+			if (IsNumber(leaderLength)) SegmentLeaderLength = leaderLength;
 		}
 		SimpleLeaderTag
 			  SegmentLabel(double start, double end, PipeDiameter dn, TextStyle style, double globalScale) =>
@@ -366,9 +366,9 @@ namespace Raltevo.BusinessLogic
 					});
 		}
 		void GetVertexLeaderLength()
-		{ // yjd = yin xian chang du = dian hao yin xian chang du
-			var yjd = GetValue("\n默认引线长度?(负值表示向右侧生成):", VertexLeaderLength);
-			if (IsNumber(yjd)) VertexLeaderLength = yjd;
+		{
+			var leaderLength = GetValue("\n默认引线长度?(负值表示向右侧生成):", VertexLeaderLength);
+			if (IsNumber(leaderLength)) VertexLeaderLength = leaderLength;
 		}
 		public void LabelAllComponents()
 		{
