@@ -518,7 +518,7 @@ namespace Raltevo
         [CommandMethod("gx_symbols_ggfs")] 
         public void gx_symbols_ggfs() => InsertSymbol("钢管阀室");
         [CommandMethod("gx_symbols_gszh")] 
-        public void gx_symbols_gszh() => InsertSymbol("钢塑转换");
+        public void gx_symbols_gszh() => InsertSymbol(Common.Blocks.Transition);
         [CommandMethod("gx_symbols_jyjt")] 
         public void gx_symbols_jyjt() => InsertSymbol("绝缘接头");
         [CommandMethod("gx_symbols_fsj")] 
